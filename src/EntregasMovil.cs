@@ -193,7 +193,7 @@ namespace TaldaLia
             historial = estilo.Tarjeta(lista, "Mis entregas", EstiloMovil.Superficie, 22, 7);
             estilo.Texto(historial, "Mis entregas", 25, EstiloMovil.Blanco, true);
             filas = EstiloMovil.Nodo(historial, "Trabajos");
-            EstiloMovil.Columna(filas, 7);
+            EstiloMovil.Columna(filas, 7, 0);
         }
 
         void OnDestroy()

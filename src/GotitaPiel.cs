@@ -14,7 +14,8 @@ namespace TaldaLia
 
     internal enum GestoGotita
     {
-        Normal, Entrecierra, Parpadea, Dormida, Bostezo, MiraIzquierda, MiraDerecha, Sorprendida, Alegre, Acariciada
+        Normal, Entrecierra, Parpadea, Dormida, Bostezo, MiraIzquierda, MiraDerecha, Sorprendida, Alegre, Acariciada, Triste,
+        Neutral = Normal, Ninguna = Normal, Cierra = Parpadea, Mimada = Acariciada, Boca = Bostezo, Asombrada = Sorprendida
     }
 
     internal struct TrazoReposoGotita

@@ -65,7 +65,7 @@ namespace TaldaLia
             Color32[] piel = (Color32[])basePixeles.Clone();
             // 96 and 159 are the eye centres passed to the painters; 0.52 squashes the open eye to
             // about half height, and 0 draws a closed lid.
-            if (gesto == GestoGotita.Entrecierra || gesto == GestoGotita.Bostezo)
+            if (gesto == GestoGotita.Entrecierra || gesto == GestoGotita.Bostezo || gesto == GestoGotita.Triste)
                 { PintarOjo(piel, 96, 0.52f); PintarOjo(piel, 159, 0.52f); }
             else if (gesto == GestoGotita.Parpadea || gesto == GestoGotita.Dormida || gesto == GestoGotita.Alegre)
                 { PintarOjo(piel, 96, 0, 0, gesto == GestoGotita.Alegre); PintarOjo(piel, 159, 0, 0, gesto == GestoGotita.Alegre); }
@@ -79,7 +79,7 @@ namespace TaldaLia
             // Only these gestures repaint the mouth; blinking and sideways glances keep the drawn
             // one.
             if (gesto == GestoGotita.Dormida || gesto == GestoGotita.Bostezo || gesto == GestoGotita.Sorprendida ||
-                gesto == GestoGotita.Alegre || gesto == GestoGotita.Acariciada) PintarBoca(piel, gesto);
+                gesto == GestoGotita.Alegre || gesto == GestoGotita.Acariciada || gesto == GestoGotita.Triste) PintarBoca(piel, gesto);
             caras.Add(gesto, piel);
             return piel;
         }
@@ -181,8 +181,8 @@ namespace TaldaLia
         private void PintarBoca(Color32[] destino, GestoGotita gesto)
         {
             const float cx = 128, cy = 155;
-            // Alegre falls through to the widest 10.5×6.5 opening; Acariciada ignores the axes and
-            // draws only an arc.
+            // Alegre falls through to the widest 10.5×6.5 opening; Acariciada and Triste ignore the
+            // axes and draw only an arc.
             Vector2 eje = gesto == GestoGotita.Dormida ? new Vector2(4, 2)
                 : gesto == GestoGotita.Bostezo ? new Vector2(7, 7.5f)
                 : gesto == GestoGotita.Sorprendida ? new Vector2(5.5f, 6) : new Vector2(10.5f, 6.5f);
@@ -195,11 +195,12 @@ namespace TaldaLia
                     int i = Indice(x, y);
                     Color32 fondo = Fondo(x, y, 128, 155, 17, 10);
                     Color32 color = Color32.Lerp(basePixeles[i], fondo, Mathf.Clamp01((1 - campo) * 11));
-                    if (gesto == GestoGotita.Acariciada)
+                    if (gesto == GestoGotita.Acariciada || gesto == GestoGotita.Triste)
                     {
                         float arco = (x - cx) / 14.5f;
-                        // The arc sits at 158.1 at centre and 152.5 at its ends.
-                        float curva = 158.1f - 5.6f * arco * arco;
+                        // The smile sits at 158.1 at centre and 152.5 at its ends; the sad arc is
+                        // the same curve turned over, 152.5 at centre and 158.1 at its ends.
+                        float curva = gesto == GestoGotita.Triste ? 152.5f + 5.6f * arco * arco : 158.1f - 5.6f * arco * arco;
                         float grosor = Mathf.Min((1 - Mathf.Abs(arco)) * 9, 2.05f - Mathf.Abs(y - curva));
                         destino[i] = Color32.Lerp(color, Tinta, Mathf.Clamp01(grosor));
                         continue;

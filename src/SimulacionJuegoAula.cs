@@ -10,7 +10,7 @@ namespace TaldaLia
 
     internal enum VarianteCombate
     {
-        Clasico, Rafaga, Tactico
+        Clasico, Rafaga, Tactico, Aula
     }
 
     internal enum VarianteEstelas

@@ -151,7 +151,7 @@ namespace TaldaLia
 			EstiloMovil.Zona(marcador, new Vector2(0.04f, 0.87f), new Vector2(0.96f, 0.99f), Vector2.zero, Vector2.zero);
 			estilo.Placa(marcador, EstiloMovil.Superficie, false);
 			var titulo = estilo.Texto(marcador, EsDerribo ? "Derribo de bloques" : "Carambola de burbujas", 29, EstiloMovil.Blanco, true, TextAnchor.MiddleLeft);
-			DisposicionJuego.AjustarRotulo(titulo);
+			DisposicionJuego.AjustarRotulo(titulo, titulo.fontSize);
 			EstiloMovil.Zona(titulo.rectTransform, Vector2.zero, new Vector2(0.52f, 1f), new Vector2(16f, 0f), Vector2.zero);
 			puntos = Marcador(estilo, marcador, 0.52f, 0.79f, EstiloMovil.Turquesa);
 			rondas = Marcador(estilo, marcador, 0.79f, 1f, EstiloMovil.Amarillo);
@@ -190,7 +190,7 @@ namespace TaldaLia
 			imagen.preserveAspect = true;
 			imagen.raycastTarget = false;
 			mensaje = estilo.Texto(padre, "", 22, EstiloMovil.Muted, false, TextAnchor.MiddleCenter);
-			DisposicionJuego.AjustarRotulo(mensaje);
+			DisposicionJuego.AjustarRotulo(mensaje, mensaje.fontSize);
 			EstiloMovil.Zona(mensaje.rectTransform, new Vector2(0.04f, 0.098f), new Vector2(0.96f, 0.19f), Vector2.zero, Vector2.zero);
 			niveles = estilo.Boton(padre, "Niveles", EstiloMovil.Elevado, EstiloMovil.Blanco, AbrirSelector);
 			rotuloNiveles = niveles.GetComponentInChildren<Text>();
