@@ -366,117 +366,55 @@ namespace TaldaLia
             public IntPtr iconoPequeno;
         }
 
-        [DllImport("kernel32")]
-        private static extern uint GetCurrentProcessId();
-
-        [DllImport("kernel32", CharSet = CharSet.Unicode)]
-        private static extern IntPtr GetModuleHandleW(string nombre);
-
+        // Plain Win32 entry points, the W forms wherever text is passed.
+        [DllImport("kernel32")] private static extern uint GetCurrentProcessId();
+        [DllImport("kernel32", CharSet = CharSet.Unicode)] private static extern IntPtr GetModuleHandleW(string nombre);
         [DllImport("user32", CharSet = CharSet.Unicode)]
         private static extern IntPtr FindWindowExW(IntPtr padre, IntPtr despues, string clase, string titulo);
-
-        [DllImport("user32")]
-        private static extern uint GetWindowThreadProcessId(IntPtr ventana, out uint proceso);
-
-        [DllImport("user32")]
-        private static extern uint GetDpiForWindow(IntPtr ventana);
-
-        [DllImport("user32")]
-        private static extern bool GetCursorPos(out Punto punto);
-
-        [DllImport("user32")]
-        private static extern bool ClientToScreen(IntPtr ventana, ref Punto punto);
-
-        [DllImport("user32")]
-        private static extern IntPtr MonitorFromPoint(Punto punto, uint opciones);
-
-        [DllImport("user32")]
-        private static extern bool GetMonitorInfoW(IntPtr monitor, ref InfoMonitor info);
-
-        [DllImport("user32")]
-        private static extern bool ShowWindow(IntPtr ventana, int orden);
-
-        [DllImport("user32")]
-        private static extern bool IsIconic(IntPtr ventana);
-
-        [DllImport("user32")]
-        private static extern bool IsWindowVisible(IntPtr ventana);
-
-        [DllImport("user32")]
-        private static extern bool SetForegroundWindow(IntPtr ventana);
-
-        [DllImport("user32")]
-        private static extern short GetAsyncKeyState(int tecla);
-
-        [DllImport("user32")]
-        private static extern int GetSystemMetrics(int indice);
-
-        [DllImport("user32")]
-        private static extern IntPtr LoadCursorW(IntPtr instancia, IntPtr nombre);
-
-        [DllImport("user32", CharSet = CharSet.Unicode)]
-        private static extern ushort RegisterClassExW(ref ClaseVentana clase);
-
-        [DllImport("user32", CharSet = CharSet.Unicode)]
-        private static extern bool UnregisterClassW(string clase, IntPtr instancia);
-
+        [DllImport("user32")] private static extern uint GetWindowThreadProcessId(IntPtr ventana, out uint proceso);
+        [DllImport("user32")] private static extern uint GetDpiForWindow(IntPtr ventana);
+        [DllImport("user32")] private static extern bool GetCursorPos(out Punto punto);
+        [DllImport("user32")] private static extern bool ClientToScreen(IntPtr ventana, ref Punto punto);
+        [DllImport("user32")] private static extern IntPtr MonitorFromPoint(Punto punto, uint opciones);
+        [DllImport("user32")] private static extern bool GetMonitorInfoW(IntPtr monitor, ref InfoMonitor info);
+        [DllImport("user32")] private static extern bool ShowWindow(IntPtr ventana, int orden);
+        [DllImport("user32")] private static extern bool IsIconic(IntPtr ventana);
+        [DllImport("user32")] private static extern bool IsWindowVisible(IntPtr ventana);
+        [DllImport("user32")] private static extern bool SetForegroundWindow(IntPtr ventana);
+        [DllImport("user32")] private static extern short GetAsyncKeyState(int tecla);
+        [DllImport("user32")] private static extern int GetSystemMetrics(int indice);
+        [DllImport("user32")] private static extern IntPtr LoadCursorW(IntPtr instancia, IntPtr nombre);
+        [DllImport("user32", CharSet = CharSet.Unicode)] private static extern ushort RegisterClassExW(ref ClaseVentana clase);
+        [DllImport("user32", CharSet = CharSet.Unicode)] private static extern bool UnregisterClassW(string clase, IntPtr instancia);
         [DllImport("user32", CharSet = CharSet.Unicode)]
         private static extern IntPtr CreateWindowExW(uint estiloExtendido, string clase, string titulo, uint estilo,
                                                      int x, int y, int ancho, int alto, IntPtr padre, IntPtr menu,
                                                      IntPtr instancia, IntPtr parametro);
-
-        [DllImport("user32")]
-        private static extern bool DestroyWindow(IntPtr ventana);
-
+        [DllImport("user32")] private static extern bool DestroyWindow(IntPtr ventana);
         [DllImport("user32")]
         private static extern IntPtr DefWindowProcW(IntPtr ventana, uint mensaje, IntPtr parametro, IntPtr posicion);
-
         [DllImport("user32")]
         private static extern bool PostMessageW(IntPtr ventana, uint mensaje, IntPtr parametro, IntPtr posicion);
-
         [DllImport("user32")]
         private static extern bool UpdateLayeredWindow(IntPtr ventana, IntPtr pantalla, ref Punto destino, ref Tamano tamano,
                                                        IntPtr contexto, ref Punto fuente, uint clave, ref Mezcla mezcla,
                                                        uint opciones);
-
-        [DllImport("user32")]
-        private static extern IntPtr SetCapture(IntPtr ventana);
-
-        [DllImport("user32")]
-        private static extern IntPtr GetCapture();
-
-        [DllImport("user32")]
-        private static extern bool ReleaseCapture();
-
-        [DllImport("user32")]
-        private static extern IntPtr WindowFromPoint(Punto punto);
-
-        [DllImport("user32")]
-        private static extern IntPtr CreatePopupMenu();
-
+        [DllImport("user32")] private static extern IntPtr SetCapture(IntPtr ventana);
+        [DllImport("user32")] private static extern IntPtr GetCapture();
+        [DllImport("user32")] private static extern bool ReleaseCapture();
+        [DllImport("user32")] private static extern IntPtr WindowFromPoint(Punto punto);
+        [DllImport("user32")] private static extern IntPtr CreatePopupMenu();
         [DllImport("user32", CharSet = CharSet.Unicode)]
         private static extern bool AppendMenuW(IntPtr menu, uint opciones, UIntPtr id, string texto);
-
         [DllImport("user32")]
         private static extern int TrackPopupMenuEx(IntPtr menu, uint opciones, int x, int y, IntPtr ventana, IntPtr parametros);
-
-        [DllImport("user32")]
-        private static extern bool DestroyMenu(IntPtr menu);
-
-        [DllImport("gdi32")]
-        private static extern IntPtr CreateCompatibleDC(IntPtr contexto);
-
+        [DllImport("user32")] private static extern bool DestroyMenu(IntPtr menu);
+        [DllImport("gdi32")] private static extern IntPtr CreateCompatibleDC(IntPtr contexto);
         [DllImport("gdi32")]
         private static extern IntPtr CreateDIBSection(IntPtr contexto, ref CabeceraMapa cabecera, uint uso, out IntPtr bits,
                                                       IntPtr seccion, uint desplazamiento);
-
-        [DllImport("gdi32")]
-        private static extern IntPtr SelectObject(IntPtr contexto, IntPtr objeto);
-
-        [DllImport("gdi32")]
-        private static extern bool DeleteObject(IntPtr objeto);
-
-        [DllImport("gdi32")]
-        private static extern bool DeleteDC(IntPtr contexto);
+        [DllImport("gdi32")] private static extern IntPtr SelectObject(IntPtr contexto, IntPtr objeto);
+        [DllImport("gdi32")] private static extern bool DeleteObject(IntPtr objeto);
+        [DllImport("gdi32")] private static extern bool DeleteDC(IntPtr contexto);
     }
 }
