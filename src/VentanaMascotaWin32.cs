@@ -293,7 +293,7 @@ namespace TaldaLia
             catch (Exception error)
             {
                 // An exception must not cross back into Windows' dispatch.
-                Debug.LogException(error);
+                Debug.LogWarning("La gotita flotante no pudo atender un mensaje de Windows: " + error.Message);
             }
             return IntPtr.Zero;
         }
