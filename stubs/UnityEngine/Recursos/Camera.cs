@@ -1,0 +1,63 @@
+// Stand-in for Unity's Camera and Light: settings are stored and nothing is rendered; the camera's
+// projection is real for ViewportPointToRay.
+using System;
+
+namespace UnityEngine
+{
+    public enum CameraClearFlags { Skybox = 1, SolidColor = 2, Depth = 3, Nothing = 4 }
+    public enum LightType { Spot = 0, Directional = 1, Point = 2 }
+    public enum LightShadows { None = 0, Hard = 1, Soft = 2 }
+
+    public sealed class Camera : Behaviour
+    {
+        private float? aspectoFijo;
+
+        public bool orthographic { get; set; }
+        public float orthographicSize { get; set; } = 5f;
+        public float fieldOfView { get; set; } = 60f;
+        public float nearClipPlane { get; set; } = 0.3f;
+        public float farClipPlane { get; set; } = 1000f;
+        public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
+        public Color backgroundColor { get; set; } = new Color(0.19215687f, 0.3019608f, 0.4745098f, 0f);
+        public int cullingMask { get; set; } = -1;
+        public bool allowHDR { get; set; } = true;
+        public RenderTexture targetTexture { get; set; }
+
+        // Width over height of the target texture, or of the screen; a set value stays until reset.
+        public float aspect
+        {
+            get
+            {
+                if (aspectoFijo.HasValue) return aspectoFijo.Value;
+                if (targetTexture != null) return (float)targetTexture.width / targetTexture.height;
+                return Reproductor.Pantalla.x / Reproductor.Pantalla.y;
+            }
+            set => aspectoFijo = value;
+        }
+
+        // Ray from the near plane through the viewport point (0..1, bottom-left origin); z is ignored.
+        public Ray ViewportPointToRay(Vector3 pos)
+        {
+            Transform t = transform;
+            float sx = pos.x * 2f - 1f, sy = pos.y * 2f - 1f;
+            if (orthographic)
+            {
+                Vector3 origen = t.position + t.right * (sx * orthographicSize * aspect)
+                    + t.up * (sy * orthographicSize) + t.forward * nearClipPlane;
+                return new Ray(origen, t.forward);
+            }
+            float tan = (float)Math.Tan(fieldOfView * 0.5f * Math.PI / 180.0);
+            Vector3 direccion = t.rotation * new Vector3(sx * tan * aspect, sy * tan, 1f);
+            return new Ray(t.position + direccion * nearClipPlane, direccion);
+        }
+    }
+
+    public sealed class Light : Behaviour
+    {
+        public LightType type { get; set; } = LightType.Point;
+        public Color color { get; set; } = Color.white;
+        public float intensity { get; set; } = 1f;
+        public LightShadows shadows { get; set; } = LightShadows.None;
+        public int cullingMask { get; set; } = -1;
+    }
+}
