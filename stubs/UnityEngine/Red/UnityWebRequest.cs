@@ -1,0 +1,158 @@
+// Stand-in for Unity's UnityEngine.Networking.UnityWebRequest: real HTTP over one shared HttpClient,
+// completed on the thread pool; a waiting coroutine resumes on the frame after it completes.
+using System;
+using System.Collections.Generic;
+using System.Net.Http;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace UnityEngine.Networking
+{
+    public class UnityWebRequest : IDisposable
+    {
+        public const string kHttpVerbGET = "GET";
+        public const string kHttpVerbPOST = "POST";
+
+        public enum Result { InProgress, Success, ConnectionError, ProtocolError, DataProcessingError }
+
+        // No automatic redirects, cookies or proxy; each request brings its own timeout.
+        private static readonly HttpClient cliente = new HttpClient(new SocketsHttpHandler
+        {
+            AllowAutoRedirect = false,
+            UseCookies = false,
+            UseProxy = false
+        }) { Timeout = Timeout.InfiniteTimeSpan };
+
+        private readonly Uri destino;
+        private readonly string metodo;
+        private readonly Dictionary<string, string> cabeceras =
+            new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        // Guards the outcome, which the thread pool writes and the frame loop reads.
+        private readonly object cerrojo = new object();
+        private UnityWebRequestAsyncOperation operacion;
+        private CancellationTokenSource cancelacion;
+        private bool desechada;
+        private long codigo;
+        private Result resultado = Result.InProgress;
+        private string fallo;
+
+        public UnityWebRequest(Uri uri, string method)
+        {
+            destino = uri;
+            metodo = method;
+        }
+
+        public DownloadHandler downloadHandler { get; set; }
+        public UploadHandler uploadHandler { get; set; }
+        public int redirectLimit { get; set; } = 32;
+        /// <summary>Whole seconds; 0 waits forever.</summary>
+        public int timeout { get; set; }
+        public bool useHttpContinue { get; set; } = true;
+
+        public long responseCode { get { lock (cerrojo) return codigo; } }
+        public Result result { get { lock (cerrojo) return resultado; } }
+        public string error { get { lock (cerrojo) return fallo; } }
+        public bool isDone => result != Result.InProgress;
+
+        public void SetRequestHeader(string name, string value) => cabeceras[name] = value;
+
+        public UnityWebRequestAsyncOperation SendWebRequest()
+        {
+            if (desechada) throw new InvalidOperationException("The UnityWebRequest has already been disposed.");
+            if (operacion != null)
+                throw new InvalidOperationException("UnityWebRequest has already been sent; cannot begin another request.");
+            var mensaje = new HttpRequestMessage(new HttpMethod(metodo), destino);
+            mensaje.Headers.ExpectContinue = false;
+            if (uploadHandler != null)
+            {
+                mensaje.Content = new ByteArrayContent(uploadHandler.datos ?? Array.Empty<byte>());
+                mensaje.Content.Headers.TryAddWithoutValidation("Content-Type",
+                    uploadHandler.contentType ?? "application/octet-stream");
+            }
+            foreach (var cabecera in cabeceras)
+            {
+                if (mensaje.Headers.TryAddWithoutValidation(cabecera.Key, cabecera.Value) || mensaje.Content == null)
+                    continue;
+                mensaje.Content.Headers.Remove(cabecera.Key);
+                mensaje.Content.Headers.TryAddWithoutValidation(cabecera.Key, cabecera.Value);
+            }
+            operacion = new UnityWebRequestAsyncOperation();
+            cancelacion = timeout > 0 ? new CancellationTokenSource(TimeSpan.FromSeconds(timeout))
+                : new CancellationTokenSource();
+            CancellationTokenSource propia = cancelacion;
+            Task.Run(() => Transferir(mensaje, propia));
+            return operacion;
+        }
+
+        private async Task Transferir(HttpRequestMessage mensaje, CancellationTokenSource fuente)
+        {
+            long estado = 0;
+            try
+            {
+                using (mensaje)
+                using (HttpResponseMessage respuesta = await cliente.SendAsync(mensaje,
+                    HttpCompletionOption.ResponseHeadersRead, fuente.Token))
+                {
+                    estado = (long)respuesta.StatusCode;
+                    byte[] cuerpo = await respuesta.Content.ReadAsByteArrayAsync(fuente.Token);
+                    downloadHandler?.Recibir(Encoding.UTF8.GetString(cuerpo));
+                    if (estado >= 200 && estado < 300) Terminar(estado, Result.Success, null);
+                    else if (estado >= 300 && estado < 400 && redirectLimit <= 0)
+                        Terminar(estado, Result.ProtocolError, "Redirect limit exceeded");
+                    else Terminar(estado, Result.ProtocolError, "HTTP/1.1 " + estado + " " + respuesta.ReasonPhrase);
+                }
+            }
+            catch (OperationCanceledException)
+            {
+                Terminar(estado, Result.ConnectionError, "Request timeout");
+            }
+            catch (HttpRequestException fallida) when (fallida.HttpRequestError == HttpRequestError.NameResolutionError)
+            {
+                Terminar(estado, Result.ConnectionError, "Cannot resolve destination host");
+            }
+            catch (Exception)
+            {
+                Terminar(estado, Result.ConnectionError, "Cannot connect to destination host");
+            }
+            finally
+            {
+                fuente.Dispose();
+            }
+        }
+
+        // The outcome is written before hecho, under the lock, so the frame loop sees it whole.
+        // Returns false when the request had already ended (an abort wins over a late reply).
+        private bool Terminar(long estado, Result fin, string motivo)
+        {
+            lock (cerrojo)
+            {
+                if (operacion == null || resultado != Result.InProgress) return false;
+                codigo = estado;
+                resultado = fin;
+                fallo = motivo;
+                operacion.hecho = true;
+                return true;
+            }
+        }
+
+        public void Abort()
+        {
+            if (!Terminar(0, Result.ConnectionError, "Request aborted")) return;
+            try { cancelacion.Cancel(); }
+            catch (ObjectDisposedException) { }
+        }
+
+        public void Dispose()
+        {
+            if (desechada) return;
+            Abort();
+            desechada = true;
+        }
+    }
+
+    public sealed class UnityWebRequestAsyncOperation : AsyncOperation
+    {
+        internal UnityWebRequestAsyncOperation() { }
+    }
+}
