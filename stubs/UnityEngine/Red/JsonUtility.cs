@@ -103,8 +103,8 @@ namespace UnityEngine
         {
             if (tipo == typeof(string)) texto.Append(JsonConvert.ToString((string)valor ?? ""));
             else if (tipo == typeof(bool)) texto.Append((bool)valor ? "true" : "false");
-            else if (tipo == typeof(float)) texto.Append(Decimal(((float)valor).ToString("R", CultureInfo.InvariantCulture)));
-            else if (tipo == typeof(double)) texto.Append(Decimal(((double)valor).ToString("R", CultureInfo.InvariantCulture)));
+            else if (tipo == typeof(float)) texto.Append(ConPunto(((float)valor).ToString("R", CultureInfo.InvariantCulture)));
+            else if (tipo == typeof(double)) texto.Append(ConPunto(((double)valor).ToString("R", CultureInfo.InvariantCulture)));
             else if (tipo.IsEnum) texto.Append(Convert.ToString(Convert.ChangeType(valor, Enum.GetUnderlyingType(tipo)), CultureInfo.InvariantCulture));
             else if (tipo.IsPrimitive) texto.Append(Convert.ToString(valor, CultureInfo.InvariantCulture));
             else if (Elemento(tipo) is Type elemento)
@@ -126,7 +126,7 @@ namespace UnityEngine
         }
 
         // Unity writes whole floats with a decimal point: 1.0, not 1.
-        private static string Decimal(string numero) =>
+        private static string ConPunto(string numero) =>
             numero.IndexOfAny(new[] { '.', 'E', 'N', 'I' }) < 0 ? numero + ".0" : numero;
 
         private static void Llenar(object destino, Type tipo, JObject objeto, int profundidad)
