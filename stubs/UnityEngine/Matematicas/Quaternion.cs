@@ -57,34 +57,33 @@ namespace UnityEngine
                 : new Quaternion(0f, 0f, s, c);
         }
 
-        // Euler angles in degrees, each in [0, 360), inverting Euler's Y * X * Z order.
+        // Euler angles in degrees, each in [0, 360), inverting Euler's Y * X * Z order (in double).
         public Vector3 eulerAngles
         {
             get
             {
-                Quaternion q = Normalized(this);
-                float m12 = 2f * (q.y * q.z - q.x * q.w);
-                float ax, ay, az;
-                if (m12 <= -0.999999f || m12 >= 0.999999f)
+                double n = Math.Sqrt((double)x * x + (double)y * y + (double)z * z + (double)w * w);
+                if (n == 0.0) return Vector3.zero;
+                double qx = x / n, qy = y / n, qz = z / n, qw = w / n;
+                double m12 = 2.0 * (qy * qz - qx * qw);
+                double m10 = 2.0 * (qx * qy + qz * qw), m11 = 1.0 - 2.0 * (qx * qx + qz * qz);
+                double cosX = Math.Sqrt(m10 * m10 + m11 * m11);
+                double ax = Math.Atan2(-m12, cosX), ay, az;
+                if (cosX < 1e-6)
                 {
-                    // Gimbal lock: X is +/-90, Z is folded into Y.
-                    ax = m12 < 0f ? 90f : -90f;
-                    float m00 = 1f - 2f * (q.y * q.y + q.z * q.z);
-                    float m20 = 2f * (q.x * q.z - q.y * q.w);
-                    ay = (float)(Math.Atan2(-m20, m00) * (180.0 / Math.PI));
-                    az = 0f;
+                    // Gimbal lock (X = +/-90): Z is folded into Y.
+                    double m00 = 1.0 - 2.0 * (qy * qy + qz * qz), m20 = 2.0 * (qx * qz - qy * qw);
+                    ay = Math.Atan2(-m20, m00);
+                    az = 0.0;
                 }
                 else
                 {
-                    float m02 = 2f * (q.x * q.z + q.y * q.w);
-                    float m22 = 1f - 2f * (q.x * q.x + q.y * q.y);
-                    float m10 = 2f * (q.x * q.y + q.z * q.w);
-                    float m11 = 1f - 2f * (q.x * q.x + q.z * q.z);
-                    ax = (float)(Math.Asin(-m12) * (180.0 / Math.PI));
-                    ay = (float)(Math.Atan2(m02, m22) * (180.0 / Math.PI));
-                    az = (float)(Math.Atan2(m10, m11) * (180.0 / Math.PI));
+                    double m02 = 2.0 * (qx * qz + qy * qw), m22 = 1.0 - 2.0 * (qx * qx + qy * qy);
+                    ay = Math.Atan2(m02, m22);
+                    az = Math.Atan2(m10, m11);
                 }
-                return new Vector3(Wrap360(ax), Wrap360(ay), Wrap360(az));
+                const double k = 180.0 / Math.PI;
+                return new Vector3(Wrap360((float)(ax * k)), Wrap360((float)(ay * k)), Wrap360((float)(az * k)));
             }
         }
 

@@ -1,4 +1,4 @@
-// Stand-in for Unity's UnityEngine.Rect: only the members TaldaLia's scripts use.
+// Stand-in for Unity's UnityEngine.Rect: only the members TaldaLia's scripts use, plus min for the RectTransform stand-in.
 using System;
 using System.Globalization;
 
@@ -26,6 +26,7 @@ namespace UnityEngine
         public float xMax => m_XMin + m_Width;
         public float yMax => m_YMin + m_Height;
         public Vector2 size => new Vector2(m_Width, m_Height);
+        public Vector2 min => new Vector2(m_XMin, m_YMin);
         public Vector2 center => new Vector2(m_XMin + m_Width / 2f, m_YMin + m_Height / 2f);
 
         // Half-open: min edges inside, max edges outside.
