@@ -1,0 +1,154 @@
+// Host example (stand-in for the phone that runs the Unity player): plays the scripts' assembly
+// through its [RuntimeInitializeOnLoadMethod] start and answers typed commands.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using System.Reflection;
+using System.Text;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.UI;
+
+namespace Jugador
+{
+    public sealed class Jugador
+    {
+        public Jugador(int ancho = 1280, int alto = 720, RuntimePlatform plataforma = RuntimePlatform.LinuxPlayer)
+        {
+            Reproductor.Reiniciar();
+            Reproductor.Pantalla = new Vector2(ancho, alto);
+            Application.platform = plataforma;
+        }
+
+        /// <summary>Starts the app as Unity would once its first scene has loaded.</summary>
+        public void Iniciar()
+        {
+            Reproductor.Iniciar(Assembly.Load("TaldaLia"));
+            Reproductor.Fotograma();
+        }
+
+        /// <summary>Runs one command and returns what it prints.</summary>
+        public string Ejecutar(string linea)
+        {
+            linea = linea.Trim();
+            int espacio = linea.IndexOf(' ');
+            string orden = espacio < 0 ? linea : linea.Substring(0, espacio);
+            string resto = espacio < 0 ? "" : linea.Substring(espacio + 1).Trim();
+            switch (orden)
+            {
+                case "ver": return Ver();
+                case "tocar": return Tocar(resto);
+                case "escribir": return Escribir(resto);
+                case "arrastrar": return Arrastrar(resto);
+                case "tecla": return Tecla(resto);
+                case "esperar": Reproductor.Esperar(Numero(resto, 1f)); return "";
+                case "adjuntar": SelectorDocumentos.Selector.Entregar(resto); Reproductor.Fotograma(); return "";
+                case "salir": Reproductor.Salir(); return "";
+                case "": return "";
+                default: return $"No conozco la orden «{orden}».";
+            }
+        }
+
+        private static float Numero(string texto, float porDefecto) =>
+            float.TryParse(texto, NumberStyles.Float, CultureInfo.InvariantCulture, out float valor) ? valor : porDefecto;
+
+        private static bool DentroDeControl(GameObject objeto)
+        {
+            for (Transform t = objeto.transform.parent; t != null; t = t.parent)
+                if (t.GetComponent<Button>() != null || t.GetComponent<InputField>() != null) return true;
+            return false;
+        }
+
+        private static string Rotulo(Button boton)
+        {
+            Text texto = boton.GetComponentInChildren<Text>();
+            return texto != null ? texto.text : boton.name;
+        }
+
+        private static string Ver()
+        {
+            var salida = new StringBuilder();
+            foreach (GameObject objeto in Reproductor.Recorrer())
+            {
+                if (DentroDeControl(objeto)) continue;
+                if (objeto.GetComponent<Button>() is Button boton)
+                    salida.AppendLine($"[{Rotulo(boton)}]" + (boton.Pulsable ? "" : " (off)"));
+                else if (objeto.GetComponent<InputField>() is InputField campo)
+                    salida.AppendLine($"{{{(campo.placeholder as Text)?.text}: {campo.text}}}");
+                else if (objeto.GetComponent<Text>() is Text texto && texto.enabled && !string.IsNullOrEmpty(texto.text))
+                    salida.AppendLine(texto.text);
+            }
+            return salida.ToString().TrimEnd();
+        }
+
+        private static string Tocar(string rotulo)
+        {
+            foreach (GameObject objeto in Reproductor.Recorrer())
+            {
+                if (!(objeto.GetComponent<Button>() is Button boton) || !boton.Pulsable) continue;
+                if (Rotulo(boton) != rotulo && boton.name != rotulo) continue;
+                boton.onClick.Invoke();
+                Reproductor.Fotograma();
+                return "";
+            }
+            return $"No hay ningún botón «{rotulo}» que se pueda tocar.";
+        }
+
+        private static string Escribir(string resto)
+        {
+            int igual = resto.IndexOf('=');
+            if (igual < 0) return "Escribe así: escribir <ayuda> = <texto>";
+            string ayuda = resto.Substring(0, igual).Trim(), valor = resto.Substring(igual + 1).Trim();
+            foreach (GameObject objeto in Reproductor.Recorrer())
+            {
+                if (!(objeto.GetComponent<InputField>() is InputField campo) || (campo.placeholder as Text)?.text != ayuda) continue;
+                campo.text = valor;
+                Reproductor.Fotograma();
+                return "";
+            }
+            return $"No hay ningún campo «{ayuda}».";
+        }
+
+        private static string Arrastrar(string resto)
+        {
+            string[] partes = resto.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            if (partes.Length < 5) return "Escribe así: arrastrar <objeto> x1 y1 x2 y2 [segundos]";
+            // The numbers are read from the end, since object names may hold spaces.
+            int numeros = 0;
+            while (numeros < 5 && numeros < partes.Length - 1 && float.TryParse(partes[partes.Length - 1 - numeros], NumberStyles.Float, CultureInfo.InvariantCulture, out _)) numeros++;
+            if (numeros < 4) return "Escribe así: arrastrar <objeto> x1 y1 x2 y2 [segundos]";
+            int n = partes.Length - numeros;
+            string nombre = string.Join(" ", partes.Take(n));
+            float[] v = partes.Skip(n).Select(p => Numero(p, 0f)).ToArray();
+            GameObject objetivo = Reproductor.Recorrer().FirstOrDefault(o => o.name == nombre && o.transform is RectTransform);
+            if (objetivo == null) return $"No hay ningún objeto «{nombre}».";
+            var rect = (RectTransform)objetivo.transform;
+            Vector2 desde = new Vector2(v[0], v[1]), hasta = new Vector2(v[2], v[3]);
+            float segundos = v.Length > 4 ? v[4] : 0.25f;
+            Puntero.Bajar(Puntero.Pantalla(rect, desde));
+            Reproductor.Fotograma();
+            double inicio = Time.realtimeSinceStartupAsDouble;
+            float t;
+            do
+            {
+                Reproductor.Esperar(0);
+                t = segundos <= 0f ? 1f : Mathf.Clamp01((float)(Time.realtimeSinceStartupAsDouble - inicio) / segundos);
+                Puntero.Mover(Puntero.Pantalla(rect, Vector2.Lerp(desde, hasta, t)));
+            } while (t < 1f);
+            Puntero.Subir(Puntero.Pantalla(rect, hasta));
+            Reproductor.Fotograma();
+            return "";
+        }
+
+        private static string Tecla(string resto)
+        {
+            string[] partes = resto.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            if (partes.Length == 0 || !Enum.TryParse(partes[0], true, out KeyCode tecla)) return $"No conozco la tecla «{resto}».";
+            float segundos = partes.Length > 1 ? Numero(partes[1], 0.1f) : 0.1f;
+            Input.Pulsar(tecla, segundos);
+            Reproductor.Esperar(segundos);
+            return "";
+        }
+    }
+}
