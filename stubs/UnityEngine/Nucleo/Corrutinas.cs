@@ -21,7 +21,7 @@ namespace UnityEngine
 
     public class AsyncOperation : YieldInstruction
     {
-        internal bool hecho;
+        internal volatile bool hecho;
         public bool isDone => hecho;
     }
 
