@@ -2,8 +2,8 @@
 // and Texture2D.ReadPixels reads back.
 namespace UnityEngine
 {
-    public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, ARGBHalf = 2, Default = 7 }
-    public enum RenderTextureReadWrite { Default = 0, Linear = 1, sRGB = 2 }
+    public enum RenderTextureFormat { ARGB32 = 0 }
+    public enum RenderTextureReadWrite { sRGB = 2 }
 
     public sealed class RenderTexture : Texture
     {

@@ -13,7 +13,6 @@ namespace UnityEngine
 
         public string text { get; }
         public byte[] bytes { get; }
-        public override string ToString() => text;
     }
 
     public sealed class Font : Object { }
