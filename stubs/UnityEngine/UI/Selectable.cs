@@ -12,8 +12,6 @@ namespace UnityEngine.UI
         public Color pressedColor { get; set; }
         public Color selectedColor { get; set; }
         public Color disabledColor { get; set; }
-        public float colorMultiplier { get; set; }
-        public float fadeDuration { get; set; }
 
         public static ColorBlock defaultColorBlock => new ColorBlock
         {
@@ -22,8 +20,6 @@ namespace UnityEngine.UI
             pressedColor = new Color32(200, 200, 200, 255),
             selectedColor = new Color32(245, 245, 245, 255),
             disabledColor = new Color32(200, 200, 200, 128),
-            colorMultiplier = 1f,
-            fadeDuration = 0.1f,
         };
     }
 
