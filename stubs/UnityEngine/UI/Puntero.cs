@@ -28,8 +28,16 @@ namespace UnityEngine.EventSystems
             e.pulsado = true;
             Contar();
             if (!Listo()) return null;
+            try { return Presionar(e, pantalla); }
+            catch (Exception ex) { Debug.LogException(ex); return null; }
+        }
+
+        // A raycast filter that throws loses the event, as an exception in Unity's EventSystem
+        // update does; handlers' exceptions are caught one by one in Enviar.
+        private static GameObject Presionar(Estado e, Vector2 pantalla)
+        {
             PointerEventData d = e.datos;
-            d.delta = id >= 0 ? Vector2.zero : pantalla - d.position;
+            d.delta = d.pointerId >= 0 ? Vector2.zero : pantalla - d.position;
             d.position = pantalla; d.pressPosition = pantalla;
             d.eligibleForClick = true; d.dragging = false; d.useDragThreshold = true;
             GameObject tocado = Lanzar(pantalla);
@@ -52,6 +60,12 @@ namespace UnityEngine.EventSystems
         {
             Estado e = De(id);
             if (!Listo()) return;
+            try { Desplazar(e, pantalla); }
+            catch (Exception ex) { Debug.LogException(ex); }
+        }
+
+        private static void Desplazar(Estado e, Vector2 pantalla)
+        {
             PointerEventData d = e.datos;
             d.delta = pantalla - d.position;
             d.position = pantalla;
@@ -85,6 +99,12 @@ namespace UnityEngine.EventSystems
             e.pulsado = false;
             Contar();
             if (!estaba || !Listo()) return;
+            try { Soltar(e, pantalla); }
+            catch (Exception ex) { Debug.LogException(ex); }
+        }
+
+        private static void Soltar(Estado e, Vector2 pantalla)
+        {
             PointerEventData d = e.datos;
             d.delta = pantalla - d.position;
             d.position = pantalla;
@@ -95,7 +115,7 @@ namespace UnityEngine.EventSystems
             if (d.dragging) Enviar<IEndDragHandler>(d.pointerDrag, d, (h, x) => h.OnEndDrag(x));
             d.pointerPress = null; d.pointerDrag = null; d.dragging = false; d.eligibleForClick = false;
             e.clic = null;
-            Encima(e, id >= 0 ? null : tocado);
+            Encima(e, d.pointerId >= 0 ? null : tocado);
         }
 
         /// <summary>Screen point of a 0..1 position inside a rect, from its world corners.</summary>
