@@ -1,5 +1,5 @@
-// Stand-in for Unity's Material and Shader: values are stored, nothing is drawn. No shader exists
-// headless: Shader.Find and Resources.Load<Shader> give null.
+// Stand-in for Unity's Material and Shader: values are stored, nothing is drawn. Only the shader
+// that every build includes, Sprites/Default, can be found; Resources.Load<Shader> gives null.
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -10,7 +10,10 @@ namespace UnityEngine
 
         private Shader() { }
 
-        public static Shader Find(string name) => null;
+        private static Shader sprites;
+
+        public static Shader Find(string name) =>
+            name == "Sprites/Default" ? (sprites ??= new Shader { name = name }) : null;
 
         public static int PropertyToID(string name)
         {
@@ -27,7 +30,7 @@ namespace UnityEngine
         // Properties set so far, by id; HasProperty knows only these.
         private readonly Dictionary<int, object> propiedades = new Dictionary<int, object>();
 
-        public Material(Shader shader) { this.shader = shader; }
+        public Material(Shader shader) { this.shader = shader ?? throw new System.ArgumentNullException(nameof(shader)); }
 
         public Shader shader { get; }
 
