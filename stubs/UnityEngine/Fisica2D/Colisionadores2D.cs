@@ -175,8 +175,9 @@ namespace UnityEngine
             float ax = a.size.x * .5f, ay = a.size.y * .5f, bx = b.size.x * .5f, by = b.size.y * .5f;
             s = float.NegativeInfinity;
             n = Vector2.up;
-            foreach (Vector2 u in new[] { a1, a2, b1, b2 })
+            for (int i = 0; i < 4; i++)
             {
+                Vector2 u = i == 0 ? a1 : i == 1 ? a2 : i == 2 ? b1 : b2;
                 float ea = ax * Math.Abs(Vector2.Dot(a1, u)) + ay * Math.Abs(Vector2.Dot(a2, u));
                 float eb = bx * Math.Abs(Vector2.Dot(b1, u)) + by * Math.Abs(Vector2.Dot(b2, u));
                 float du = Vector2.Dot(d, u);

@@ -46,6 +46,8 @@ namespace UnityEngine
             internal Rigidbody2D A, B;
             internal Vector2 n, rA, rB;
             internal float s, kn, kt, objetivo, pn, pt, mu;
+            // Inverse masses, and inverse inertias in degrees (0 for bodies that do not move here).
+            internal float iA, iB, jA, jB;
         }
 
         private readonly Escena escena;
@@ -55,6 +57,7 @@ namespace UnityEngine
         private readonly List<Contacto> reserva = new List<Contacto>();
         private readonly HashSet<long> tocando = new HashSet<long>();
         private int[] grupo = new int[0];
+        private float[] minimo = new float[0];
 
         internal Mundo2D(Escena escena) { this.escena = escena; }
 
@@ -150,22 +153,23 @@ namespace UnityEngine
         }
 
         private static bool Gira(Rigidbody2D c) => (c.constraints & RigidbodyConstraints2D.FreezeRotation) == 0;
-        private static bool Mueve(Rigidbody2D c) => c != null && c.despierto && c.bodyType != RigidbodyType2D.Static;
-        private static bool Dinamico(Rigidbody2D c) => c != null && c.Dinamico;
-        private static float InvM(Rigidbody2D c) => c != null && c.Dinamico && c.despierto ? c.invMasa : 0f;
-        private static float InvI(Rigidbody2D c) => c != null && c.Dinamico && c.despierto ? c.invInercia : 0f;
+        // The lists hold live objects only, so plain reference tests do here.
+        private static bool Mueve(Rigidbody2D c) => !(c is null) && c.despierto && c.bodyType != RigidbodyType2D.Static;
+        private static bool Dinamico(Rigidbody2D c) => !(c is null) && c.Dinamico;
+        private static float InvM(Rigidbody2D c) => !(c is null) && c.Dinamico && c.despierto ? c.invMasa : 0f;
+        private static float InvI(Rigidbody2D c) => !(c is null) && c.Dinamico && c.despierto ? c.invInercia : 0f;
         private static float Cruz(Vector2 a, Vector2 b) => a.x * b.y - a.y * b.x;
 
         // Velocity of the body's point at offset r (angular velocity in degrees per second).
         private static Vector2 Vel(Rigidbody2D c, Vector2 r)
         {
-            if (c == null || !c.despierto || c.bodyType == RigidbodyType2D.Static) return Vector2.zero;
+            if (!Mueve(c)) return Vector2.zero;
             float w = c.velGiro * Mathf.Deg2Rad;
             return c.vel + new Vector2(-w * r.y, w * r.x);
         }
 
         // A body that wakes the sleeping bodies it touches: an awake dynamic one or a moving kinematic one.
-        private static bool Despierta(Rigidbody2D c) => c != null && c.despierto &&
+        private static bool Despierta(Rigidbody2D c) => !(c is null) && c.despierto &&
             (c.Dinamico || c.bodyType == RigidbodyType2D.Kinematic && c.vel.sqrMagnitude > 0f);
 
         private void Velocidades(float h, Vector2 g)
@@ -179,63 +183,63 @@ namespace UnityEngine
             }
         }
 
-        // Contacts of the pairs that may meet during this substep (one side dynamic and one moving);
-        // a sleeping body touched by a waking one wakes, and then its own contacts are sought too.
+        // Contacts of the pairs that may meet during this substep (one side dynamic and one moving). A
+        // sleeping body that a waking one touches, or will meet within the substep, wakes; its own
+        // sleeping neighbours are found at the next substep.
         private void Detectar(float h)
         {
-            bool desperto;
-            do
+            reserva.AddRange(contactos);
+            contactos.Clear();
+            for (int i = 0; i < colisionadores.Count; i++)
             {
-                reserva.AddRange(contactos);
-                contactos.Clear();
-                desperto = false;
-                for (int i = 0; i < colisionadores.Count; i++)
+                Collider2D a = colisionadores[i];
+                if (a.isTrigger) continue;
+                Rigidbody2D A = a.cuerpo;
+                bool mueveA = Mueve(A);
+                float margenA = mueveA ? A.vel.magnitude * h : 0f;
+                for (int j = i + 1; j < colisionadores.Count; j++)
                 {
-                    Collider2D a = colisionadores[i];
-                    if (a.isTrigger) continue;
-                    for (int j = i + 1; j < colisionadores.Count; j++)
-                    {
-                        Collider2D b = colisionadores[j];
-                        Rigidbody2D A = a.cuerpo, B = b.cuerpo;
-                        if (b.isTrigger || A != null && A == B || !Dinamico(A) && !Dinamico(B) || !Mueve(A) && !Mueve(B)) continue;
-                        float margen = ((Mueve(A) ? A.vel.magnitude : 0f) + (Mueve(B) ? B.vel.magnitude : 0f)) * h + Holgura;
-                        if (a.amin.x > b.amax.x + margen || b.amin.x > a.amax.x + margen ||
-                            a.amin.y > b.amax.y + margen || b.amin.y > a.amax.y + margen) continue;
-                        Geometria2D.Separar(a, b, out Vector2 n, out Vector2 p, out float s);
-                        if (s > margen) continue;
-                        if (s <= 0f)
-                        {
-                            if (Dinamico(A) && !A.despierto && Despierta(B)) { A.Despertar(); desperto = true; }
-                            if (Dinamico(B) && !B.despierto && Despierta(A)) { B.Despertar(); desperto = true; }
-                        }
-                        Agregar(a, b, A, B, n, p, s, h);
-                    }
+                    Collider2D b = colisionadores[j];
+                    Rigidbody2D B = b.cuerpo;
+                    bool mueveB = Mueve(B);
+                    if (b.isTrigger || !mueveA && !mueveB || !(A is null) && ReferenceEquals(A, B) || !Dinamico(A) && !Dinamico(B)) continue;
+                    float margen = margenA + (mueveB ? B.vel.magnitude * h : 0f) + Holgura;
+                    if (a.amin.x > b.amax.x + margen || b.amin.x > a.amax.x + margen ||
+                        a.amin.y > b.amax.y + margen || b.amin.y > a.amax.y + margen) continue;
+                    Geometria2D.Separar(a, b, out Vector2 n, out Vector2 p, out float s);
+                    if (s > margen) continue;
+                    Contacto c;
+                    if (reserva.Count > 0) { c = reserva[reserva.Count - 1]; reserva.RemoveAt(reserva.Count - 1); }
+                    else c = new Contacto();
+                    c.a = a; c.b = b; c.A = A; c.B = B; c.n = n; c.s = s;
+                    c.rA = p - (A is null ? a.centro : A.pos);
+                    c.rB = p - (B is null ? b.centro : B.pos);
+                    contactos.Add(c);
+                    float vn = Vector2.Dot(Vel(B, c.rB) - Vel(A, c.rA), n);
+                    if (s > 0f && vn * h >= -s) continue;
+                    if (Dinamico(A) && !A.despierto && Despierta(B)) A.Despertar();
+                    if (Dinamico(B) && !B.despierto && Despierta(A)) B.Despertar();
                 }
-            } while (desperto);
+            }
+            foreach (Contacto c in contactos) Preparar(c, h);
         }
 
-        private void Agregar(Collider2D a, Collider2D b, Rigidbody2D A, Rigidbody2D B, Vector2 n, Vector2 p, float s, float h)
+        private static void Preparar(Contacto c, float h)
         {
-            Contacto c;
-            if (reserva.Count > 0) { c = reserva[reserva.Count - 1]; reserva.RemoveAt(reserva.Count - 1); }
-            else c = new Contacto();
-            c.a = a; c.b = b; c.A = A; c.B = B; c.n = n; c.s = s;
-            c.rA = p - (A != null ? A.pos : a.centro);
-            c.rB = p - (B != null ? B.pos : b.centro);
-            Vector2 t = new Vector2(-n.y, n.x);
-            float iA = InvM(A), iB = InvM(B), jA = InvI(A), jB = InvI(B);
+            Vector2 n = c.n, t = new Vector2(-n.y, n.x);
+            float iA = InvM(c.A), iB = InvM(c.B), jA = InvI(c.A), jB = InvI(c.B);
+            c.iA = iA; c.iB = iB; c.jA = jA * Mathf.Rad2Deg; c.jB = jB * Mathf.Rad2Deg;
             float cnA = Cruz(c.rA, n), cnB = Cruz(c.rB, n), ctA = Cruz(c.rA, t), ctB = Cruz(c.rB, t);
             c.kn = iA + iB + jA * cnA * cnA + jB * cnB * cnB;
             c.kt = iA + iB + jA * ctA * ctA + jB * ctB * ctB;
             // Box2D mixing: friction sqrt(a*b), bounciness the larger one.
-            c.mu = (float)Math.Sqrt(a.Friccion * b.Friccion);
-            float e = Math.Max(a.Rebote, b.Rebote);
-            float vn = Vector2.Dot(Vel(B, c.rB) - Vel(A, c.rA), n);
+            c.mu = (float)Math.Sqrt(c.a.Friccion * c.b.Friccion);
+            float e = Math.Max(c.a.Rebote, c.b.Rebote);
+            float vn = Vector2.Dot(Vel(c.B, c.rB) - Vel(c.A, c.rA), n);
             float rebote = vn < -UmbralRebote ? -e * vn : 0f;
             // Apart: they may close the gap within this substep (and bounce if they would meet fast).
-            c.objetivo = s > 0f ? (rebote > 0f && vn * h < -s ? rebote : -s / h) : rebote;
+            c.objetivo = c.s > 0f ? (rebote > 0f && vn * h < -c.s ? rebote : -c.s / h) : rebote;
             c.pn = c.pt = 0f;
-            contactos.Add(c);
         }
 
         private void Resolver()
@@ -258,9 +262,8 @@ namespace UnityEngine
 
         private static void Aplicar(Contacto c, Vector2 impulso)
         {
-            float iA = InvM(c.A), iB = InvM(c.B);
-            if (iA > 0f) { c.A.vel -= impulso * iA; c.A.velGiro -= Cruz(c.rA, impulso) * InvI(c.A) * Mathf.Rad2Deg; }
-            if (iB > 0f) { c.B.vel += impulso * iB; c.B.velGiro += Cruz(c.rB, impulso) * InvI(c.B) * Mathf.Rad2Deg; }
+            if (c.iA > 0f) { c.A.vel -= impulso * c.iA; c.A.velGiro -= Cruz(c.rA, impulso) * c.jA; }
+            if (c.iB > 0f) { c.B.vel += impulso * c.iB; c.B.velGiro += Cruz(c.rB, impulso) * c.jB; }
         }
 
         private void Posiciones(float h)
@@ -271,7 +274,7 @@ namespace UnityEngine
                 c.pos += c.vel * h;
                 if (Gira(c)) c.giro += c.velGiro * h;
             }
-            foreach (Collider2D col in colisionadores) if (col.cuerpo != null) col.Colocar();
+            foreach (Collider2D col in colisionadores) if (Mueve(col.cuerpo)) col.Colocar();
         }
 
         // Pushes overlapping pairs apart (a fraction of the overlap beyond the slop per pass).
@@ -280,7 +283,7 @@ namespace UnityEngine
             for (int it = 0; it < IteracionesPosicion; it++)
                 foreach (Contacto c in contactos)
                 {
-                    float iA = InvM(c.A), iB = InvM(c.B);
+                    float iA = c.iA, iB = c.iB;
                     if (iA + iB <= 0f) continue;
                     Geometria2D.Separar(c.a, c.b, out Vector2 n, out _, out float s);
                     float correccion = Mathf.Clamp(Baumgarte * (s + Holgura), -CorreccionMaxima, 0f);
@@ -295,12 +298,13 @@ namespace UnityEngine
         // TiempoSueno.
         private void Dormir(float dt)
         {
-            if (grupo.Length < cuerpos.Count) grupo = new int[cuerpos.Count * 2];
+            if (grupo.Length < cuerpos.Count) { grupo = new int[cuerpos.Count * 2]; minimo = new float[grupo.Length]; }
             for (int i = 0; i < cuerpos.Count; i++)
             {
                 Rigidbody2D c = cuerpos[i];
                 c.indice = i;
                 grupo[i] = i;
+                minimo[i] = float.PositiveInfinity;
                 if (!c.Dinamico || !c.despierto) continue;
                 bool quieto = c.sleepMode != RigidbodySleepMode2D.NeverSleep && c.vel.sqrMagnitude <= TolLineal * TolLineal &&
                     Math.Abs(c.velGiro) <= TolGiro;
@@ -309,12 +313,11 @@ namespace UnityEngine
             foreach (Contacto c in contactos)
                 if (c.s <= 0f && Dinamico(c.A) && Dinamico(c.B) && c.A.despierto && c.B.despierto)
                     grupo[Raiz(c.A.indice)] = Raiz(c.B.indice);
-            var minimo = new Dictionary<int, float>();
             foreach (Rigidbody2D c in cuerpos)
             {
                 if (!c.Dinamico || !c.despierto) continue;
                 int r = Raiz(c.indice);
-                minimo[r] = minimo.TryGetValue(r, out float m) ? Math.Min(m, c.quietud) : c.quietud;
+                minimo[r] = Math.Min(minimo[r], c.quietud);
             }
             foreach (Rigidbody2D c in cuerpos)
                 if (c.Dinamico && c.despierto && minimo[Raiz(c.indice)] >= TiempoSueno) c.Sleep();
@@ -335,7 +338,7 @@ namespace UnityEngine
                 for (int j = i + 1; j < colisionadores.Count; j++)
                 {
                     Collider2D a = colisionadores[i], b = colisionadores[j];
-                    if (a.cuerpo != null && a.cuerpo == b.cuerpo || !Dinamico(a.cuerpo) && !Dinamico(b.cuerpo) ||
+                    if (!(a.cuerpo is null) && ReferenceEquals(a.cuerpo, b.cuerpo) || !Dinamico(a.cuerpo) && !Dinamico(b.cuerpo) ||
                         a.amin.x > b.amax.x || b.amin.x > a.amax.x || a.amin.y > b.amax.y || b.amin.y > a.amax.y) continue;
                     Geometria2D.Separar(a, b, out _, out _, out float s);
                     if (s <= 0f) tocando.Add(Clave(a, b));
