@@ -56,6 +56,9 @@ namespace UnityEngine
         private readonly List<Contacto> contactos = new List<Contacto>();
         private readonly List<Contacto> reserva = new List<Contacto>();
         private readonly HashSet<long> tocando = new HashSet<long>();
+        private readonly Dictionary<long, Fuerza> fuerzas = new Dictionary<long, Fuerza>();
+
+        private struct Fuerza { internal Vector2 n; internal float normal, tangente; }
         private int[] grupo = new int[0];
         private float[] minimo = new float[0];
 
@@ -115,24 +118,23 @@ namespace UnityEngine
         {
             if (dt <= 0f) return false;
             Preparar();
-            Vector2 g = Physics2D.gravity;
+            // Velocities change once per step, as in one Box2D step; the step is then cut into substeps
+            // short enough for contacts not to be missed.
+            Velocidades(dt);
             float recorrido = 0f;
             foreach (Rigidbody2D c in cuerpos)
             {
                 if (c.bodyType == RigidbodyType2D.Static) continue;
                 if (c.hayDestino) { c.velAntes = c.vel; c.vel = (c.destino - c.pos) / dt; }
-                if (!c.despierto) continue;
-                Vector2 v = c.vel;
-                if (c.Dinamico) v += (g * c.gravityScale + c.fuerza * c.invMasa) * dt;
-                recorrido = Math.Max(recorrido, v.magnitude * dt);
+                if (c.despierto) recorrido = Math.Max(recorrido, c.vel.magnitude * dt);
             }
             int pasos = Math.Min(MaxSubpasos, Math.Max(1, (int)Math.Ceiling(recorrido / Tramo)));
             float h = dt / pasos;
             for (int i = 0; i < pasos; i++)
             {
-                Velocidades(h, g);
-                Detectar(h);
+                Detectar(h, i == 0 ? dt : 0f);
                 Resolver();
+                if (i == 0) Guardar(dt);
                 Posiciones(h);
                 Corregir();
             }
@@ -172,8 +174,9 @@ namespace UnityEngine
         private static bool Despierta(Rigidbody2D c) => !(c is null) && c.despierto &&
             (c.Dinamico || c.bodyType == RigidbodyType2D.Kinematic && c.vel.sqrMagnitude > 0f);
 
-        private void Velocidades(float h, Vector2 g)
+        private void Velocidades(float h)
         {
+            Vector2 g = Physics2D.gravity;
             foreach (Rigidbody2D c in cuerpos)
             {
                 if (!c.Dinamico || !c.despierto) continue;
@@ -186,7 +189,7 @@ namespace UnityEngine
         // Contacts of the pairs that may meet during this substep (one side dynamic and one moving). A
         // sleeping body that a waking one touches, or will meet within the substep, wakes; its own
         // sleeping neighbours are found at the next substep.
-        private void Detectar(float h)
+        private void Detectar(float h, float calentar)
         {
             reserva.AddRange(contactos);
             contactos.Clear();
@@ -222,6 +225,22 @@ namespace UnityEngine
                 }
             }
             foreach (Contacto c in contactos) Preparar(c, h);
+            // Warm start of the first substep: a pair that touched in the previous step starts from the
+            // impulse it needed then, which lets resting stacks (a heavy drop on light blocks) settle.
+            if (calentar > 0f) foreach (Contacto c in contactos)
+            {
+                if (c.kn <= 0f || !fuerzas.TryGetValue(Clave(c.a, c.b), out Fuerza f) || Vector2.Dot(f.n, c.n) < .95f) continue;
+                c.pn = f.normal * calentar;
+                c.pt = f.tangente * calentar;
+                Aplicar(c, c.n * c.pn + new Vector2(-c.n.y, c.n.x) * c.pt);
+            }
+        }
+
+        private void Guardar(float h)
+        {
+            fuerzas.Clear();
+            foreach (Contacto c in contactos)
+                if (c.pn > 0f) fuerzas[Clave(c.a, c.b)] = new Fuerza { n = c.n, normal = c.pn / h, tangente = c.pt / h };
         }
 
         private static void Preparar(Contacto c, float h)
