@@ -65,15 +65,5 @@ namespace UnityEngine.SceneManagement
             escena.raices.Clear();
             return new AsyncOperation { hecho = true };
         }
-
-        // Scene and 2D world of a GameObject moved into a scene created in code (null otherwise).
-        internal static Mundo2D MundoDe(GameObject go)
-        {
-            Transform t = go.transform;
-            while (t.parent != null) t = t.parent;
-            foreach (Escena e in escenas.Values)
-                if (e.mundo != null && e.raices.Contains(t.gameObject)) return e.mundo;
-            return null;
-        }
     }
 }
