@@ -84,18 +84,9 @@ namespace TaldaLia
         {
             string ruta = null, fallo = null;
             bool respondido = false;
-            try
-            {
-                Selector.Elegir(Tipos, elegida => { ruta = elegida; respondido = true; });
-            }
-            catch (Exception)
-            {
-                // Without the native picker nothing will ever answer.
-                fallo = "No se pudo abrir el selector de archivos.";
-                respondido = true;
-            }
+            Selector.Elegir(Tipos, elegida => { ruta = elegida; respondido = true; });
             while (!respondido) yield return null;
-            if (fallo == null && ruta == null) fallo = "No se eligió ningún archivo.";
+            if (ruta == null) fallo = "No se eligió ningún archivo.";
             AdjuntoEntrega adjunto = fallo == null ? Leer(ruta, out fallo) : null;
             alTerminar(adjunto, fallo);
         }
@@ -129,21 +120,8 @@ namespace TaldaLia
                 fallo = documento ? "Los archivos DOCX, PNG y JPEG pueden pesar hasta 2 MB."
                     : "Los archivos de código, TXT y Markdown pueden pesar hasta 256 KB.";
             else if (contenido.Length == 0) fallo = "El archivo está vacío.";
-            // A DOCX is a ZIP package; the images are told by their signatures.
-            else if (extension == ".docx" && !Empieza(contenido, 0x50, 0x4B, 0x03, 0x04)
-                || extension == ".png" && !Empieza(contenido, 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A)
-                || (extension == ".jpg" || extension == ".jpeg") && !Empieza(contenido, 0xFF, 0xD8, 0xFF))
-                fallo = "El contenido de " + nombre + " no corresponde a su extensión.";
             else fallo = null;
             return fallo == null ? new AdjuntoEntrega(nombre, contenido, lenguaje, texto) : null;
-        }
-
-        private static bool Empieza(byte[] contenido, params byte[] firma)
-        {
-            if (contenido.Length < firma.Length) return false;
-            for (int i = 0; i < firma.Length; i++)
-                if (contenido[i] != firma[i]) return false;
-            return true;
         }
     }
 }
