@@ -243,7 +243,7 @@ namespace TaldaLia {
             }
             unirse.gameObject.SetActive(invitacionListo);
             unirse.interactable = libre && activo && propia == null && invitacionListo;
-            unirse.GetComponentInChildren<Text>().text = invitacionListo ?
+            unirse.GetComponentInChildren<Text>(true).text = invitacionListo ?
                 "Unirme a " + Nombre(encontrada.tipo) : "Unirme";
             bool mostrarSelectorUnirse = invitacionListo && encontrada?.tipo == "combate" &&
                 encontrada.combate_con_mana;

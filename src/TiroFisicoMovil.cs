@@ -245,7 +245,7 @@ namespace TaldaLia
 				boton.interactable = i <= nivelesSuperados;
 				if (boton.targetGraphic is Image fondo)
 					fondo.color = i == indiceNivel ? EstiloMovil.Superficie : EstiloMovil.Elevado;
-				boton.GetComponentInChildren<Text>().color =
+				boton.GetComponentInChildren<Text>(true).color =
 					i < nivelesSuperados ? EstiloMovil.Turquesa : EstiloMovil.Blanco;
 			}
 			selector.SetActive(true);

@@ -22,7 +22,7 @@ namespace UnityEngine
         public new string name { get => dueno.name; set => dueno.name = value; }
 
         public T GetComponent<T>() => dueno.GetComponent<T>();
-        public T GetComponentInChildren<T>() => dueno.GetComponentInChildren<T>();
+        public T GetComponentInChildren<T>(bool includeInactive = false) => dueno.GetComponentInChildren<T>(includeInactive);
         public T GetComponentInParent<T>() => dueno.GetComponentInParent<T>();
         public T[] GetComponentsInChildren<T>() => dueno.GetComponentsInChildren<T>();
     }

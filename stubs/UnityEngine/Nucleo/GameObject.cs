@@ -111,15 +111,16 @@ namespace UnityEngine
             return default;
         }
 
-        // Depth first, the object itself first; inactive objects are skipped, as Unity does.
-        public T GetComponentInChildren<T>()
+        // Depth first, the object itself first; inactive objects are skipped unless asked for, as
+        // Unity does.
+        public T GetComponentInChildren<T>(bool includeInactive = false)
         {
-            if (!activeInHierarchy) return default;
+            if (!includeInactive && !activeInHierarchy) return default;
             object propio = BuscarPropio(typeof(T));
             if (propio != null) return (T)propio;
             foreach (Transform hijo in transformada.hijos)
             {
-                T encontrado = hijo.gameObject.GetComponentInChildren<T>();
+                T encontrado = hijo.gameObject.GetComponentInChildren<T>(includeInactive);
                 if (encontrado != null) return encontrado;
             }
             return default;
