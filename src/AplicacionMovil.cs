@@ -62,13 +62,16 @@ namespace TaldaLia
 
             zona = EstiloMovil.Nodo(raiz, "Pantallas");
             EstiloMovil.Zona(zona, Vector2.zero, Vector2.one, new Vector2(0, 84), Vector2.zero);
+            zona.gameObject.AddComponent<CanvasGroup>();
             barra = EstiloMovil.Fila(raiz, "Pestañas", 8);
+            barra.gameObject.AddComponent<CanvasGroup>();
             EstiloMovil.Zona(barra, Vector2.zero, Vector2.right, new Vector2(8, 6), new Vector2(-8, 78));
             for (int i = 0; i < Pestanas.Length; i++)
             {
                 var indice = i;
                 paneles[i] = EstiloMovil.Nodo(zona, Pestanas[i]);
                 EstiloMovil.Llenar(paneles[i]);
+                paneles[i].gameObject.AddComponent<CanvasGroup>();
                 botones[i] = estilo.Boton(barra, Pestanas[i], EstiloMovil.Superficie, EstiloMovil.Blanco, () => Mostrar(indice), 70);
             }
             var windows = Application.platform == RuntimePlatform.WindowsPlayer || Application.platform == RuntimePlatform.WindowsEditor;
@@ -86,7 +89,7 @@ namespace TaldaLia
             CerrarJuego();
             for (int i = 0; i < Pestanas.Length; i++)
             {
-                paneles[i].gameObject.SetActive(i == pestana);
+                Ver(paneles[i], i == pestana);
                 botones[i].image.color = i == pestana ? EstiloMovil.Primario : EstiloMovil.Superficie;
                 botones[i].GetComponentInChildren<Text>().color = i == pestana ? EstiloMovil.Fondo : EstiloMovil.Blanco;
             }
@@ -99,8 +102,8 @@ namespace TaldaLia
         private RectTransform AbrirJuego(bool atras)
         {
             CerrarJuego();
-            zona.gameObject.SetActive(false);
-            barra.gameObject.SetActive(false);
+            Ver(zona, false);
+            Ver(barra, false);
             var raiz = EstiloMovil.Nodo(lienzo.transform, "Juego abierto");
             EstiloMovil.Llenar(raiz);
             juego = raiz.gameObject;
@@ -120,8 +123,19 @@ namespace TaldaLia
             juego.SetActive(false);
             Destroy(juego);
             juego = null;
-            zona.gameObject.SetActive(true);
-            barra.gameObject.SetActive(true);
+            Ver(zona, true);
+            Ver(barra, true);
+        }
+
+        /// <summary>
+        /// Hidden screens stay active: they repaint on every Cambiado and keep their polls and
+        /// coroutines (an open file picker) going, which they can't do under an inactive parent.
+        /// </summary>
+        private static void Ver(RectTransform panel, bool visible)
+        {
+            var grupo = panel.GetComponent<CanvasGroup>();
+            grupo.alpha = visible ? 1f : 0f;
+            grupo.interactable = grupo.blocksRaycasts = visible;
         }
 
         private void VolverAJuegos() => Mostrar(1);

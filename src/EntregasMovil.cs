@@ -337,7 +337,7 @@ namespace TaldaLia
         static void MarcarFormato(Button boton, bool activo, bool habilitado)
         {
             boton.image.color = activo ? EstiloMovil.Primario : EstiloMovil.Elevado;
-            boton.GetComponentInChildren<Text>().color = activo ? EstiloMovil.Fondo : EstiloMovil.Blanco;
+            boton.GetComponentInChildren<Text>(true).color = activo ? EstiloMovil.Fondo : EstiloMovil.Blanco;
             boton.interactable = habilitado;
         }
 

@@ -53,6 +53,14 @@ namespace Jugador
         private static float Numero(string texto, float porDefecto) =>
             float.TryParse(texto, NumberStyles.Float, CultureInfo.InvariantCulture, out float valor) ? valor : porDefecto;
 
+        // A screen hidden by a transparent CanvasGroup is not on show.
+        private static bool Visible(GameObject objeto)
+        {
+            for (Transform t = objeto.transform; t != null; t = t.parent)
+                if (t.GetComponent<CanvasGroup>() is CanvasGroup grupo && grupo.alpha <= 0f) return false;
+            return true;
+        }
+
         private static bool DentroDeControl(GameObject objeto)
         {
             for (Transform t = objeto.transform.parent; t != null; t = t.parent)
@@ -71,7 +79,7 @@ namespace Jugador
             var salida = new StringBuilder();
             foreach (GameObject objeto in Reproductor.Recorrer())
             {
-                if (DentroDeControl(objeto)) continue;
+                if (DentroDeControl(objeto) || !Visible(objeto)) continue;
                 if (objeto.GetComponent<Button>() is Button boton)
                     salida.AppendLine($"[{Rotulo(boton)}]" + (boton.Pulsable ? "" : " (off)"));
                 else if (objeto.GetComponent<InputField>() is InputField campo)
@@ -86,13 +94,20 @@ namespace Jugador
         {
             foreach (GameObject objeto in Reproductor.Recorrer())
             {
-                if (!(objeto.GetComponent<Button>() is Button boton) || !boton.Pulsable) continue;
+                if (!(objeto.GetComponent<Button>() is Button boton) || !boton.Pulsable || !Visible(objeto)) continue;
                 if (Rotulo(boton) != rotulo && boton.name != rotulo) continue;
-                boton.onClick.Invoke();
+                Entregar(boton.onClick.Invoke);
                 Reproductor.Fotograma();
                 return "";
             }
             return $"No hay ningún botón «{rotulo}» que se pueda tocar.";
+        }
+
+        // The event system logs a handler's exception and goes on, as Unity's does.
+        private static void Entregar(Action evento)
+        {
+            try { evento(); }
+            catch (Exception error) { Debug.LogException(error); }
         }
 
         private static string Escribir(string resto)
@@ -102,8 +117,8 @@ namespace Jugador
             string ayuda = resto.Substring(0, igual).Trim(), valor = resto.Substring(igual + 1).Trim();
             foreach (GameObject objeto in Reproductor.Recorrer())
             {
-                if (!(objeto.GetComponent<InputField>() is InputField campo) || (campo.placeholder as Text)?.text != ayuda) continue;
-                campo.text = valor;
+                if (!(objeto.GetComponent<InputField>() is InputField campo) || (campo.placeholder as Text)?.text != ayuda || !Visible(objeto)) continue;
+                Entregar(() => campo.text = valor);
                 Reproductor.Fotograma();
                 return "";
             }
