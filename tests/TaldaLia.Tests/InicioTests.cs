@@ -1,0 +1,69 @@
+using Xunit;
+
+namespace TaldaLia.Tests
+{
+    public class InicioTests
+    {
+        [Fact]
+        public void LaIntroTerminaYMuestraInicio()
+        {
+            using var aula = new Aula(servidor: false);
+            Assert.Contains("[Omitir intro]", aula.Ver());
+            aula.Hacer("esperar 2.8");
+            var inicio = aula.Ver();
+            Assert.DoesNotContain("Omitir intro", inicio);
+            Assert.Contains("{Invitación del profesor: }", inicio);
+        }
+
+        [Fact]
+        public void OmitirIntroMuestraInicioAlMomento()
+        {
+            using var aula = new Aula(servidor: false);
+            aula.Hacer("tocar Omitir intro");
+            Assert.DoesNotContain("Omitir intro", aula.Ver());
+            Assert.Contains("[Conectar]", aula.Ver());
+        }
+
+        [Theory]
+        [InlineData("esto no es una dirección", "Escribe el enlace HTTPS o la dirección local que compartió el profesor.")]
+        [InlineData("127.0.0.1:7871 | abc", "Revisa la clave de clase de la invitación.")]
+        public void UnaInvitacionMalaNoConecta(string invitacion, string aviso)
+        {
+            using var aula = new Aula(servidor: false);
+            aula.Hacer("tocar Omitir intro");
+            aula.Hacer("escribir Invitación del profesor = " + invitacion);
+            aula.Hacer("tocar Conectar");
+            var pantalla = aula.Ver();
+            Assert.Contains(aviso, pantalla);
+            Assert.DoesNotContain("[Salir de la clase]", pantalla);
+        }
+
+        [Fact]
+        public void JuegosSinConexionMuestraLasSietePracticasBloqueadas()
+        {
+            using var aula = new Aula(servidor: false);
+            aula.Hacer("tocar Omitir intro");
+            aula.Hacer("tocar Juegos");
+            var pantalla = aula.Ver();
+            Assert.Contains("Conéctate al servidor del profesor para usar TaldaLia.", pantalla);
+            foreach (var juego in new[] { "Básquet 3D", "Estelas", "Duelo de gotitas", "Corriente", "Rebote de Agua", "Derribo de bloques", "Carambola de burbujas" })
+                Assert.Contains($"[{juego}] (off)", pantalla);
+        }
+
+        [Theory]
+        [InlineData("Tienda", "— monedas")]
+        [InlineData("Tutor", "Conéctate a tu clase para hacer una consulta.")]
+        [InlineData("Entregas", "Conéctate a tu clase para entregar trabajos.")]
+        [InlineData("Juegos", "[Multijugador]")]
+        public void CadaPestanaAbreSuPantalla(string pestana, string texto)
+        {
+            using var aula = new Aula(servidor: false);
+            aula.Hacer("tocar Omitir intro");
+            Assert.DoesNotContain(texto, aula.Ver());
+            aula.Hacer("tocar " + pestana);
+            Assert.Contains(texto, aula.Ver());
+            aula.Hacer("tocar Inicio");
+            Assert.DoesNotContain(texto, aula.Ver());
+        }
+    }
+}
