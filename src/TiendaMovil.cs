@@ -286,7 +286,7 @@ namespace TaldaLia
             {
                 filtros[i].interactable = habilitado;
                 filtros[i].image.color = i == categoria ? Menta : Noche;
-                filtros[i].GetComponentInChildren<Text>().color = i == categoria ? Noche : EstiloMovil.Muted;
+                filtros[i].GetComponentInChildren<Text>(true).color = i == categoria ? Noche : EstiloMovil.Muted;
             }
 
             // Cualquier cambio visible de saldo, colores o estado de compra reconstruye las tarjetas;
@@ -481,12 +481,12 @@ namespace TaldaLia
             estilo.Texto(card, opciones.Item1, 17, colorIncluido || Adquirido(perfil, item) ? Menta : EstiloMovil.Amarillo);
             RectTransform acciones = EstiloMovil.Fila(card, "Acciones", 6, 42);
             Text previa = estilo.Boton(acciones, "Probar", EstiloMovil.Elevado, Hielo,
-                () => AbrirVistaPrueba(item), 42).GetComponentInChildren<Text>();
+                () => AbrirVistaPrueba(item), 42).GetComponentInChildren<Text>(true);
             previa.fontSize = 17;
             if (opciones.Item4 != null)
             {
                 Button boton = estilo.Boton(acciones, opciones.Item2, Menta, Noche, () => Enviar(opciones.Item4), 42);
-                boton.GetComponentInChildren<Text>().fontSize = 17;
+                boton.GetComponentInChildren<Text>(true).fontSize = 17;
                 // Only the item's own permission is stored. Busy state is added each time
                 // Actualizar runs.
                 botones.Add(new ValueTuple<Button, bool>(boton, opciones.Item3));

@@ -14,11 +14,16 @@ namespace Jugador
 {
     public sealed class Jugador
     {
+        // As WindowsPlayer the app is a window on a desk: stubs/Win32 stands in for Windows.
+        private readonly bool escritorio;
+
         public Jugador(int ancho = 1280, int alto = 720, RuntimePlatform plataforma = RuntimePlatform.LinuxPlayer)
         {
             Reproductor.Reiniciar();
             Reproductor.Pantalla = new Vector2(ancho, alto);
             Application.platform = plataforma;
+            escritorio = plataforma == RuntimePlatform.WindowsPlayer;
+            if (escritorio) Escritorio.Iniciar(Reproductor.Pantalla);
         }
 
         /// <summary>Starts the app as Unity would once its first scene has loaded.</summary>
@@ -37,13 +42,17 @@ namespace Jugador
             string resto = espacio < 0 ? "" : linea.Substring(espacio + 1).Trim();
             switch (orden)
             {
-                case "ver": return Ver();
+                case "ver": return escritorio ? (Ver() + "\n" + Escritorio.Ver()).TrimStart() : Ver();
                 case "tocar": return Tocar(resto);
                 case "escribir": return Escribir(resto);
                 case "arrastrar": return Arrastrar(resto);
                 case "tecla": return Tecla(resto);
                 case "esperar": Reproductor.Esperar(Numero(resto, 1f)); return "";
                 case "adjuntar": SelectorDocumentos.Selector.Entregar(resto); Reproductor.Fotograma(); return "";
+                case "cursor":
+                case "pulsar":
+                case "soltar":
+                case "menu": return escritorio ? Escritorio.Ejecutar(orden, resto) : "Esa orden es del escritorio de Windows (--plataforma WindowsPlayer).";
                 case "salir": Reproductor.Salir(); return "";
                 case "": return "";
                 default: return $"No conozco la orden «{orden}».";

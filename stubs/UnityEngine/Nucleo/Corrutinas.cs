@@ -58,7 +58,11 @@ namespace UnityEngine
             while (!c.terminada)
             {
                 IEnumerator arriba = c.pila.Peek();
-                if (!arriba.MoveNext())
+                bool sigue;
+                // Unity logs a coroutine's exception and ends that coroutine.
+                try { sigue = arriba.MoveNext(); }
+                catch (System.Exception error) { Debug.LogException(error); Detener(c); return; }
+                if (!sigue)
                 {
                     c.pila.Pop();
                     if (c.pila.Count == 0) { Detener(c); return; }
