@@ -46,6 +46,18 @@ namespace TaldaLia.Tests
             return pantalla;
         }
 
+        /// <summary>Touches a button, waiting while it is off (the client busy with the last action).</summary>
+        internal void Tocar(string rotulo, double segundos = 5)
+        {
+            var reloj = Stopwatch.StartNew();
+            string error;
+            while ((error = Hacer("tocar " + rotulo)) != "")
+            {
+                if (reloj.Elapsed.TotalSeconds > segundos) throw new Xunit.Sdk.XunitException(error + "\n" + Ver());
+                Hacer("esperar 0.1");
+            }
+        }
+
         /// <summary>Skips the intro and connects to the server with its printed invitation.</summary>
         internal void Conectar(string nombre = "Ana")
         {
