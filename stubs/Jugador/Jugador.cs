@@ -19,6 +19,7 @@ namespace Jugador
             Reproductor.Reiniciar();
             Reproductor.Pantalla = new Vector2(ancho, alto);
             Application.platform = plataforma;
+            if (plataforma == RuntimePlatform.Android) GotaFlotante.Servicio.Instalar();
         }
 
         /// <summary>Starts the app as Unity would once its first scene has loaded.</summary>
@@ -44,6 +45,7 @@ namespace Jugador
                 case "tecla": return Tecla(resto);
                 case "esperar": Reproductor.Esperar(Numero(resto, 1f)); return "";
                 case "adjuntar": SelectorDocumentos.Selector.Entregar(resto); Reproductor.Fotograma(); return "";
+                case "permitir": Permitir(); return "";
                 case "salir": Reproductor.Salir(); return "";
                 case "": return "";
                 default: return $"No conozco la orden «{orden}».";
@@ -87,7 +89,21 @@ namespace Jugador
                 else if (objeto.GetComponent<Text>() is Text texto && texto.enabled && !string.IsNullOrEmpty(texto.text))
                     salida.AppendLine(texto.text);
             }
+            if (Application.platform == RuntimePlatform.Android)
+                salida.AppendLine(GotaFlotante.Servicio.Visible ? "Gotita flotante: visible sobre otras apps"
+                    : GotaFlotante.Servicio.AjustesAbiertos ? "Gotita flotante: oculta (Android pide «Mostrar sobre otras apps»: permitir)"
+                    : "Gotita flotante: oculta");
             return salida.ToString().TrimEnd();
+        }
+
+        // The permission is granted in Android's settings, outside the app: the app leaves (if the
+        // settings screen had not taken it out already) and comes back.
+        private static void Permitir()
+        {
+            GotaFlotante.Servicio.Permitir();
+            if (Application.isFocused) Reproductor.Enfocar(false);
+            Reproductor.Enfocar(true);
+            Reproductor.Fotograma();
         }
 
         private static string Tocar(string rotulo)
@@ -108,6 +124,8 @@ namespace Jugador
         {
             try { evento(); }
             catch (Exception error) { Debug.LogException(error); }
+            // A handler that opened Android's settings screen took the app out of focus.
+            if (GotaFlotante.Servicio.AjustesAbiertos && Application.isFocused) Reproductor.Enfocar(false);
         }
 
         private static string Escribir(string resto)
