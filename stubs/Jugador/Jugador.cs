@@ -14,16 +14,14 @@ namespace Jugador
 {
     public sealed class Jugador
     {
-        // As WindowsPlayer the app is a window on a desk: stubs/Win32 stands in for Windows.
-        private readonly bool escritorio;
-
         public Jugador(int ancho = 1280, int alto = 720, RuntimePlatform plataforma = RuntimePlatform.LinuxPlayer)
         {
             Reproductor.Reiniciar();
             Reproductor.Pantalla = new Vector2(ancho, alto);
             Application.platform = plataforma;
-            escritorio = plataforma == RuntimePlatform.WindowsPlayer;
-            if (escritorio) Escritorio.Iniciar(Reproductor.Pantalla);
+            if (plataforma == RuntimePlatform.Android) GotaFlotante.Servicio.Instalar();
+            // As WindowsPlayer the app is a window on a desk, which stubs/Win32 stands in for.
+            if (plataforma == RuntimePlatform.WindowsPlayer) Escritorio.Iniciar(Reproductor.Pantalla);
         }
 
         /// <summary>Starts the app as Unity would once its first scene has loaded.</summary>
@@ -42,17 +40,18 @@ namespace Jugador
             string resto = espacio < 0 ? "" : linea.Substring(espacio + 1).Trim();
             switch (orden)
             {
-                case "ver": return escritorio ? (Ver() + "\n" + Escritorio.Ver()).TrimStart() : Ver();
+                case "ver": return Ver();
                 case "tocar": return Tocar(resto);
                 case "escribir": return Escribir(resto);
                 case "arrastrar": return Arrastrar(resto);
                 case "tecla": return Tecla(resto);
                 case "esperar": Reproductor.Esperar(Numero(resto, 1f)); return "";
                 case "adjuntar": SelectorDocumentos.Selector.Entregar(resto); Reproductor.Fotograma(); return "";
+                case "permitir": Permitir(); return "";
                 case "cursor":
                 case "pulsar":
                 case "soltar":
-                case "menu": return escritorio ? Escritorio.Ejecutar(orden, resto) : "Esa orden es del escritorio de Windows (--plataforma WindowsPlayer).";
+                case "menu": return Application.platform == RuntimePlatform.WindowsPlayer ? Escritorio.Ejecutar(orden, resto) : "Esa orden es del escritorio de Windows (--plataforma WindowsPlayer).";
                 case "salir": Reproductor.Salir(); return "";
                 case "": return "";
                 default: return $"No conozco la orden «{orden}».";
@@ -96,7 +95,22 @@ namespace Jugador
                 else if (objeto.GetComponent<Text>() is Text texto && texto.enabled && !string.IsNullOrEmpty(texto.text))
                     salida.AppendLine(texto.text);
             }
+            if (Application.platform == RuntimePlatform.Android)
+                salida.AppendLine(GotaFlotante.Servicio.Visible ? "Gotita flotante: visible sobre otras apps"
+                    : GotaFlotante.Servicio.AjustesAbiertos ? "Gotita flotante: oculta (Android pide «Mostrar sobre otras apps»: permitir)"
+                    : "Gotita flotante: oculta");
+            if (Application.platform == RuntimePlatform.WindowsPlayer) salida.AppendLine(Escritorio.Ver());
             return salida.ToString().TrimEnd();
+        }
+
+        // The permission is granted in Android's settings, outside the app: the app leaves (if the
+        // settings screen had not taken it out already) and comes back.
+        private static void Permitir()
+        {
+            GotaFlotante.Servicio.Permitir();
+            if (Application.isFocused) Reproductor.Enfocar(false);
+            Reproductor.Enfocar(true);
+            Reproductor.Fotograma();
         }
 
         private static string Tocar(string rotulo)
@@ -117,6 +131,8 @@ namespace Jugador
         {
             try { evento(); }
             catch (Exception error) { Debug.LogException(error); }
+            // A handler that opened Android's settings screen took the app out of focus.
+            if (GotaFlotante.Servicio.AjustesAbiertos && Application.isFocused) Reproductor.Enfocar(false);
         }
 
         private static string Escribir(string resto)
