@@ -28,7 +28,7 @@ namespace ProfesorAula
         public string Capa = "";
         public string Lentes = "";
         public string Bigote = "";
-        /// <summary>The games the app advertises in X-Gota-Juegos, kept for the matches of a later issue.</summary>
+        /// <summary>The games the app advertises in X-Gota-Juegos; an app without a tipo cannot create or join it.</summary>
         public string Juegos = "";
         public DateTime UltimaVez;
         public readonly Dictionary<string, ProgresoReto> Retos = new Dictionary<string, ProgresoReto>();

@@ -30,6 +30,7 @@ namespace ProfesorAula
         public string Nombre => Semilla.nombre;
         public TutorAula Tutor { get; }
         public EntregasAula Entregas { get; }
+        public PartidasAula Partidas { get; }
         public readonly List<AlumnoAula> Alumnos = new List<AlumnoAula>();
         /// <summary>
         /// Whether the server offers registrar_nombre (estado.registro_nombre). Off, it acts as an
@@ -48,6 +49,7 @@ namespace ProfesorAula
             foreach (string campo in CamposPolitica) politica[campo] = campo != "pausa_juegos";
             Tutor = new TutorAula(this);
             Entregas = new EntregasAula(this);
+            Partidas = new PartidasAula(this);
         }
 
         public bool Politica(string campo) => politica.TryGetValue(campo, out bool valor) && valor;
@@ -94,23 +96,28 @@ namespace ProfesorAula
 
         // ---------------------------------------------------------------- state
 
+        /// <summary>The teacher's switches as PoliticaAula.</summary>
+        public JObject PoliticaJson()
+        {
+            var json = new JObject();
+            foreach (string campo in CamposPolitica) json[campo] = politica[campo];
+            return json;
+        }
+
         /// <summary>
-        /// GET /aula/estado: the whole EstadoAula for this student. Nothing in it depends on the
-        /// clock except the weekly shop edition, so an unchanged class gives byte-identical polls,
-        /// which the app accepts without parsing again.
+        /// GET /aula/estado: the whole EstadoAula for this student. Apart from the weekly shop
+        /// edition, only running matches change it with the clock, so an unchanged class gives
+        /// byte-identical polls, which the app accepts without parsing again.
         /// </summary>
         public JObject Estado(AlumnoAula alumno)
         {
-            var politicaJson = new JObject();
-            foreach (string campo in CamposPolitica) politicaJson[campo] = politica[campo];
-            return new JObject
+            var estado = new JObject
             {
-                ["politica"] = politicaJson,
+                ["politica"] = PoliticaJson(),
                 ["perfil"] = Perfil(alumno),
                 ["preguntas"] = Tutor.Preguntas(),
                 ["retos"] = new JArray(Semilla.retos.Select(reto => Reto(alumno, reto))),
-                // Matches come with a later issue; the app needs the list present.
-                ["partidas"] = new JArray(),
+                ["partidas"] = Partidas.Lista(alumno),
                 ["catalogo"] = new JArray(Semilla.catalogo.Select(articulo => Articulo(alumno, articulo))),
                 ["colores_disponibles"] = new JArray(Semilla.colores.Select(color => new JObject
                 {
@@ -118,11 +125,15 @@ namespace ProfesorAula
                     ["efecto"] = color.efecto ?? ""
                 })),
                 ["tienda"] = Coleccion(alumno),
-                ["juegos_red"] = new JArray(),
-                ["combate_con_mana"] = false,
-                ["combate_ampliado"] = false,
+                ["juegos_red"] = new JArray(PartidasAula.JuegosRed),
+                // The mana and six-move duels: the app then sends tipo_gota and combate_ampliado.
+                ["combate_con_mana"] = true,
+                ["combate_ampliado"] = true,
                 ["registro_nombre"] = RegistroNombre
             };
+            string actual = Partidas.Actual(alumno);
+            if (actual != null) estado["partida_id"] = actual;
+            return estado;
         }
 
         private JObject Perfil(AlumnoAula alumno)
@@ -229,6 +240,14 @@ namespace ProfesorAula
             };
         }
 
+        /// <summary>The colour a student's drop shows in a match, or null for plain water.</summary>
+        public string ColorDeGota(AlumnoAula alumno)
+        {
+            if (alumno.ColorId == "agua") return null;
+            ColorVisible(alumno.ColorId, out string hex, out _);
+            return hex;
+        }
+
         private void ColorVisible(string colorId, out string hex, out string efecto)
         {
             hex = "#FFFFFF";
@@ -276,12 +295,20 @@ namespace ProfesorAula
                     mensaje = ElegirColor(alumno, Texto(cuerpo, "color_id"));
                     break;
                 case "crear_partida":
+                    mensaje = Partidas.Crear(alumno, cuerpo);
+                    break;
                 case "unirse_partida":
+                    mensaje = Partidas.Unirse(alumno, cuerpo);
+                    break;
                 case "salir_partida":
+                    mensaje = Partidas.Salir(alumno, cuerpo);
+                    break;
                 case "jugar_duelo":
+                    mensaje = Partidas.Jugar(alumno, cuerpo);
+                    break;
                 case "lanzar_basquet":
-                    ExigirAcceso(alumno);
-                    throw new ErrorAula(409, "Las partidas en red todavía no están disponibles en este servidor.");
+                    mensaje = Partidas.Lanzar(alumno, cuerpo);
+                    break;
                 case null:
                 case "":
                     throw new ErrorAula(400, "Falta la acción.");

@@ -20,6 +20,8 @@ namespace ProfesorAula
             "  politica <campo> on|off        aula_activa entregas consultas juegos multijugador\n" +
             "                                 pausa_juegos retos animaciones tienda\n" +
             "  pausar | reanudar              pausa_juegos on | off\n" +
+            "  partidas                       partidas de la clase (código, estado, jugadores)\n" +
+            "  pausar | reanudar <código>     pausa o reanuda esa partida\n" +
             "  cerrar | abrir                 aula_activa off | on (una clase cerrada no admite conexiones)\n" +
             "  alumnos                        lista de alumnos (#n, nombre, sesión, acceso, monedas, nivel)\n" +
             "  bloquear <alumno>              habilitado off (alumno: nombre, #n o todos)\n" +
@@ -60,8 +62,10 @@ namespace ProfesorAula
                 case "politica":
                 case "política":
                     return partes.Length == 1 ? Politica() : CambiarPolitica(partes);
-                case "pausar": return Fijar("pausa_juegos", true);
-                case "reanudar": return Fijar("pausa_juegos", false);
+                case "pausar":
+                case "reanudar":
+                    return resto.Length > 0 ? clase.Partidas.Pausar(resto, orden == "pausar") : Fijar("pausa_juegos", orden == "pausar");
+                case "partidas": return clase.Partidas.Listar();
                 case "cerrar": return Fijar("aula_activa", false);
                 case "abrir": return Fijar("aula_activa", true);
                 case "alumnos": return Alumnos();

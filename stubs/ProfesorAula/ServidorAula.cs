@@ -113,7 +113,12 @@ namespace ProfesorAula
         /// <summary>Runs one teacher command and returns what it prints.</summary>
         public string Comando(string linea)
         {
-            lock (clase.Candado) return comandos.Ejecutar(linea);
+            lock (clase.Candado)
+            {
+                // A pause takes effect from now: the matches first catch up with the clock.
+                clase.Partidas.Avanzar();
+                return comandos.Ejecutar(linea);
+            }
         }
 
         public void Dispose()
@@ -196,11 +201,9 @@ namespace ProfesorAula
                 Metodo(metodo, "GET");
                 lock (clase.Candado) return clase.Clase();
             }
-            bool aula = ruta == "/aula/estado" || ruta == "/aula/accion";
+            bool aula = ruta == "/aula/estado" || ruta == "/aula/accion" || ruta == "/aula/mesa" || ruta == "/aula/carrera";
             bool tutor = ruta == "/api/tutor" || ruta.StartsWith("/api/tutor/", StringComparison.Ordinal);
             bool entregas = ruta == "/api/entregas" || ruta.StartsWith("/api/entregas/", StringComparison.Ordinal);
-            if (ruta == "/aula/mesa" || ruta == "/aula/carrera")
-                throw new ErrorAula(404, "Las partidas en red todavía no están disponibles en este servidor.");
             if (!aula && !tutor && !entregas) throw new ErrorAula(404, "Ruta desconocida.");
 
             JObject cuerpo = metodo == "POST" ? LeerCuerpo(peticion) : null;
@@ -210,6 +213,8 @@ namespace ProfesorAula
             {
                 AlumnoAula alumno = clase.Alumno(sesion);
                 if (juegos != null) alumno.Juegos = juegos;
+                // Real-time matches catch up with the clock before anything is read or changed.
+                clase.Partidas.Avanzar();
                 switch (ruta)
                 {
                     case "/aula/estado":
@@ -218,6 +223,14 @@ namespace ProfesorAula
                     case "/aula/accion":
                         Metodo(metodo, "POST");
                         return clase.Accion(alumno, cuerpo);
+                    // The live channels: a POST carries the target or the turn, a GET only asks.
+                    case "/aula/mesa":
+                        return cuerpo != null ? clase.Partidas.Mesa(alumno, ClaseAula.Texto(cuerpo, "partida_id"), cuerpo)
+                            : Get(metodo, () => clase.Partidas.Mesa(alumno, peticion.QueryString["partida_id"], null));
+                    case "/aula/carrera":
+                        return cuerpo != null
+                            ? clase.Partidas.Carrera(alumno, ClaseAula.Texto(cuerpo, "partida_id"), ClaseAula.Texto(cuerpo, "direccion") ?? "")
+                            : Get(metodo, () => clase.Partidas.Carrera(alumno, peticion.QueryString["partida_id"], null));
                     case "/api/tutor":
                         Metodo(metodo, "POST");
                         return clase.Tutor.Crear(alumno, cuerpo);
