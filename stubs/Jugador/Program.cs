@@ -21,6 +21,8 @@ namespace Jugador
                     case "--ancho": ancho = int.Parse(valor, CultureInfo.InvariantCulture); break;
                     case "--alto": alto = int.Parse(valor, CultureInfo.InvariantCulture); break;
                     case "--plataforma": plataforma = Enum.Parse<RuntimePlatform>(valor, true); break;
+                    // Each phone keeps its own saved data: a second player on this machine needs its own folder.
+                    case "--datos": PlayerPrefs.Archivo = System.IO.Path.Combine(valor, "PlayerPrefs.json"); break;
                     default: Console.Error.WriteLine($"Opción desconocida: {argumentos[i]}"); return 2;
                 }
             }
