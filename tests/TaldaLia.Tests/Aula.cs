@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using ProfesorAula;
@@ -6,42 +7,30 @@ using UnityEngine;
 
 namespace TaldaLia.Tests
 {
-    /// <summary>
-    /// One app started as the player starts it, with its own saved preferences, and optionally the
-    /// teacher's server stand-in in-process. Commands are the player's own.
-    /// </summary>
-    internal sealed class Aula : IDisposable
+    /// <summary>One phone, driven by the player's commands.</summary>
+    internal sealed class Telefono
     {
-        private readonly string preferencias = Path.Combine(Path.GetTempPath(), "taldalia-" + Guid.NewGuid().ToString("N") + ".json");
-        internal readonly Jugador.Jugador Jugador;
-        internal readonly ServidorAula Servidor;
+        private readonly Func<string, string> hacer;
+        private readonly Action pasar;
 
-        internal Aula(bool servidor = true, RuntimePlatform plataforma = RuntimePlatform.LinuxPlayer)
-        {
-            PlayerPrefs.Archivo = preferencias;
-            if (servidor)
-            {
-                Servidor = new ServidorAula();
-                Servidor.Iniciar();
-            }
-            Jugador = new Jugador.Jugador(1280, 720, plataforma);
-            Jugador.Iniciar();
-        }
+        internal Telefono(Func<string, string> hacer, Action pasar) { this.hacer = hacer; this.pasar = pasar; }
 
-        internal string Hacer(string orden) => Jugador.Ejecutar(orden);
+        internal string Hacer(string orden) => hacer(orden);
 
-        internal string Ver() => Jugador.Ejecutar("ver");
+        internal string Ver() => hacer("ver");
 
-        /// <summary>Runs frames until the screen shows the text, or fails after the given seconds.</summary>
-        internal string Esperar(string texto, double segundos = 8)
+        /// <summary>Lets the app run until its screen shows one of the texts, or fails after the given seconds.</summary>
+        internal string Esperar(string texto, double segundos = 8) => EsperarAlguno(segundos, texto);
+
+        internal string EsperarAlguno(double segundos, params string[] textos)
         {
             var reloj = Stopwatch.StartNew();
             string pantalla;
-            while (!(pantalla = Ver()).Contains(texto))
+            while (!Array.Exists(textos, (pantalla = Ver()).Contains))
             {
                 if (reloj.Elapsed.TotalSeconds > segundos)
-                    throw new Xunit.Sdk.XunitException($"«{texto}» no apareció en la pantalla:\n{pantalla}");
-                Hacer("esperar 0.1");
+                    throw new Xunit.Sdk.XunitException($"«{string.Join("» / «", textos)}» no apareció en la pantalla:\n{pantalla}");
+                pasar();
             }
             return pantalla;
         }
@@ -54,22 +43,72 @@ namespace TaldaLia.Tests
             while ((error = Hacer("tocar " + rotulo)) != "")
             {
                 if (reloj.Elapsed.TotalSeconds > segundos) throw new Xunit.Sdk.XunitException(error + "\n" + Ver());
-                Hacer("esperar 0.1");
+                pasar();
             }
         }
 
-        /// <summary>Skips the intro and connects to the server with its printed invitation.</summary>
-        internal void Conectar(string nombre = "Ana")
+        /// <summary>Skips the intro and connects with the invitation.</summary>
+        internal void Conectar(string invitacion, string nombre)
         {
             Hacer("tocar Omitir intro");
-            Hacer("escribir Invitación del profesor = " + Servidor.Invitacion);
+            Hacer("escribir Invitación del profesor = " + invitacion);
             Hacer("escribir Tu nombre (opcional) = " + nombre);
             Hacer("tocar Conectar");
             Esperar("Conectado al aula.");
         }
+    }
+
+    /// <summary>
+    /// The app started as the player starts it, with its own saved preferences, and optionally the
+    /// teacher's server stand-in in-process; Segundo adds a second phone in the same class.
+    /// </summary>
+    internal sealed class Aula : IDisposable
+    {
+        private readonly string preferencias = Path.Combine(Path.GetTempPath(), "taldalia-" + Guid.NewGuid().ToString("N") + ".json");
+        private readonly List<Telefono> telefonos = new List<Telefono>();
+        private readonly List<OtroJugador> otros = new List<OtroJugador>();
+        internal readonly Jugador.Jugador Jugador;
+        internal readonly ServidorAula Servidor;
+        internal readonly Telefono Telefono;
+
+        internal Aula(bool servidor = true, RuntimePlatform plataforma = RuntimePlatform.LinuxPlayer)
+        {
+            PlayerPrefs.Archivo = preferencias;
+            if (servidor)
+            {
+                Servidor = new ServidorAula();
+                Servidor.Iniciar();
+            }
+            Jugador = new Jugador.Jugador(1280, 720, plataforma);
+            Jugador.Iniciar();
+            Telefono = new Telefono(Jugador.Ejecutar, Pasar);
+            telefonos.Add(Telefono);
+        }
+
+        /// <summary>Every phone runs a little, so that none of them falls behind its polls.</summary>
+        private void Pasar()
+        {
+            foreach (var telefono in telefonos) telefono.Hacer("esperar 0.05");
+        }
+
+        internal Telefono Segundo()
+        {
+            var otro = new OtroJugador();
+            otros.Add(otro);
+            var telefono = new Telefono(otro.Hacer, Pasar);
+            telefonos.Add(telefono);
+            return telefono;
+        }
+
+        internal string Hacer(string orden) => Telefono.Hacer(orden);
+        internal string Ver() => Telefono.Ver();
+        internal string Esperar(string texto, double segundos = 8) => Telefono.Esperar(texto, segundos);
+        internal void Tocar(string rotulo, double segundos = 5) => Telefono.Tocar(rotulo, segundos);
+        internal void Conectar(string nombre = "Ana") => Telefono.Conectar(Servidor.Invitacion, nombre);
 
         public void Dispose()
         {
+            foreach (var otro in otros) otro.Dispose();
             Reproductor.Reiniciar();
             Servidor?.Dispose();
             File.Delete(preferencias);
