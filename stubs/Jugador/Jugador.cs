@@ -166,17 +166,21 @@ namespace Jugador
             var rect = (RectTransform)objetivo.transform;
             Vector2 desde = new Vector2(v[0], v[1]), hasta = new Vector2(v[2], v[3]);
             float segundos = v.Length > 4 ? v[4] : 0.25f;
+            // The finger keeps a steady speed on the frames' clock, which is what the app stamps its
+            // touches with, and lets go on the first frame at or past the end.
+            float inicio = Time.unscaledTime;
             Puntero.Bajar(Puntero.Pantalla(rect, desde));
             Reproductor.Fotograma();
-            double inicio = Time.realtimeSinceStartupAsDouble;
+            Vector2 punto;
             float t;
             do
             {
                 Reproductor.Esperar(0);
-                t = segundos <= 0f ? 1f : Mathf.Clamp01((float)(Time.realtimeSinceStartupAsDouble - inicio) / segundos);
-                Puntero.Mover(Puntero.Pantalla(rect, Vector2.Lerp(desde, hasta, t)));
+                t = segundos <= 0f ? 1f : (Time.unscaledTime - inicio) / segundos;
+                punto = Puntero.Pantalla(rect, Vector2.LerpUnclamped(desde, hasta, t));
+                Puntero.Mover(punto);
             } while (t < 1f);
-            Puntero.Subir(Puntero.Pantalla(rect, hasta));
+            Puntero.Subir(punto);
             Reproductor.Fotograma();
             return "";
         }
