@@ -101,20 +101,19 @@ namespace TaldaLia.Tests
             {
                 var carrera = cliente.Carrera?.partida?.carrera;
                 Assert.True(carrera?.fase != "terminado", Newtonsoft.Json.JsonConvert.SerializeObject(carrera));
-                if (carrera == null || carrera.espera_ms > 0) { ana.Hacer("esperar 0.05"); continue; }
-                if (carrera.cuerpos[0].Length > 3) break;
+                if (carrera == null) { ana.Hacer("esperar 0.05"); continue; }
                 giro |= carrera.direcciones[0] == "arriba";
-                // Ana's first turn is up; then both heads go for their apples.
+                if (giro && carrera.cuerpos[0].Length > 3) break;
+                // Ana's first turn is up, sent from the countdown on; then both heads go for their apples.
                 if (!giro) ana.Hacer("tecla UpArrow 0.02");
-                else if (Rumbo(carrera, 0) is string suya) ana.Hacer("tecla " + suya + " 0.02");
-                if (Rumbo(carrera, 1) is string tecla) beto.Hacer("tecla " + tecla + " 0.02");
+                else if (carrera.espera_ms == 0 && Rumbo(carrera, 0) is string suya) ana.Hacer("tecla " + suya + " 0.02");
+                if (carrera.espera_ms == 0 && Rumbo(carrera, 1) is string tecla) beto.Hacer("tecla " + tecla + " 0.02");
                 ana.Hacer("esperar 0.02");
                 beto.Hacer("esperar 0.02");
             }
-            Assert.True(giro);
-            ana.Esperar("Tú · 1 manzana");
+            ana.EsperarAlguno(5, "Tú · 1 manzana", "Tú · 2 manzanas");
         }
-    
+
         [Fact]
         public void EnBasquetUnTiroEncestaYOtroFalla()
         {
