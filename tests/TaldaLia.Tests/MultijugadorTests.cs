@@ -46,7 +46,7 @@ namespace TaldaLia.Tests
             }
             beto.Esperar("Te quedaste sin vida.");
         }
-    
+
         [Fact]
         public void UnaMesaMueveLaPalaYMarcaGol()
         {
@@ -60,7 +60,7 @@ namespace TaldaLia.Tests
             ana.Esperar("Tú  1");
             beto.Esperar("1  Rival");
         }
-    
+
         private static readonly (string nombre, string tecla, int x, int y)[] Rumbos =
             { ("arriba", "UpArrow", 0, -1), ("derecha", "RightArrow", 1, 0), ("abajo", "DownArrow", 0, 1), ("izquierda", "LeftArrow", -1, 0) };
 
