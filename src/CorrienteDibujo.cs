@@ -8,8 +8,7 @@ namespace TaldaLia
     /// whole river, scrolling downstream with the time given to Avanzar. With any other Forma it
     /// draws one obstacle filling its own square node: a bubble, a golden bubble or a rock.
     /// </summary>
-    [RequireComponent(typeof(CanvasRenderer))]
-    internal sealed class CorrienteDibujo : MaskableGraphic
+    internal sealed class CorrienteDibujo : DibujoAgua
     {
         internal enum Tipo { Corriente, Burbuja, Dorada, Piedra }
 
@@ -17,10 +16,6 @@ namespace TaldaLia
 
         private Color32 agua, roca;
         private float tiempo;
-
-        private VertexHelper vertices;
-        private Rect caja;
-        private float unidad;
 
         internal void Colores(Color32 agua, Color32 roca)
         {
@@ -145,73 +140,8 @@ namespace TaldaLia
             }
         }
 
-        private void Segmento(Vector2 a, Vector2 b, float grosor, Color32 color)
-        {
-            Vector2 frente = (b - a).normalized;
-            Vector2 lado = new Vector2(-frente.y, frente.x) * (grosor * 0.5f);
-            Cuadrilatero(a - lado, a + lado, b + lado, b - lado, color);
-        }
-
-        private void Cuadrilatero(Vector2 a, Vector2 b, Vector2 c, Vector2 d, Color32 color)
-        {
-            int inicio = vertices.currentVertCount;
-            Vertice(a, color);
-            Vertice(b, color);
-            Vertice(c, color);
-            Vertice(d, color);
-            vertices.AddTriangle(inicio, inicio + 1, inicio + 2);
-            vertices.AddTriangle(inicio, inicio + 2, inicio + 3);
-        }
-
-        private void Disco(Vector2 centro, float radio, Color32 color)
-        {
-            int inicio = vertices.currentVertCount;
-            Vertice(centro, color);
-            for (int i = 0; i < Circulo.Length; ++i)
-            {
-                Vertice(centro + Circulo[i] * radio, color);
-                vertices.AddTriangle(inicio, inicio + 1 + i, inicio + 1 + ((i + 1) % Circulo.Length));
-            }
-        }
-
-        private void Aro(Vector2 centro, float radio, float ancho, Color32 color)
-        {
-            Vector2 anterior = Circulo[Circulo.Length - 1];
-            foreach (Vector2 direccion in Circulo)
-            {
-                Cuadrilatero(centro + anterior * (radio - ancho), centro + anterior * radio,
-                             centro + direccion * radio, centro + direccion * (radio - ancho), color);
-                anterior = direccion;
-            }
-        }
-
-        private void Vertice(Vector2 punto, Color32 color)
-        {
-            vertices.AddVert((Vector2)caja.center + punto * unidad, color, Vector2.zero);
-        }
-
-        private static Color32 Alfa(Color32 color, int alfa)
-        {
-            color.a = (byte)alfa;
-            return color;
-        }
-
-        private static Vector2[] CrearCirculo()
-        {
-            const int segmentos = 24;
-            Vector2[] puntos = new Vector2[segmentos];
-            for (int i = 0; i < segmentos; ++i)
-            {
-                float angulo = -Mathf.PI * 2f * i / segmentos;
-                puntos[i] = new Vector2(Mathf.Cos(angulo), Mathf.Sin(angulo));
-            }
-            return puntos;
-        }
-
         private static readonly Color32 Sombra = new Color32(14, 24, 49, 255);
-        private static readonly Color32 Luz = new Color32(242, 250, 255, 255);
         private static readonly Color32 Oro = new Color32(255, 212, 96, 255);
         private static readonly float[] Contorno = { 1f, 0.9f, 0.97f, 0.84f, 0.94f, 1f, 0.88f, 0.93f, 0.82f, 0.96f };
-        private static readonly Vector2[] Circulo = CrearCirculo();
     }
 }

@@ -8,15 +8,10 @@ namespace TaldaLia
     /// 8.4). It takes no presses and no clock: it redraws only when the colours change or the rect
     /// resizes.
     /// </summary>
-    [RequireComponent(typeof(CanvasRenderer))]
-    internal sealed class PaisajeAcuatico : MaskableGraphic
+    internal sealed class PaisajeAcuatico : DibujoAgua
     {
         private bool corriente;
         private Color32 fondo, agua;
-
-        private VertexHelper vertices;
-        private Rect caja;
-        private float unidad;
 
         /// <summary>
         /// The zone already holds its plate Image and a GameObject takes one Graphic, so the
@@ -164,84 +159,10 @@ namespace TaldaLia
             }
         }
 
-        private void Segmento(Vector2 a, Vector2 b, float grosor, Color32 color)
-        {
-            Vector2 frente = (b - a).normalized;
-            Vector2 lado = new Vector2(-frente.y, frente.x) * (grosor * 0.5f);
-            Cuadrilatero(a - lado, a + lado, b + lado, b - lado, color);
-        }
-
-        private void Cuadrilatero(Vector2 a, Vector2 b, Vector2 c, Vector2 d, Color32 color)
-        {
-            Cuadrilatero(a, b, c, d, color, color);
-        }
-
-        /// <summary>
-        /// a and d take baseColor while b and c take cima.
-        /// </summary>
-        private void Cuadrilatero(Vector2 a, Vector2 b, Vector2 c, Vector2 d, Color32 baseColor, Color32 cima)
-        {
-            int inicio = vertices.currentVertCount;
-            Vertice(a, baseColor);
-            Vertice(b, cima);
-            Vertice(c, cima);
-            Vertice(d, baseColor);
-            vertices.AddTriangle(inicio, inicio + 1, inicio + 2);
-            vertices.AddTriangle(inicio, inicio + 2, inicio + 3);
-        }
-
-        private void Disco(Vector2 centro, float radio, Color32 color)
-        {
-            int inicio = vertices.currentVertCount;
-            Vertice(centro, color);
-            for (int i = 0; i < Circulo.Length; ++i)
-            {
-                Vertice(centro + Circulo[i] * radio, color);
-                vertices.AddTriangle(inicio, inicio + 1 + i, inicio + 1 + ((i + 1) % Circulo.Length));
-            }
-        }
-
-        private void Aro(Vector2 centro, float radio, float ancho, Color32 color)
-        {
-            Vector2 anterior = Circulo[Circulo.Length - 1];
-            foreach (Vector2 direccion in Circulo)
-            {
-                Cuadrilatero(centro + anterior * (radio - ancho), centro + anterior * radio,
-                             centro + direccion * radio, centro + direccion * (radio - ancho), color);
-                anterior = direccion;
-            }
-        }
-
-        private void Vertice(Vector2 punto, Color32 color)
-        {
-            // Scene units to local canvas space: the rect centre is the origin.
-            vertices.AddVert((Vector2)caja.center + punto * unidad, color, Vector2.zero);
-        }
-
-        private static Color32 Alfa(Color32 color, int alfa)
-        {
-            color.a = (byte)alfa;
-            return color;
-        }
-
-        private static Vector2[] CrearCirculo()
-        {
-            const int segmentos = 24;
-            Vector2[] puntos = new Vector2[segmentos];
-            for (int i = 0; i < segmentos; ++i)
-            {
-                float angulo = -Mathf.PI * 2f * i / segmentos;
-                puntos[i] = new Vector2(Mathf.Cos(angulo), Mathf.Sin(angulo));
-            }
-            return puntos;
-        }
-
         private static readonly Color32 Sombra = new Color32(8, 18, 34, 255);
-        private static readonly Color32 Luz = new Color32(242, 250, 255, 255);
         private static readonly Vector2[] Ondas =
         {
             new Vector2(-2.6f, 0.2f), new Vector2(2.3f, -1.4f), new Vector2(-0.6f, 2.1f), new Vector2(3.4f, 2.9f)
         };
-        private static readonly Vector2[] Circulo = CrearCirculo();
     }
 }

@@ -7,14 +7,9 @@ namespace TaldaLia
     /// Draws what Rebote de Agua simulates, read from Juego: the capsules, the moving stoppers,
     /// the platform and the splash ring. The drop itself is a separate Image.
     /// </summary>
-    [RequireComponent(typeof(CanvasRenderer))]
-    internal sealed class ReboteDibujo : MaskableGraphic
+    internal sealed class ReboteDibujo : DibujoAgua
     {
         internal ReboteMovil Juego;
-
-        private VertexHelper vertices;
-        private Rect caja;
-        private float unidad;
 
         protected override void OnPopulateMesh(VertexHelper malla)
         {
@@ -138,64 +133,6 @@ namespace TaldaLia
                          centro + new Vector2(mitad.x, -mitad.y), color);
         }
 
-        private void Cuadrilatero(Vector2 a, Vector2 b, Vector2 c, Vector2 d, Color32 color)
-        {
-            int inicio = vertices.currentVertCount;
-            Vertice(a, color);
-            Vertice(b, color);
-            Vertice(c, color);
-            Vertice(d, color);
-            vertices.AddTriangle(inicio, inicio + 1, inicio + 2);
-            vertices.AddTriangle(inicio, inicio + 2, inicio + 3);
-        }
-
-        private void Disco(Vector2 centro, float radio, Color32 color)
-        {
-            int inicio = vertices.currentVertCount;
-            Vertice(centro, color);
-            for (int i = 0; i < Circulo.Length; ++i)
-            {
-                Vertice(centro + Circulo[i] * radio, color);
-                vertices.AddTriangle(inicio, inicio + 1 + i, inicio + 1 + ((i + 1) % Circulo.Length));
-            }
-        }
-
-        private void Aro(Vector2 centro, float radio, float ancho, Color32 color)
-        {
-            Vector2 anterior = Circulo[Circulo.Length - 1];
-            foreach (Vector2 direccion in Circulo)
-            {
-                Cuadrilatero(centro + anterior * (radio - ancho), centro + anterior * radio,
-                             centro + direccion * radio, centro + direccion * (radio - ancho), color);
-                anterior = direccion;
-            }
-        }
-
-        private void Vertice(Vector2 punto, Color32 color)
-        {
-            vertices.AddVert((Vector2)caja.center + punto * unidad, color, Vector2.zero);
-        }
-
-        private static Color32 Alfa(Color32 color, int alfa)
-        {
-            color.a = (byte)alfa;
-            return color;
-        }
-
-        private static Vector2[] CrearCirculo()
-        {
-            const int segmentos = 24;
-            Vector2[] puntos = new Vector2[segmentos];
-            for (int i = 0; i < segmentos; ++i)
-            {
-                float angulo = -Mathf.PI * 2f * i / segmentos;
-                puntos[i] = new Vector2(Mathf.Cos(angulo), Mathf.Sin(angulo));
-            }
-            return puntos;
-        }
-
         private static readonly Color32 Sombra = new Color32(14, 24, 49, 255);
-        private static readonly Color32 Luz = new Color32(242, 250, 255, 255);
-        private static readonly Vector2[] Circulo = CrearCirculo();
     }
 }
