@@ -86,7 +86,7 @@ namespace TaldaLia
             vista.Mostrar(estado ?? AparienciaGuardada.Leer());
             AparienciaGuardada.Guardar(estado);
             clase.text = cliente.Conectado ? "Clase de " + cliente.NombreClase : "Pega la invitación que compartió el profesor.";
-            mensaje.text = cliente.Mensaje ?? "";
+            mensaje.text = (cliente.Conectado ? cliente.AvisoBloqueoAula : null) ?? cliente.Mensaje ?? "";
             conectar.interactable = !cliente.Ocupado;
             salir.gameObject.SetActive(cliente.Conectado);
             MostrarRetos(cliente.AvisoBloqueoAula == null && estado.politica.retos ? estado.retos : null);

@@ -11,7 +11,7 @@ namespace GotaFlotante
 {
     /// <summary>
     /// The permission starts denied, as on a fresh install. The settings screen opened by
-    /// solicitarPermiso stays open over the app until the person grants it (Permitir).
+    /// solicitarPermiso stays open over the app until the person leaves it, granting it or not (Permitir).
     /// </summary>
     public static class Servicio
     {
@@ -40,8 +40,8 @@ namespace GotaFlotante
             }
         }
 
-        /// <summary>The person grants the permission; the settings screen closes.</summary>
-        public static void Permitir() { permiso = true; ajustes = false; }
+        /// <summary>The person grants the permission, or not, and the settings screen closes.</summary>
+        public static void Permitir(bool concedido) { permiso |= concedido; ajustes = false; }
 
         internal static bool TienePermiso() => permiso;
 

@@ -47,7 +47,7 @@ namespace Jugador
                 case "tecla": return Tecla(resto);
                 case "esperar": Reproductor.Esperar(Numero(resto, 1f)); return "";
                 case "adjuntar": SelectorDocumentos.Selector.Entregar(resto); Reproductor.Fotograma(); return "";
-                case "permitir": Permitir(); return "";
+                case "permitir": Permitir(resto != "no"); return "";
                 case "cursor":
                 case "pulsar":
                 case "soltar":
@@ -103,11 +103,11 @@ namespace Jugador
             return salida.ToString().TrimEnd();
         }
 
-        // The permission is granted in Android's settings, outside the app: the app leaves (if the
-        // settings screen had not taken it out already) and comes back.
-        private static void Permitir()
+        // The permission is granted (or not, with "permitir no") in Android's settings, outside the
+        // app: the app leaves (if the settings screen had not taken it out already) and comes back.
+        private static void Permitir(bool concedido)
         {
-            GotaFlotante.Servicio.Permitir();
+            GotaFlotante.Servicio.Permitir(concedido);
             if (Application.isFocused) Reproductor.Enfocar(false);
             Reproductor.Enfocar(true);
             Reproductor.Fotograma();
@@ -118,7 +118,9 @@ namespace Jugador
             foreach (GameObject objeto in Reproductor.Recorrer())
             {
                 if (!(objeto.GetComponent<Button>() is Button boton) || !boton.Pulsable || !Visible(objeto)) continue;
-                if (Rotulo(boton) != rotulo && boton.name != rotulo) continue;
+                // A label of several lines ("name⏎state") is also found by its first line.
+                string etiqueta = Rotulo(boton);
+                if (etiqueta != rotulo && etiqueta.Split('\n')[0] != rotulo && boton.name != rotulo) continue;
                 Entregar(boton.onClick.Invoke);
                 Reproductor.Fotograma();
                 return "";

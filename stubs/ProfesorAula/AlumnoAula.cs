@@ -17,7 +17,6 @@ namespace ProfesorAula
         public string Alias;
         public bool NombreRegistrado;
         public bool SelmelioVinculado;
-        public string CodigoSelmelio;
         public bool Habilitado = true;
         public string ColorId = "agua";
         public int Monedas;

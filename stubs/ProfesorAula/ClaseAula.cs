@@ -333,7 +333,6 @@ namespace ProfesorAula
                 if (codigo.Length < 4 || codigo.Length > 40 || !codigo.All(c => char.IsAsciiLetterOrDigit(c) || c == '-'))
                     throw new ErrorAula(400, "El código de Selmelio no es válido.");
                 alumno.SelmelioVinculado = true;
-                alumno.CodigoSelmelio = codigo;
                 alumno.NombreRegistrado = true;
                 Avisar(alumno.Rotulo + " vinculó su cuenta de Selmelio (" + codigo + ").");
                 if (nombre.Length == 0) return "Tu cuenta de Selmelio quedó vinculada al aula.";

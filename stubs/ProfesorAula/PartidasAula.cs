@@ -30,8 +30,8 @@ namespace ProfesorAula
         /// <summary>Each student's latest created or joined match: EstadoAula.partida_id.</summary>
         private readonly Dictionary<AlumnoAula, Partida> actuales = new Dictionary<AlumnoAula, Partida>();
 
-        /// <summary>Seconds of a monotonic clock; tests may replace it to drive time by hand.</summary>
-        public Func<double> Ahora = () => Cronometro.Elapsed.TotalSeconds;
+        /// <summary>Seconds of a monotonic clock.</summary>
+        private readonly Func<double> Ahora = () => Cronometro.Elapsed.TotalSeconds;
 
         public PartidasAula(ClaseAula clase)
         {

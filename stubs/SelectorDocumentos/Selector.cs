@@ -12,8 +12,6 @@ namespace SelectorDocumentos
     {
         private static Action<string> pendiente;
 
-        public static bool Abierto => Volatile.Read(ref pendiente) != null;
-
         /// <summary>
         /// The MIME types are what a real picker would filter by; here the person may hand over any
         /// path, and the app checks the file itself. A new request cancels the one still open.

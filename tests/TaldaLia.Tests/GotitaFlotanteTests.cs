@@ -14,6 +14,9 @@ namespace TaldaLia.Tests
             var pantalla = aula.Ver();
             Assert.Contains("[Activando gotita…] (off)", pantalla);
             Assert.Contains("Gotita flotante: oculta (Android pide «Mostrar sobre otras apps»: permitir)", pantalla);
+            aula.Hacer("permitir no");
+            aula.Esperar("Permite «Mostrar sobre otras apps» para activar la gotita.", 3);
+            aula.Hacer("tocar Gotita flotante");
             aula.Hacer("permitir");
             Assert.Contains("Gotita flotante: visible", aula.Esperar("[Ocultar gotita flotante]", 3));
             aula.Hacer("tocar Ocultar gotita flotante");

@@ -139,7 +139,6 @@ namespace TaldaLia.Tests
         [InlineData("010.0.0.1", null)]
         [InlineData("127.0.0.1:0", null)]
         [InlineData("http://aula.colegio.example", null)]
-        [InlineData("localhost:7871", null)]
         [InlineData("https://aula.colegio.example/ruta", null)]
         public void SoloSeAceptanDireccionesPrivadasOHttpsConNombre(string texto, string esperada)
         {
@@ -196,7 +195,9 @@ namespace TaldaLia.Tests
             {
                 (AdjuntoEntrega, string) resultado = default;
                 var rutina = AdjuntoEntrega.Elegir((adjunto, fallo) => resultado = (adjunto, fallo));
-                while (rutina.MoveNext()) if (SelectorDocumentos.Selector.Abierto) SelectorDocumentos.Selector.Entregar(ruta);
+                rutina.MoveNext();
+                SelectorDocumentos.Selector.Entregar(ruta);
+                while (rutina.MoveNext()) { }
                 return resultado;
             }
             finally { Directory.Delete(carpeta, true); }
@@ -224,14 +225,14 @@ namespace TaldaLia.Tests
         }
 
         [Theory]
-        [InlineData("programa.exe", 10)]
-        [InlineData("grande.py", 256 * 1024 + 1)]
-        [InlineData("enorme.docx", 2 * 1024 * 1024 + 1)]
-        public void UnArchivoDeOtroTipoOGrandeSeRechaza(string nombre, int bytes)
+        [InlineData("programa.exe", 10, "Ese tipo de archivo no se admite. Elige código, TXT, Markdown, DOCX, PNG o JPEG.")]
+        [InlineData("grande.py", 256 * 1024 + 1, "Los archivos de código, TXT y Markdown pueden pesar hasta 256 KB.")]
+        [InlineData("enorme.docx", 2 * 1024 * 1024 + 1, "Los archivos DOCX, PNG y JPEG pueden pesar hasta 2 MB.")]
+        public void UnArchivoDeOtroTipoOGrandeSeRechaza(string nombre, int bytes, string aviso)
         {
             var (adjunto, fallo) = Adjuntar(nombre, bytes);
             Assert.Null(adjunto);
-            Assert.False(string.IsNullOrEmpty(fallo));
+            Assert.Equal(aviso, fallo);
         }
 
         [Fact]

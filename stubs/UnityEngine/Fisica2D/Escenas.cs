@@ -20,15 +20,13 @@ namespace UnityEngine.SceneManagement
 
         internal Escena Datos => SceneManager.escenas.TryGetValue(handle, out Escena e) ? e : null;
 
-        public string name => Datos?.nombre;
         public bool isLoaded => Datos != null;
         public bool IsValid() => Datos != null;
     }
 
-    // What the stand-in keeps of a scene: its name, its roots and its private 2D world (or null).
+    // What the stand-in keeps of a scene: its roots and its private 2D world (or null).
     internal sealed class Escena
     {
-        internal string nombre;
         internal readonly List<GameObject> raices = new List<GameObject>();
         internal Mundo2D mundo;
     }
@@ -40,7 +38,7 @@ namespace UnityEngine.SceneManagement
 
         public static Scene CreateScene(string sceneName, CreateSceneParameters parameters)
         {
-            var escena = new Escena { nombre = sceneName };
+            var escena = new Escena();
             if ((parameters.localPhysicsMode & LocalPhysicsMode.Physics2D) != 0) escena.mundo = new Mundo2D(escena);
             escenas[++ultimo] = escena;
             return new Scene { handle = ultimo };

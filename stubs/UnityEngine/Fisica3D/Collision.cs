@@ -3,13 +3,7 @@ namespace UnityEngine
 {
     public class Collision
     {
-        private readonly ContactPoint[] contactos;
-
-        internal Collision(Vector3 velocidadRelativa, params ContactPoint[] contactos)
-        {
-            relativeVelocity = velocidadRelativa;
-            this.contactos = contactos;
-        }
+        private readonly ContactPoint[] contactos = System.Array.Empty<ContactPoint>();
 
         public Vector3 relativeVelocity { get; }
         public int contactCount => contactos.Length;
@@ -18,7 +12,6 @@ namespace UnityEngine
 
     public struct ContactPoint
     {
-        internal ContactPoint(Vector3 normal) { this.normal = normal; }
         public Vector3 normal { get; }
     }
 }

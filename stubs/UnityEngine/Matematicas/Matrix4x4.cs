@@ -1,5 +1,5 @@
-// Stand-in for Unity's UnityEngine.Matrix4x4: the members TaldaLia's scripts use plus identity,
-// inverse and MultiplyPoint for the engine stand-in's transforms. Fields are mRowColumn; points
+// Stand-in for Unity's UnityEngine.Matrix4x4: the members TaldaLia's scripts use plus the
+// inverse and MultiplyPoint3x4 for the engine stand-in's transforms. Fields are mRowColumn; points
 // are column vectors (M * p), as in Unity.
 using System.Globalization;
 
@@ -11,8 +11,6 @@ namespace UnityEngine
         public float m01, m11, m21, m31;
         public float m02, m12, m22, m32;
         public float m03, m13, m23, m33;
-
-        public static Matrix4x4 identity => new Matrix4x4 { m00 = 1f, m11 = 1f, m22 = 1f, m33 = 1f };
 
         // Translation * rotation * scale.
         public static Matrix4x4 TRS(Vector3 pos, Quaternion q, Vector3 s)
@@ -50,16 +48,6 @@ namespace UnityEngine
             m32 = a.m30 * b.m02 + a.m31 * b.m12 + a.m32 * b.m22 + a.m33 * b.m32,
             m33 = a.m30 * b.m03 + a.m31 * b.m13 + a.m32 * b.m23 + a.m33 * b.m33
         };
-
-        // Full projective transform (divides by w).
-        public Vector3 MultiplyPoint(Vector3 p)
-        {
-            float x = m00 * p.x + m01 * p.y + m02 * p.z + m03;
-            float y = m10 * p.x + m11 * p.y + m12 * p.z + m13;
-            float z = m20 * p.x + m21 * p.y + m22 * p.z + m23;
-            float w = 1f / (m30 * p.x + m31 * p.y + m32 * p.z + m33);
-            return new Vector3(x * w, y * w, z * w);
-        }
 
         // Affine transform: ignores the bottom row.
         public Vector3 MultiplyPoint3x4(Vector3 p) => new Vector3(

@@ -1,18 +1,15 @@
-// Stand-in for Unity's UnityEngine.Random: only the members TaldaLia's scripts use, plus InitState
-// so a harness can seed it. Xorshift128 generator with a fixed default seed (deterministic runs);
-// it does not reproduce Unity's exact sequence.
+// Stand-in for Unity's UnityEngine.Random: only the members TaldaLia's scripts use. Xorshift128
+// generator with a fixed seed (deterministic runs); it does not reproduce Unity's exact sequence.
 namespace UnityEngine
 {
     public static class Random
     {
         static uint s0, s1, s2, s3;
 
-        static Random() { InitState(0); }
-
-        public static void InitState(int seed)
+        static Random()
         {
-            // Spread the seed over the four state words with a linear-congruential recurrence.
-            s0 = (uint)seed;
+            // Spread the seed 0 over the four state words with a linear-congruential recurrence.
+            s0 = 0u;
             s1 = 1812433253u * (s0 ^ (s0 >> 30)) + 1u;
             s2 = 1812433253u * (s1 ^ (s1 >> 30)) + 2u;
             s3 = 1812433253u * (s2 ^ (s2 >> 30)) + 3u;

@@ -24,7 +24,6 @@ namespace UnityEngine
         public T GetComponent<T>() => dueno.GetComponent<T>();
         public T GetComponentInChildren<T>(bool includeInactive = false) => dueno.GetComponentInChildren<T>(includeInactive);
         public T GetComponentInParent<T>() => dueno.GetComponentInParent<T>();
-        public T[] GetComponentsInChildren<T>() => dueno.GetComponentsInChildren<T>();
     }
 
     public class Behaviour : Component
@@ -60,8 +59,6 @@ namespace UnityEngine
         }
 
         public void StopCoroutine(Coroutine rutina) => Corrutinas.Detener(rutina);
-
-        public void StopAllCoroutines() => Corrutinas.DetenerDe(this);
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
@@ -80,7 +77,6 @@ namespace UnityEngine
     public sealed class RuntimeInitializeOnLoadMethodAttribute : Attribute
     {
         public RuntimeInitializeLoadType loadType { get; }
-        public RuntimeInitializeOnLoadMethodAttribute() : this(RuntimeInitializeLoadType.AfterSceneLoad) { }
         public RuntimeInitializeOnLoadMethodAttribute(RuntimeInitializeLoadType tipo) { loadType = tipo; }
     }
 }

@@ -13,8 +13,6 @@ namespace UnityEngine
         private Transform transformada;
         private bool activoPropio = true;
 
-        public GameObject() : this("New Game Object") { }
-
         public GameObject(string name) : this(name, Type.EmptyTypes) { }
 
         public GameObject(string name, params Type[] components)
@@ -29,7 +27,6 @@ namespace UnityEngine
         }
 
         public Transform transform => transformada;
-        public GameObject gameObject => this;
         public int layer { get; set; }
         public bool activeSelf => activoPropio;
 

@@ -8,13 +8,12 @@ namespace UnityEngine
     public static class Time
     {
         private static float tiempo, delta, tiempoFijo;
-        private static double real;
         internal static bool enPasoFijo;
         internal const float maximumDeltaTime = 0.3333333f;
 
-        internal static void Avanzar(float paso, double ahora)
+        internal static void Avanzar(float paso)
         {
-            tiempo += paso; delta = paso; real = ahora;
+            tiempo += paso; delta = paso;
         }
 
         public static float time => enPasoFijo ? tiempoFijo : tiempo;
@@ -22,7 +21,6 @@ namespace UnityEngine
         public static float deltaTime => enPasoFijo ? fixedDeltaTime : delta;
         public static float unscaledDeltaTime => delta;
         public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float timeScale { get; set; } = 1f;
         public static float realtimeSinceStartup => (float)Reproductor.Ahora;
         public static double realtimeSinceStartupAsDouble => Reproductor.Ahora;
 
@@ -103,9 +101,7 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static void Log(object mensaje) => Console.Error.WriteLine(mensaje);
         public static void LogWarning(object mensaje) => Console.Error.WriteLine("Aviso: " + mensaje);
-        public static void LogError(object mensaje) => Console.Error.WriteLine("Error: " + mensaje);
         public static void LogException(Exception excepcion) => Console.Error.WriteLine(excepcion);
     }
 }

@@ -1,11 +1,10 @@
 // Stand-in for Unity's Transform: parent, children and sibling order, local TRS and the world
 // matrices built from them.
-using System.Collections;
 using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public class Transform : Component, IEnumerable
+    public class Transform : Component
     {
         internal readonly List<Transform> hijos = new List<Transform>();
         private Transform padre;
@@ -23,9 +22,6 @@ namespace UnityEngine
 
         public int childCount => hijos.Count;
         public Transform GetChild(int index) => hijos[index];
-        public IEnumerator GetEnumerator() => hijos.GetEnumerator();
-
-        public void SetParent(Transform parent) => SetParent(parent, true);
 
         public void SetParent(Transform parent, bool worldPositionStays)
         {
@@ -41,8 +37,6 @@ namespace UnityEngine
 
         public void SetAsFirstSibling() { if (padre == null) return; padre.hijos.Remove(this); padre.hijos.Insert(0, this); }
         public void SetAsLastSibling() { if (padre == null) return; padre.hijos.Remove(this); padre.hijos.Add(this); }
-        public int GetSiblingIndex() => padre == null ? 0 : padre.hijos.IndexOf(this);
-
         // Takes the place of another transform of the same object (Transform -> RectTransform).
         internal void Reemplazar(Transform viejo)
         {

@@ -1,16 +1,14 @@
 // Stand-in for Unity's UnityEngine.Networking upload and download handlers: raw body bytes out,
 // the reply body kept as text.
-using System;
 
 namespace UnityEngine.Networking
 {
-    public class UploadHandler : IDisposable
+    public class UploadHandler
     {
         internal byte[] datos;
         internal UploadHandler() { }
 
         public string contentType { get; set; }
-        public void Dispose() { }
     }
 
     public sealed class UploadHandlerRaw : UploadHandler
@@ -18,7 +16,7 @@ namespace UnityEngine.Networking
         public UploadHandlerRaw(byte[] data) { datos = data; }
     }
 
-    public class DownloadHandler : IDisposable
+    public class DownloadHandler
     {
         private readonly object cerrojo = new object();
         private string texto = "";
@@ -29,8 +27,6 @@ namespace UnityEngine.Networking
 
         // Called on the thread pool before the request is marked done.
         internal void Recibir(string cuerpo) { lock (cerrojo) texto = cuerpo; }
-
-        public void Dispose() { }
     }
 
     public sealed class DownloadHandlerBuffer : DownloadHandler

@@ -35,7 +35,6 @@ namespace UnityEngine.Networking
         private bool desechada;
         private long codigo;
         private Result resultado = Result.InProgress;
-        private string fallo;
 
         public UnityWebRequest(Uri uri, string method)
         {
@@ -52,8 +51,6 @@ namespace UnityEngine.Networking
 
         public long responseCode { get { lock (cerrojo) return codigo; } }
         public Result result { get { lock (cerrojo) return resultado; } }
-        public string error { get { lock (cerrojo) return fallo; } }
-        public bool isDone => result != Result.InProgress;
 
         public void SetRequestHeader(string name, string value) => cabeceras[name] = value;
 
@@ -97,23 +94,12 @@ namespace UnityEngine.Networking
                     estado = (long)respuesta.StatusCode;
                     byte[] cuerpo = await respuesta.Content.ReadAsByteArrayAsync(fuente.Token);
                     downloadHandler?.Recibir(Encoding.UTF8.GetString(cuerpo));
-                    if (estado >= 200 && estado < 300) Terminar(estado, Result.Success, null);
-                    else if (estado >= 300 && estado < 400 && redirectLimit <= 0)
-                        Terminar(estado, Result.ProtocolError, "Redirect limit exceeded");
-                    else Terminar(estado, Result.ProtocolError, "HTTP/1.1 " + estado + " " + respuesta.ReasonPhrase);
+                    Terminar(estado, estado >= 200 && estado < 300 ? Result.Success : Result.ProtocolError);
                 }
-            }
-            catch (OperationCanceledException)
-            {
-                Terminar(estado, Result.ConnectionError, "Request timeout");
-            }
-            catch (HttpRequestException fallida) when (fallida.HttpRequestError == HttpRequestError.NameResolutionError)
-            {
-                Terminar(estado, Result.ConnectionError, "Cannot resolve destination host");
             }
             catch (Exception)
             {
-                Terminar(estado, Result.ConnectionError, "Cannot connect to destination host");
+                Terminar(estado, Result.ConnectionError);
             }
             finally
             {
@@ -123,14 +109,13 @@ namespace UnityEngine.Networking
 
         // The outcome is written before hecho, under the lock, so the frame loop sees it whole.
         // Returns false when the request had already ended (an abort wins over a late reply).
-        private bool Terminar(long estado, Result fin, string motivo)
+        private bool Terminar(long estado, Result fin)
         {
             lock (cerrojo)
             {
                 if (operacion == null || resultado != Result.InProgress) return false;
                 codigo = estado;
                 resultado = fin;
-                fallo = motivo;
                 operacion.hecho = true;
                 return true;
             }
@@ -138,7 +123,7 @@ namespace UnityEngine.Networking
 
         public void Abort()
         {
-            if (!Terminar(0, Result.ConnectionError, "Request aborted")) return;
+            if (!Terminar(0, Result.ConnectionError)) return;
             try { cancelacion.Cancel(); }
             catch (ObjectDisposedException) { }
         }

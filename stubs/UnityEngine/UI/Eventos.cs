@@ -10,16 +10,13 @@ namespace UnityEngine.Events
     public abstract class UnityEventBase
     {
         internal readonly List<Delegate> oyentes = new List<Delegate>();
-
-        public void RemoveAllListeners() => oyentes.Clear();
     }
 
     public class UnityEvent : UnityEventBase
     {
         public void AddListener(UnityAction call) => oyentes.Add(call);
-        public void RemoveListener(UnityAction call) => oyentes.Remove(call);
 
-        // A copy is walked, so a listener may add or remove listeners.
+        // A copy is walked, so a listener may add listeners.
         public void Invoke()
         {
             foreach (Delegate oyente in oyentes.ToArray()) ((UnityAction)oyente)();
@@ -29,7 +26,6 @@ namespace UnityEngine.Events
     public class UnityEvent<T0> : UnityEventBase
     {
         public void AddListener(UnityAction<T0> call) => oyentes.Add(call);
-        public void RemoveListener(UnityAction<T0> call) => oyentes.Remove(call);
 
         public void Invoke(T0 arg0)
         {

@@ -8,16 +8,12 @@ namespace UnityEngine
     public struct UIVertex
     {
         public Vector3 position;
-        public Vector3 normal;
-        public Vector4 tangent;
         public Color32 color;
         public Vector4 uv0;
 
         public static UIVertex simpleVert = new UIVertex
         {
             position = new Vector3(0f, 0f, 0f),
-            normal = new Vector3(0f, 0f, -1f),
-            tangent = new Vector4(1f, 0f, 0f, -1f),
             color = new Color32(255, 255, 255, 255),
             uv0 = new Vector4(0f, 0f, 0f, 0f),
         };
@@ -47,18 +43,7 @@ namespace UnityEngine.UI
 
         public void AddTriangle(int idx0, int idx1, int idx2) { indices.Add(idx0); indices.Add(idx1); indices.Add(idx2); }
 
-        // Four corners in order; two triangles 0-1-2 and 2-3-0.
-        public void AddUIVertexQuad(UIVertex[] verts)
-        {
-            int inicio = vertices.Count;
-            for (int i = 0; i < 4; i++) vertices.Add(verts[i]);
-            AddTriangle(inicio, inicio + 1, inicio + 2);
-            AddTriangle(inicio + 2, inicio + 3, inicio);
-        }
-
         public void PopulateUIVertex(ref UIVertex vertex, int i) => vertex = vertices[i];
-
-        public void SetUIVertex(UIVertex vertex, int i) => vertices[i] = vertex;
 
         // One vertex per index: three per triangle.
         public void GetUIVertexStream(List<UIVertex> stream)
