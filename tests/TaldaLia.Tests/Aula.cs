@@ -64,7 +64,7 @@ namespace TaldaLia.Tests
     /// </summary>
     internal sealed class Aula : IDisposable
     {
-        private readonly string preferencias = Path.Combine(Path.GetTempPath(), "taldalia-" + Guid.NewGuid().ToString("N") + ".json");
+        internal readonly string Preferencias = Path.Combine(Path.GetTempPath(), "taldalia-" + Guid.NewGuid().ToString("N") + ".json");
         private readonly List<Telefono> telefonos = new List<Telefono>();
         private readonly List<OtroJugador> otros = new List<OtroJugador>();
         internal readonly Jugador.Jugador Jugador;
@@ -73,7 +73,7 @@ namespace TaldaLia.Tests
 
         internal Aula(bool servidor = true, RuntimePlatform plataforma = RuntimePlatform.LinuxPlayer)
         {
-            PlayerPrefs.Archivo = preferencias;
+            PlayerPrefs.Archivo = Preferencias;
             if (servidor)
             {
                 Servidor = new ServidorAula();
@@ -111,7 +111,7 @@ namespace TaldaLia.Tests
             foreach (var otro in otros) otro.Dispose();
             Reproductor.Reiniciar();
             Servidor?.Dispose();
-            File.Delete(preferencias);
+            File.Delete(Preferencias);
         }
     }
 }

@@ -13,6 +13,8 @@ namespace TaldaLia.Tests
             aula.Conectar("Ana");
             Assert.Contains("Clase de 3.º B Programación", aula.Ver());
             Assert.Contains("Ana", aula.Servidor.Comando("alumnos"));
+            aula.Servidor.Comando("bloquear Ana");
+            aula.Esperar("El profesor pausó tu acceso al aula.");
             aula.Tocar("Salir de la clase");
             Assert.Contains("Pega la invitación que compartió el profesor.", aula.Ver());
         }
@@ -76,10 +78,14 @@ namespace TaldaLia.Tests
             aula.Conectar();
             aula.Tocar("Tutor");
             aula.Tocar("Python");
-            aula.Hacer("escribir Ej. ¿Qué es una función y cuándo conviene usarla? = ¿Qué es una lista?");
+            const string campo = "escribir Ej. ¿Qué es una función y cuándo conviene usarla? = ";
+            aula.Hacer(campo + "¿Qué es una lista?");
             aula.Tocar("Preguntar");
-            var respuesta = aula.Esperar("Respuesta\n¿Qué es una lista?");
-            Assert.Contains("lista", respuesta.Substring(respuesta.IndexOf("Respuesta\n")));
+            aula.Esperar("Respuesta\n¿Qué es una lista?\nTu pregunta trata de «lista» en Python.");
+            aula.Hacer(campo + "¿Qué es una variable?");
+            aula.Tocar("Preguntar");
+            aula.Esperar("Respuesta\n¿Qué es una variable?\nTu pregunta trata de «variable» en Python.");
+            aula.Esperar("Consultas del aula\n¿Qué es una lista?\nTu pregunta trata de «lista» en Python.");
         }
 
         [Fact]

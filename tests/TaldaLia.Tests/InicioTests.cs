@@ -1,3 +1,5 @@
+using UnityEngine;
+using UnityEngine.UI;
 using Xunit;
 
 namespace TaldaLia.Tests
@@ -64,6 +66,47 @@ namespace TaldaLia.Tests
             Assert.Contains(texto, aula.Ver());
             aula.Hacer("tocar Inicio");
             Assert.DoesNotContain(texto, aula.Ver());
+        }
+
+        private static Image Gotita()
+        {
+            foreach (var objeto in Reproductor.Recorrer())
+                if (objeto.name == "Cuerpo de la gotita") return objeto.GetComponent<Image>();
+            return null;
+        }
+
+        [Fact]
+        public void LaGotitaSaludaAlTocarlaYSeMimaAlAcariciarlaSiHayAnimaciones()
+        {
+            using var aula = new Aula();
+            aula.Conectar();
+            Image cuerpo = Gotita();
+            Sprite Cara(GestoGotita gesto) => RostroGotita.De(cuerpo.sprite).Figura(gesto);
+            aula.Hacer("arrastrar Cuerpo de la gotita 0.5 0.6 0.5 0.6 0.1");
+            Assert.Same(Cara(GestoGotita.Alegre), cuerpo.overrideSprite);
+            aula.Hacer("arrastrar Cuerpo de la gotita 0.25 0.6 0.75 0.6 0.3");
+            Assert.Same(Cara(GestoGotita.Acariciada), cuerpo.overrideSprite);
+            aula.Servidor.Comando("politica animaciones off");
+            // The client polls the class every 2 s.
+            aula.Hacer("esperar 2.5");
+            aula.Hacer("arrastrar Cuerpo de la gotita 0.5 0.6 0.5 0.6 0.1");
+            Assert.Same(Cara(GestoGotita.Normal), cuerpo.overrideSprite);
+        }
+
+        [Fact]
+        public void ElColorElegidoSeVeAlVolverAAbrirLaAppSinConexion()
+        {
+            using var aula = new Aula();
+            aula.Conectar();
+            aula.Tocar("Tienda");
+            aula.Tocar("Básicos");
+            aula.Tocar("Usar");
+            aula.Esperar("Cielo\nIncluido\n[Probar]\n[En uso] (off)");
+            Color elegido = Gotita().color;
+            Assert.NotEqual(Color.white, elegido);
+            // A new start of the app on the same saved data, as a process of its own, not connected.
+            using var otra = new OtroJugador(aula.Preferencias);
+            Assert.Equal(elegido, otra.Tinte("Cuerpo de la gotita"));
         }
     }
 }

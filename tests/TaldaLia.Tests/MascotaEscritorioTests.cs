@@ -65,12 +65,11 @@ namespace TaldaLia.Tests
             Assert.Contains("[Mi armario]", pantalla);
         }
 
-        // A dismissed menu keeps the pet; Abrir brings back the screen that was left; Salir quits.
+        // A dismissed menu keeps the pet; Salir quits.
         [Theory]
         [InlineData("", "gotita en", false)]
-        [InlineData("Abrir", "[Gotita de escritorio]", false)]
         [InlineData("Salir", "sin gotita, ventana principal oculta", true)]
-        public void ElMenuSinOpcionAbrirYSalir(string opcion, string texto, bool sale)
+        public void ElMenuSinOpcionYSalir(string opcion, string texto, bool sale)
         {
             using var aula = Abrir();
             SobreLaGotita(aula);

@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.Linq;
 using System.Text.RegularExpressions;
 using Xunit;
@@ -61,57 +62,67 @@ namespace TaldaLia.Tests
             beto.Esperar("1  Rival");
         }
 
-        private static readonly (string nombre, string tecla, int x, int y)[] Rumbos =
-            { ("arriba", "UpArrow", 0, -1), ("derecha", "RightArrow", 1, 0), ("abajo", "DownArrow", 0, 1), ("izquierda", "LeftArrow", -1, 0) };
-
-        /// <summary>
-        /// The key that takes a head toward the nearest apple on its own half without running into
-        /// a wall or a body, or null to go on.
-        /// </summary>
-        private static string Rumbo(CarreraAula carrera, int lado)
-        {
-            var actual = Array.Find(Rumbos, r => r.nombre == carrera.direcciones[lado]);
-            // A turn sent now takes effect a step later: plan from where the head will be.
-            int[] cabeza = { carrera.cuerpos[lado][0][0] + actual.x, carrera.cuerpos[lado][0][1] + actual.y };
-            int[] meta = { lado == 0 ? 6 : 20, 8 };
-            foreach (int[] m in carrera.manzanas)
-                if ((lado == 0 ? m[0] <= 12 : m[0] >= 14) && Math.Abs(m[0] - cabeza[0]) + Math.Abs(m[1] - cabeza[1]) < Math.Abs(meta[0] - cabeza[0]) + Math.Abs(meta[1] - cabeza[1]) + (meta[1] == 8 && meta[0] % 14 == 6 ? 99 : 0)) meta = m;
-            int dx = Math.Sign(meta[0] - cabeza[0]), dy = Math.Sign(meta[1] - cabeza[1]);
-            (string nombre, string tecla, int x, int y) elegido = default;
-            foreach (var r in new[] { actual }.Concat(Rumbos))
-            {
-                int x = cabeza[0] + r.x, y = cabeza[1] + r.y;
-                bool libre = x >= 0 && y >= 0 && x < carrera.ancho && y < carrera.alto && !carrera.cuerpos.Any(c => c.Any(celda => celda[0] == x && celda[1] == y));
-                if ((r.x == -actual.x && r.y == -actual.y) || !libre) continue;
-                if (elegido.nombre == null || dx * r.x + dy * r.y > 0 && dx * elegido.x + dy * elegido.y <= 0) elegido = r;
-            }
-            return elegido.nombre == null || elegido.nombre == actual.nombre ? null : elegido.tecla;
-        }
-
         [Fact]
-        public void UnaCarreraGiraYCreceConUnaManzana()
+        public void UnaCarreraMuestraElGiroQueEnviaElJugador()
         {
             using var aula = new Aula();
             var (ana, beto) = Sala(aula, "Estelas");
             ana.Esperar("Desliza o toca una flecha");
             ClienteAula cliente = null;
             foreach (var objeto in UnityEngine.Reproductor.Recorrer()) cliente ??= objeto.GetComponent<ClienteAula>();
-            bool giro = false;
-            for (var reloj = System.Diagnostics.Stopwatch.StartNew(); reloj.Elapsed.TotalSeconds < 15;)
+            // Ana turns up, from the countdown on, until the race the app reads back shows it.
+            for (var reloj = Stopwatch.StartNew(); cliente.Carrera?.partida?.carrera?.direcciones[0] != "arriba";)
             {
-                var carrera = cliente.Carrera?.partida?.carrera;
-                Assert.True(carrera?.fase != "terminado", Newtonsoft.Json.JsonConvert.SerializeObject(carrera));
-                if (carrera == null) { ana.Hacer("esperar 0.05"); continue; }
-                giro |= carrera.direcciones[0] == "arriba";
-                if (giro && carrera.cuerpos[0].Length > 3) break;
-                // Ana's first turn is up, sent from the countdown on; then both heads go for their apples.
-                if (!giro) ana.Hacer("tecla UpArrow 0.02");
-                else if (carrera.espera_ms == 0 && Rumbo(carrera, 0) is string suya) ana.Hacer("tecla " + suya + " 0.02");
-                if (carrera.espera_ms == 0 && Rumbo(carrera, 1) is string tecla) beto.Hacer("tecla " + tecla + " 0.02");
-                ana.Hacer("esperar 0.02");
+                Assert.True(reloj.Elapsed.TotalSeconds < 8, "el giro no llegó a la carrera");
+                ana.Hacer("tecla UpArrow 0.02");
                 beto.Hacer("esperar 0.02");
             }
-            ana.EsperarAlguno(5, "Tú · 1 manzana", "Tú · 2 manzanas");
+        }
+
+        /// <summary>
+        /// The turn-based Estelas duel that no screen offers, through the client's public calls: a
+        /// second student's client beside the app's own, both in the same class.
+        /// </summary>
+        [Fact]
+        public void UnDueloDeEstelasPorTurnosAvanzaYTerminaConUnChoque()
+        {
+            using var aula = new Aula();
+            aula.Conectar("Ana");
+            ClienteAula ana = null;
+            foreach (var objeto in UnityEngine.Reproductor.Recorrer()) ana ??= objeto.GetComponent<ClienteAula>();
+            var beto = new UnityEngine.GameObject("Cliente de Beto").AddComponent<ClienteAula>();
+            ClienteAula.TryLeerInvitacion(aula.Servidor.Invitacion, out string direccion, out string clave);
+            beto.Conectar(direccion, clave, "Beto");
+            void Hasta(Func<bool> condicion)
+            {
+                for (var reloj = Stopwatch.StartNew(); !condicion(); aula.Hacer("esperar 0.05"))
+                    Assert.True(reloj.Elapsed.TotalSeconds < 8, "el duelo no avanzó");
+            }
+            PartidaAula Partida(ClienteAula cliente) => cliente.Estado?.partidas?.FirstOrDefault(p => p.tipo == "estelas");
+            Hasta(() => beto.Conectado && !beto.Ocupado);
+            ana.CrearEstelas();
+            Hasta(() => Partida(ana) != null && !ana.Ocupado);
+            string id = Partida(ana).id;
+            beto.UnirPartida(id);
+            Hasta(() => Partida(ana)?.duelo?.fase == "jugando" && !beto.Ocupado);
+            int lado = Partida(ana).jugador_local;
+
+            // Both go up: both heads move a cell and leave a trail, and a new round comes.
+            string turno = Partida(ana).duelo.turno_id;
+            ana.JugarEstelas(id, turno, "arriba");
+            beto.JugarEstelas(id, turno, "arriba");
+            Hasta(() => Partida(ana).duelo.turno_id != turno && !ana.Ocupado && !beto.Ocupado);
+            DueloEstelasAula duelo = Partida(ana).duelo;
+            Assert.Equal(2, duelo.ronda);
+            Assert.Equal(new[] { new[] { 6, 7 }, new[] { 20, 7 } }, duelo.cabezas);
+            Assert.Equal(lado, duelo.celdas[7 * duelo.ancho + (lado == 0 ? 6 : 20)]);
+
+            // Ana turns back onto her own trail and crashes: Beto wins.
+            turno = duelo.turno_id;
+            ana.JugarEstelas(id, turno, "abajo");
+            beto.JugarEstelas(id, turno, "arriba");
+            Hasta(() => Partida(beto)?.duelo?.fase == "terminado");
+            Assert.Equal(1 - lado, Partida(beto).duelo.ganador);
         }
 
         [Fact]

@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.IO;
 using System.Reflection;
 using System.Runtime.Loader;
@@ -23,14 +24,17 @@ namespace TaldaLia.Tests
         }
 
         private readonly Contexto contexto = new Contexto();
+        private readonly Assembly motor;
         private readonly object jugador;
         private readonly MethodInfo ejecutar;
-        private readonly string preferencias = Path.Combine(Path.GetTempPath(), "taldalia-" + Guid.NewGuid().ToString("N") + ".json");
+        private readonly string preferencias;
 
-        internal OtroJugador()
+        /// <summary>With a file of saved preferences, the app starts again on another's data.</summary>
+        internal OtroJugador(string preferencias = null)
         {
-            Assembly motor = contexto.LoadFromAssemblyName(new AssemblyName("UnityEngine"));
-            motor.GetType("UnityEngine.PlayerPrefs").GetProperty("Archivo", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, preferencias);
+            this.preferencias = preferencias ?? Path.Combine(Path.GetTempPath(), "taldalia-" + Guid.NewGuid().ToString("N") + ".json");
+            motor = contexto.LoadFromAssemblyName(new AssemblyName("UnityEngine"));
+            motor.GetType("UnityEngine.PlayerPrefs").GetProperty("Archivo", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, this.preferencias);
             Type tipo = contexto.LoadFromAssemblyName(new AssemblyName("Jugador")).GetType("Jugador.Jugador");
             object plataforma = Enum.Parse(motor.GetType("UnityEngine.RuntimePlatform"), "LinuxPlayer");
             jugador = Activator.CreateInstance(tipo, 1280, 720, plataforma);
@@ -39,6 +43,19 @@ namespace TaldaLia.Tests
         }
 
         internal string Hacer(string orden) => (string)ejecutar.Invoke(jugador, new object[] { orden });
+
+        /// <summary>The colour of the Image on the first object of that name, read by reflection: its types are this context's own.</summary>
+        internal UnityEngine.Color Tinte(string nombre)
+        {
+            Type imagen = motor.GetType("UnityEngine.UI.Image");
+            foreach (dynamic objeto in (IEnumerable)motor.GetType("UnityEngine.Reproductor").GetMethod("Recorrer", Type.EmptyTypes).Invoke(null, null))
+            {
+                if (objeto.name != nombre) continue;
+                dynamic color = ((dynamic)((object)objeto).GetType().GetMethod("GetComponent", Type.EmptyTypes).MakeGenericMethod(imagen).Invoke(objeto, null)).color;
+                return new UnityEngine.Color(color.r, color.g, color.b, color.a);
+            }
+            throw new Xunit.Sdk.XunitException($"No hay ningún objeto «{nombre}».");
+        }
 
         public void Dispose()
         {
