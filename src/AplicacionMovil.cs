@@ -90,8 +90,7 @@ namespace TaldaLia
             for (int i = 0; i < Pestanas.Length; i++)
             {
                 Ver(paneles[i], i == pestana);
-                botones[i].image.color = i == pestana ? EstiloMovil.Primario : EstiloMovil.Superficie;
-                botones[i].GetComponentInChildren<Text>().color = i == pestana ? EstiloMovil.Fondo : EstiloMovil.Blanco;
+                JuegosMovil.Marcar(botones[i], i == pestana);
             }
         }
 

@@ -87,7 +87,7 @@ namespace TaldaLia
             Marcar(elegirRed, enRed);
         }
 
-        static void Marcar(Button boton, bool seleccionado)
+        internal static void Marcar(Button boton, bool seleccionado)
         {
             boton.image.color = seleccionado ? EstiloMovil.Primario : EstiloMovil.Superficie;
             boton.GetComponentInChildren<Text>().color = seleccionado ? EstiloMovil.Fondo : EstiloMovil.Blanco;

@@ -62,14 +62,16 @@ namespace TaldaLia.Tests
             beto.Esperar("1  Rival");
         }
 
+        private static ClienteAula ClienteDeLaApp() =>
+            UnityEngine.Reproductor.Recorrer().Select(objeto => objeto.GetComponent<ClienteAula>()).First(cliente => cliente != null);
+
         [Fact]
         public void UnaCarreraMuestraElGiroQueEnviaElJugador()
         {
             using var aula = new Aula();
             var (ana, beto) = Sala(aula, "Estelas");
             ana.Esperar("Desliza o toca una flecha");
-            ClienteAula cliente = null;
-            foreach (var objeto in UnityEngine.Reproductor.Recorrer()) cliente ??= objeto.GetComponent<ClienteAula>();
+            ClienteAula cliente = ClienteDeLaApp();
             // Ana turns up, from the countdown on, until the race the app reads back shows it.
             for (var reloj = Stopwatch.StartNew(); cliente.Carrera?.partida?.carrera?.direcciones[0] != "arriba";)
             {
@@ -88,8 +90,7 @@ namespace TaldaLia.Tests
         {
             using var aula = new Aula();
             aula.Conectar("Ana");
-            ClienteAula ana = null;
-            foreach (var objeto in UnityEngine.Reproductor.Recorrer()) ana ??= objeto.GetComponent<ClienteAula>();
+            ClienteAula ana = ClienteDeLaApp();
             var beto = new UnityEngine.GameObject("Cliente de Beto").AddComponent<ClienteAula>();
             ClienteAula.TryLeerInvitacion(aula.Servidor.Invitacion, out string direccion, out string clave);
             beto.Conectar(direccion, clave, "Beto");

@@ -51,7 +51,7 @@ namespace TaldaLia.Tests
             foreach (dynamic objeto in (IEnumerable)motor.GetType("UnityEngine.Reproductor").GetMethod("Recorrer", Type.EmptyTypes).Invoke(null, null))
             {
                 if (objeto.name != nombre) continue;
-                dynamic color = ((dynamic)((object)objeto).GetType().GetMethod("GetComponent", Type.EmptyTypes).MakeGenericMethod(imagen).Invoke(objeto, null)).color;
+                dynamic color = objeto.GetType().GetMethod("GetComponent", Type.EmptyTypes).MakeGenericMethod(imagen).Invoke(objeto, null).color;
                 return new UnityEngine.Color(color.r, color.g, color.b, color.a);
             }
             throw new Xunit.Sdk.XunitException($"No hay ningún objeto «{nombre}».");
