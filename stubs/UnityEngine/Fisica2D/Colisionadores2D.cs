@@ -14,9 +14,8 @@ namespace UnityEngine
 
     public struct ColliderDistance2D
     {
-        internal bool valida;
         internal float distancia;
-        public bool isOverlapped => valida && distancia < 0f;
+        public bool isOverlapped => distancia < 0f;
     }
 
     public struct RaycastHit2D
@@ -58,7 +57,7 @@ namespace UnityEngine
             Colocar();
             collider.Colocar();
             Geometria2D.Separar(this, collider, out _, out _, out float s);
-            return new ColliderDistance2D { valida = true, distancia = s };
+            return new ColliderDistance2D { distancia = s };
         }
 
         internal Rigidbody2D CuerpoActual => cuerpo != null && cuerpo.gameObject == gameObject ? cuerpo : GetComponentInParent<Rigidbody2D>();

@@ -1,7 +1,8 @@
 // Stand-in for Unity's 2D physics worlds: Physics2D, PhysicsScene2D (a scene's own world, stepped only
 // by Simulate) and the plain solver behind them. Bodies move by velocity, forces, gravity and damping;
 // circles and boxes collide with bounciness and friction (one contact point per pair, no torque on
-// boxes, no stacking solver); fast bodies are substepped so they do not tunnel; bodies at rest sleep.
+// boxes); the solver warm-starts resting contacts and corrects overlaps Baumgarte-style; fast bodies
+// are substepped so they do not tunnel; touching groups of bodies at rest sleep together.
 using System;
 using System.Collections.Generic;
 using UnityEngine.SceneManagement;
@@ -232,7 +233,7 @@ namespace UnityEngine
                 if (c.kn <= 0f || !fuerzas.TryGetValue(Clave(c.a, c.b), out Fuerza f) || Vector2.Dot(f.n, c.n) < .95f) continue;
                 c.pn = f.normal * calentar;
                 c.pt = f.tangente * calentar;
-                Aplicar(c, c.n * c.pn + new Vector2(-c.n.y, c.n.x) * c.pt);
+                Aplicar(c, c.n * c.pn + Vector2.Perpendicular(c.n) * c.pt);
             }
         }
 
@@ -245,7 +246,7 @@ namespace UnityEngine
 
         private static void Preparar(Contacto c, float h)
         {
-            Vector2 n = c.n, t = new Vector2(-n.y, n.x);
+            Vector2 n = c.n, t = Vector2.Perpendicular(n);
             float iA = InvM(c.A), iB = InvM(c.B), jA = InvI(c.A), jB = InvI(c.B);
             c.iA = iA; c.iB = iB; c.jA = jA * Mathf.Rad2Deg; c.jB = jB * Mathf.Rad2Deg;
             float cnA = Cruz(c.rA, n), cnB = Cruz(c.rB, n), ctA = Cruz(c.rA, t), ctB = Cruz(c.rB, t);
@@ -267,7 +268,7 @@ namespace UnityEngine
                 foreach (Contacto c in contactos)
                 {
                     if (c.kn <= 0f) continue;
-                    Vector2 t = new Vector2(-c.n.y, c.n.x);
+                    Vector2 t = Vector2.Perpendicular(c.n);
                     float vt = Vector2.Dot(Vel(c.B, c.rB) - Vel(c.A, c.rA), t);
                     float limite = c.mu * c.pn, pt = Mathf.Clamp(c.pt - vt / c.kt, -limite, limite);
                     Aplicar(c, t * (pt - c.pt));

@@ -4,11 +4,9 @@ namespace UnityEngine
     public static class Physics
     {
         public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
-    }
 
-    internal static partial class Ganchos
-    {
-        static partial void PasoFisica3D(float paso)
+        // Called by the player after FixedUpdate.
+        internal static void Paso(float paso)
         {
             foreach (Rigidbody cuerpo in Rigidbody.cuerpos.ToArray()) cuerpo.Paso(paso);
         }

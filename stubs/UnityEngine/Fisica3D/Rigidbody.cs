@@ -7,9 +7,7 @@ namespace UnityEngine
     public sealed class Rigidbody : Component
     {
         internal static readonly List<Rigidbody> cuerpos = new List<Rigidbody>();
-        // Unity's default mass; the scripts never change it.
-        private const float Masa = 1f;
-        private Vector3 aceleracion, cambioVelocidad;
+        private Vector3 aceleracion;
 
         public Rigidbody() { cuerpos.Add(this); }
 
@@ -28,26 +26,20 @@ namespace UnityEngine
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
 
         // Accumulated until the next physics step, as in Unity; ignored on a kinematic body.
-        public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force)
+        // Acceleration is the only mode the scripts use.
+        public void AddForce(Vector3 force, ForceMode mode)
         {
-            if (isKinematic) return;
-            switch (mode)
-            {
-                case ForceMode.Force: aceleracion += force / Masa; break;
-                case ForceMode.Acceleration: aceleracion += force; break;
-                case ForceMode.Impulse: cambioVelocidad += force / Masa; break;
-                case ForceMode.VelocityChange: cambioVelocidad += force; break;
-            }
+            if (!isKinematic) aceleracion += force;
         }
 
         // One step of semi-implicit Euler: velocity first, then damping, then the pose.
         internal void Paso(float dt)
         {
-            Vector3 a = aceleracion, dv = cambioVelocidad;
-            aceleracion = cambioVelocidad = Vector3.zero;
-            if (destruido || isKinematic || !gameObject.activeInHierarchy) return;
+            Vector3 a = aceleracion;
+            aceleracion = Vector3.zero;
+            if (isKinematic || !gameObject.activeInHierarchy) return;
             if (useGravity) a += Physics.gravity;
-            linearVelocity += a * dt + dv;
+            linearVelocity += a * dt;
             angularVelocity *= Math.Max(0f, 1f - angularDamping * dt);
             position += linearVelocity * dt;
             float angulo = angularVelocity.magnitude * dt;
@@ -55,20 +47,14 @@ namespace UnityEngine
             {
                 Vector3 eje = angularVelocity.normalized * (float)Math.Sin(angulo / 2f);
                 Quaternion giro = new Quaternion(eje.x, eje.y, eje.z, (float)Math.Cos(angulo / 2f));
-                rotation = Normalizar(giro * rotation);
+                rotation = Quaternion.Normalized(giro * rotation);
             }
-        }
-
-        private static Quaternion Normalizar(Quaternion q)
-        {
-            float n = (float)Math.Sqrt(q.x * q.x + q.y * q.y + q.z * q.z + q.w * q.w);
-            return new Quaternion(q.x / n, q.y / n, q.z / n, q.w / n);
         }
 
         internal override void AlDestruir() => cuerpos.Remove(this);
     }
 
-    public enum ForceMode { Force = 0, Impulse = 1, VelocityChange = 2, Acceleration = 5 }
+    public enum ForceMode { Acceleration = 5 }
 
     public enum RigidbodyInterpolation { None = 0, Interpolate = 1 }
 

@@ -154,7 +154,7 @@ namespace UnityEngine
             return Normalized(q);
         }
 
-        static Quaternion Normalized(Quaternion q)
+        internal static Quaternion Normalized(Quaternion q)
         {
             float n = (float)Math.Sqrt(q.x * q.x + q.y * q.y + q.z * q.z + q.w * q.w);
             if (n < 1e-12f) return identity;

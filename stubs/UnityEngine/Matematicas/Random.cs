@@ -13,7 +13,6 @@ namespace UnityEngine
             s1 = 1812433253u * (s0 ^ (s0 >> 30)) + 1u;
             s2 = 1812433253u * (s1 ^ (s1 >> 30)) + 2u;
             s3 = 1812433253u * (s2 ^ (s2 >> 30)) + 3u;
-            if ((s0 | s1 | s2 | s3) == 0u) s3 = 1u;
         }
 
         static uint Next()

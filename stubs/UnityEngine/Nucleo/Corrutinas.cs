@@ -87,7 +87,6 @@ namespace UnityEngine
                 if (c.reanudarLuego) { c.reanudarLuego = false; Avanzar(c); continue; }
                 object espera = c.espera;
                 if (espera is AsyncOperation operacion && !operacion.isDone) continue;
-                if (espera is Coroutine otra && !otra.terminada) continue;
                 c.espera = null;
                 Avanzar(c);
             }

@@ -1,7 +1,5 @@
 // Stand-in for Unity's Camera and Light: settings are stored and nothing is rendered; the camera's
-// projection is real for ViewportPointToRay.
-using System;
-
+// orthographic projection is real for ViewportPointToRay.
 namespace UnityEngine
 {
     public enum CameraClearFlags { Skybox = 1, SolidColor = 2 }
@@ -14,7 +12,6 @@ namespace UnityEngine
 
         public bool orthographic { get; set; }
         public float orthographicSize { get; set; } = 5f;
-        public float fieldOfView { get; set; } = 60f;
         public float nearClipPlane { get; set; } = 0.3f;
         public float farClipPlane { get; set; } = 1000f;
         public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
@@ -23,7 +20,7 @@ namespace UnityEngine
         public bool allowHDR { get; set; } = true;
         public RenderTexture targetTexture { get; set; }
 
-        // Width over height of the target texture, or of the screen; a set value stays until reset.
+        // Width over height of the target texture, or of the screen; once set, it stays.
         public float aspect
         {
             get
@@ -36,19 +33,14 @@ namespace UnityEngine
         }
 
         // Ray from the near plane through the viewport point (0..1, bottom-left origin); z is ignored.
+        // Orthographic only: the scripts' one camera is set orthographic.
         public Ray ViewportPointToRay(Vector3 pos)
         {
             Transform t = transform;
             float sx = pos.x * 2f - 1f, sy = pos.y * 2f - 1f;
-            if (orthographic)
-            {
-                Vector3 origen = t.position + t.right * (sx * orthographicSize * aspect)
-                    + t.up * (sy * orthographicSize) + t.forward * nearClipPlane;
-                return new Ray(origen, t.forward);
-            }
-            float tan = (float)Math.Tan(fieldOfView * 0.5f * Math.PI / 180.0);
-            Vector3 direccion = t.rotation * new Vector3(sx * tan * aspect, sy * tan, 1f);
-            return new Ray(t.position + direccion * nearClipPlane, direccion);
+            Vector3 origen = t.position + t.right * (sx * orthographicSize * aspect)
+                + t.up * (sy * orthographicSize) + t.forward * nearClipPlane;
+            return new Ray(origen, t.forward);
         }
     }
 

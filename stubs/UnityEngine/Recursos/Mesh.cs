@@ -12,10 +12,9 @@ namespace UnityEngine
     public sealed class Mesh : Object
     {
         private readonly List<Vector3> vertices = new List<Vector3>();
-        private readonly List<int> triangles = new List<int>();
 
         public Bounds bounds { get; private set; }
-        // Readable until UploadMeshData(true) drops the CPU copy.
+        // Readable until UploadMeshData(true) clears this flag; CombineMeshes then skips the mesh.
         public bool isReadable { get; private set; } = true;
         public int subMeshCount => 1;
 
@@ -25,13 +24,8 @@ namespace UnityEngine
             vertices.AddRange(inVertices);
         }
 
-        // Sets the single submesh's triangles and, as in Unity, recalculates the bounds.
-        public void SetTriangles(List<int> triangles, int submesh)
-        {
-            this.triangles.Clear();
-            this.triangles.AddRange(triangles);
-            RecalculateBounds();
-        }
+        // Nothing reads triangles back; as in Unity, setting them recalculates the bounds.
+        public void SetTriangles(List<int> triangles, int submesh) => RecalculateBounds();
 
         public void RecalculateNormals() { }
 
@@ -51,14 +45,11 @@ namespace UnityEngine
         public void CombineMeshes(CombineInstance[] combine, bool mergeSubMeshes, bool useMatrices)
         {
             vertices.Clear();
-            triangles.Clear();
             foreach (CombineInstance parte in combine)
             {
                 if (parte.mesh == null || !parte.mesh.isReadable) continue;
-                int inicio = vertices.Count;
                 foreach (Vector3 v in parte.mesh.vertices)
                     vertices.Add(useMatrices ? parte.transform.MultiplyPoint3x4(v) : v);
-                foreach (int t in parte.mesh.triangles) triangles.Add(inicio + t);
             }
             RecalculateBounds();
         }
@@ -68,11 +59,7 @@ namespace UnityEngine
             if (markNoLongerReadable) isReadable = false;
         }
 
-        internal override void AlDestruir()
-        {
-            vertices.Clear();
-            triangles.Clear();
-        }
+        internal override void AlDestruir() => vertices.Clear();
     }
 
     public struct CombineInstance

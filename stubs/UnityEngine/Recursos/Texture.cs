@@ -63,7 +63,7 @@ namespace UnityEngine
 
     public sealed class Texture2D : Texture
     {
-        // The script-visible copy; null once Apply(..., true) made the texture unreadable.
+        // The script-visible copy; null for an imported texture and once Apply(..., true) made it unreadable.
         private Color32[] cpu;
 
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : base(width, height)

@@ -13,7 +13,7 @@ namespace UnityEngine
         object LeerEstatico(string campo);
     }
 
-    /// <summary>The one place where a Java class is resolved: Java class name to handler (empty for now).</summary>
+    /// <summary>The one place where a Java class is resolved: Java class name to handler.</summary>
     internal static class PuenteJava
     {
         internal static readonly Dictionary<string, IClaseJava> Clases = new Dictionary<string, IClaseJava>();

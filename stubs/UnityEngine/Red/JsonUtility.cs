@@ -172,7 +172,6 @@ namespace UnityEngine
             catch (Exception fallo) when (fallo is JsonException || fallo is FormatException ||
                 fallo is InvalidCastException || fallo is OverflowException || fallo is ArgumentException)
             {
-                valor = actual;
                 return false;
             }
         }

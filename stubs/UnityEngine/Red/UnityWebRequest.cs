@@ -67,13 +67,8 @@ namespace UnityEngine.Networking
                 mensaje.Content.Headers.TryAddWithoutValidation("Content-Type",
                     uploadHandler.contentType ?? "application/octet-stream");
             }
-            foreach (var cabecera in cabeceras)
-            {
-                if (mensaje.Headers.TryAddWithoutValidation(cabecera.Key, cabecera.Value) || mensaje.Content == null)
-                    continue;
-                mensaje.Content.Headers.Remove(cabecera.Key);
-                mensaje.Content.Headers.TryAddWithoutValidation(cabecera.Key, cabecera.Value);
-            }
+            // The scripts set request headers only (Authorization, X-Gota-*), never content headers.
+            foreach (var cabecera in cabeceras) mensaje.Headers.TryAddWithoutValidation(cabecera.Key, cabecera.Value);
             operacion = new UnityWebRequestAsyncOperation();
             cancelacion = timeout > 0 ? new CancellationTokenSource(TimeSpan.FromSeconds(timeout))
                 : new CancellationTokenSource();

@@ -71,8 +71,7 @@ namespace UnityEngine.UI
             Rect r = rectTransform.rect;
             if (r.width >= 0f && r.height >= 0f) OnPopulateMesh(Malla);
             foreach (Component c in gameObject.componentes.ToArray())
-                if (c is IMeshModifier modificador && !c.destruido && (!(c is Behaviour b) || b.isActiveAndEnabled))
-                    modificador.ModifyMesh(Malla);
+                if (Puntero.Recibe<IMeshModifier>(c)) ((IMeshModifier)c).ModifyMesh(Malla);
         }
     }
 

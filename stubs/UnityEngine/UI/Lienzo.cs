@@ -112,11 +112,6 @@ namespace UnityEngine
             }
         }
     }
-
-    internal static partial class Ganchos
-    {
-        static partial void PasoLienzo() => Lienzos.Pasar();
-    }
 }
 
 namespace UnityEngine.UI

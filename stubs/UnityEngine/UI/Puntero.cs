@@ -184,7 +184,9 @@ namespace UnityEngine.EventSystems
             return true;
         }
 
-        private static bool Recibe<T>(Component c) => c is T && !c.destruido && (!(c is Behaviour b) || b.isActiveAndEnabled);
+        // A live component of type T that is active and enabled if it is a Behaviour (Graphic's
+        // mesh pass uses it too).
+        internal static bool Recibe<T>(Component c) => c is T && !c.destruido && (!(c is Behaviour b) || b.isActiveAndEnabled);
 
         // The nearest object, itself or above, with an active component of type T.
         private static GameObject Manejador<T>(GameObject objeto)
@@ -214,7 +216,6 @@ namespace UnityEngine.EventSystems
             foreach (GameObject antes in e.encima)
                 if (!ahora.Contains(antes)) Enviar<IPointerExitHandler>(antes, e.datos, (h, x) => h.OnPointerExit(x));
             e.encima = ahora;
-            e.datos.pointerEnter = tocado;
         }
     }
 }

@@ -32,12 +32,8 @@ namespace UnityEngine.UI
 
         public void Clear() { vertices.Clear(); indices.Clear(); }
 
-        public void AddVert(Vector3 position, Color32 color, Vector4 uv0)
-        {
-            UIVertex v = UIVertex.simpleVert;
-            v.position = position; v.color = color; v.uv0 = uv0;
-            vertices.Add(v);
-        }
+        public void AddVert(Vector3 position, Color32 color, Vector4 uv0) =>
+            vertices.Add(new UIVertex { position = position, color = color, uv0 = uv0 });
 
         public void AddVert(UIVertex v) => vertices.Add(v);
 
