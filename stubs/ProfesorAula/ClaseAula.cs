@@ -6,6 +6,7 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 using Newtonsoft.Json.Linq;
+using TaldaLia;
 
 namespace ProfesorAula
 {
@@ -376,7 +377,7 @@ namespace ProfesorAula
                 extra["puntos_ganados"] = reto.puntos;
                 extra["experiencia_ganada"] = reto.experiencia;
                 Avisar(alumno.Rotulo + " resolvió el reto " + reto.id + ".");
-                return "¡Correcto! Ganaste " + Monedas(reto.monedas) + " y " + reto.experiencia + " de experiencia." +
+                return "¡Correcto! Ganaste " + EstiloMovil.Monedas(reto.monedas) + " y " + reto.experiencia + " de experiencia." +
                     (alumno.Nivel > nivelAntes ? " Subiste al nivel " + alumno.Nivel + "." : "");
             }
             progreso.IntentosUsados++;
@@ -458,11 +459,11 @@ namespace ProfesorAula
             if (alumno.Nivel < articulo.nivel_minimo)
                 throw new ErrorAula(409, nombre + " se desbloquea en el nivel " + articulo.nivel_minimo + ".");
             if (alumno.Monedas < articulo.precio)
-                throw new ErrorAula(409, "Te faltan " + Monedas(articulo.precio - alumno.Monedas) + " para " + nombre + ".");
+                throw new ErrorAula(409, "Te faltan " + EstiloMovil.Monedas(articulo.precio - alumno.Monedas) + " para " + nombre + ".");
             alumno.Monedas -= articulo.precio;
             alumno.Comprados.Add(articulo.id);
             Avisar(alumno.Rotulo + " compró " + nombre + ".");
-            return "Compraste " + nombre + " por " + Monedas(articulo.precio) + ".";
+            return "Compraste " + nombre + " por " + EstiloMovil.Monedas(articulo.precio) + ".";
         }
 
         private string Equipar(AlumnoAula alumno, string tipo, string id)
@@ -505,8 +506,6 @@ namespace ProfesorAula
         }
 
         // ---------------------------------------------------------------- helpers
-
-        public static string Monedas(int n) => n == 1 ? "1 moneda" : n + " monedas";
 
         public static string Texto(JObject cuerpo, string campo)
         {

@@ -3,6 +3,7 @@ using System;
 using System.Globalization;
 using System.Linq;
 using System.Text;
+using TaldaLia;
 
 namespace ProfesorAula
 {
@@ -135,7 +136,7 @@ namespace ProfesorAula
             var texto = new StringBuilder("Alumnos:");
             foreach (AlumnoAula alumno in clase.Alumnos)
                 texto.Append("\n  ").Append(alumno.Rotulo).Append(alumno.Habilitado ? " · habilitado" : " · bloqueado")
-                    .Append(" · ").Append(ClaseAula.Monedas(alumno.Monedas)).Append(" · nivel ").Append(alumno.Nivel)
+                    .Append(" · ").Append(EstiloMovil.Monedas(alumno.Monedas)).Append(" · nivel ").Append(alumno.Nivel)
                     .Append(alumno.SelmelioVinculado ? " · Selmelio" : "")
                     .Append(" · hace ").Append((int)(DateTime.UtcNow - alumno.UltimaVez).TotalSeconds).Append(" s");
             return texto.ToString();
@@ -173,7 +174,7 @@ namespace ProfesorAula
             AlumnoAula[] alumnos = Buscar(quien);
             if (alumnos.Length == 0) return Ninguno(quien);
             foreach (AlumnoAula alumno in alumnos) alumno.Monedas = Math.Max(0, relativa ? alumno.Monedas + n : n);
-            return string.Join("\n", alumnos.Select(a => a.Rotulo + ": " + ClaseAula.Monedas(a.Monedas) + "."));
+            return string.Join("\n", alumnos.Select(a => a.Rotulo + ": " + EstiloMovil.Monedas(a.Monedas) + "."));
         }
 
         private string Nivel(string[] partes)

@@ -56,11 +56,11 @@ namespace ProfesorAula
         /// <summary>Builds the game once both players are seated.</summary>
         protected abstract void Empezar();
 
-        /// <summary>The game ended by its own rules.</summary>
-        protected void Terminar() => Estado = Terminada;
-
-        /// <summary>salir_partida: the match ends for both; the other player sees it terminada.</summary>
-        public void Abandonar() => Estado = Terminada;
+        /// <summary>
+        /// The match ends for both players: by its game's own rules, or by salir_partida (the
+        /// other player then sees it terminada).
+        /// </summary>
+        public void Terminar() => Estado = Terminada;
 
         /// <summary>
         /// Moves the clock to ahora (seconds of the server's monotonic clock). The time since the

@@ -68,9 +68,9 @@ namespace ProfesorAula
             if (fase == "vuelo") throw new ErrorAula(409, "Espera a que caiga la gota.");
             if (turno != lado) throw new ErrorAula(409, "Es el turno del rival.");
             if (turnoIdEnviado != turnoId) throw new ErrorAula(409, "Ese turno ya pasó.");
-            if (!Finito(angulo) || !Finito(potencia)) throw new ErrorAula(400, "El tiro necesita ángulo y potencia.");
+            if (!double.IsFinite(angulo) || !double.IsFinite(potencia)) throw new ErrorAula(400, "El tiro necesita ángulo y potencia.");
             var origen = Origenes[lado];
-            if (origenX.HasValue && origenY.HasValue && Finito(origenX.Value) && Finito(origenY.Value))
+            if (origenX.HasValue && origenY.HasValue && double.IsFinite(origenX.Value) && double.IsFinite(origenY.Value))
                 origen = new PuntoTiro((float)origenX.Value, (float)origenY.Value);
             origen = ReglasTiroMovil.Acotar(origen, lado, MotorBasquetMovil.Ancho, Radio, Plataformas[lado].y);
             var velocidad = ReglasTiroMovil.Velocidad(lado, (float)Math.Clamp(angulo, 15, 80), (float)Math.Clamp(potencia, 20, 100));
@@ -79,8 +79,6 @@ namespace ProfesorAula
             fase = "vuelo";
             return "Lanzaste la gota.";
         }
-
-        private static bool Finito(double valor) => !double.IsNaN(valor) && !double.IsInfinity(valor);
 
         /// <summary>
         /// The whole arc at once, in small fixed steps from the exact parabola: the samples the app

@@ -95,7 +95,7 @@ namespace ProfesorAula
         /// <summary>A POSTed target, clamped to this side's half as the app clamps it.</summary>
         public void Mover(int lado, double x, double y)
         {
-            if (double.IsNaN(x) || double.IsInfinity(x) || double.IsNaN(y) || double.IsInfinity(y))
+            if (!double.IsFinite(x) || !double.IsFinite(y))
                 throw new ErrorAula(400, "El destino de la pala debe tener x e y.");
             double minimo = lado == 0 ? RadioMazo : Ancho / 2 + RadioMazo;
             double maximo = lado == 0 ? Ancho / 2 - RadioMazo : Ancho - RadioMazo;

@@ -30,9 +30,6 @@ namespace ProfesorAula
         /// <summary>Each student's latest created or joined match: EstadoAula.partida_id.</summary>
         private readonly Dictionary<AlumnoAula, Partida> actuales = new Dictionary<AlumnoAula, Partida>();
 
-        /// <summary>Seconds of a monotonic clock.</summary>
-        private readonly Func<double> Ahora = () => Cronometro.Elapsed.TotalSeconds;
-
         public PartidasAula(ClaseAula clase)
         {
             this.clase = clase;
@@ -40,12 +37,16 @@ namespace ProfesorAula
 
         public void Avanzar()
         {
-            double ahora = Ahora();
-            bool clasePermite = clase.Politica("aula_activa") && clase.Politica("juegos") && clase.Politica("multijugador") &&
-                !clase.Politica("pausa_juegos");
+            // Seconds of a monotonic clock.
+            double ahora = Cronometro.Elapsed.TotalSeconds;
+            bool clasePermite = ClaseDejaJugar();
             foreach (Partida partida in partidas)
                 partida.Avanzar(ahora, clasePermite && partida.Jugadores.All(j => j == null || j.Habilitado));
         }
+
+        /// <summary>The class policy lets matches run: class open, games and multiplayer on, games not paused.</summary>
+        private bool ClaseDejaJugar() =>
+            clase.Politica("aula_activa") && clase.Politica("juegos") && clase.Politica("multijugador") && !clase.Politica("pausa_juegos");
 
         // ---------------------------------------------------------------- state
 
@@ -128,7 +129,7 @@ namespace ProfesorAula
             Partida partida = Buscar(cuerpo);
             if (partida.Lado(alumno) < 0) throw new ErrorAula(409, "No juegas en esa partida.");
             if (partida.Estado == Partida.Terminada) return "Esa partida ya había terminado.";
-            partida.Abandonar();
+            partida.Terminar();
             Olvidar();
             clase.Avisar(alumno.Rotulo + " salió de " + partida + ".");
             return "Saliste de la partida de " + Nombre(partida.Tipo) + ".";
@@ -155,11 +156,14 @@ namespace ProfesorAula
         {
             ExigirJuegos(alumno);
             if (!(Jugable(alumno, cuerpo, out int lado) is PartidaBasquet basquet)) throw new ErrorAula(409, "Esa partida no es de básquet.");
-            double? Numero(string campo) =>
-                cuerpo[campo]?.Type == JTokenType.Integer || cuerpo[campo]?.Type == JTokenType.Float ? (double)cuerpo[campo] : (double?)null;
-            double angulo = Numero("angulo") ?? double.NaN, potencia = Numero("potencia") ?? double.NaN;
-            return basquet.Lanzar(lado, ClaseAula.Texto(cuerpo, "turno_id"), angulo, potencia, Numero("origen_x"), Numero("origen_y"));
+            double angulo = Numero(cuerpo, "angulo") ?? double.NaN, potencia = Numero(cuerpo, "potencia") ?? double.NaN;
+            return basquet.Lanzar(lado, ClaseAula.Texto(cuerpo, "turno_id"), angulo, potencia,
+                Numero(cuerpo, "origen_x"), Numero(cuerpo, "origen_y"));
         }
+
+        /// <summary>A JSON number field as a double; null when it is missing or not a number.</summary>
+        private static double? Numero(JObject cuerpo, string campo) =>
+            cuerpo[campo]?.Type == JTokenType.Integer || cuerpo[campo]?.Type == JTokenType.Float ? (double)cuerpo[campo] : (double?)null;
 
         private Partida Jugable(AlumnoAula alumno, JObject cuerpo, out int lado)
         {
@@ -194,9 +198,7 @@ namespace ProfesorAula
             {
                 int lado = mesa.Lado(alumno);
                 if (lado < 0) throw new ErrorAula(409, "No juegas en esa partida.");
-                double Numero(string campo) =>
-                    objetivo[campo]?.Type == JTokenType.Integer || objetivo[campo]?.Type == JTokenType.Float ? (double)objetivo[campo] : double.NaN;
-                if (PuedeMover(alumno, mesa)) mesa.Mover(lado, Numero("x"), Numero("y"));
+                if (PuedeMover(alumno, mesa)) mesa.Mover(lado, Numero(objetivo, "x") ?? double.NaN, Numero(objetivo, "y") ?? double.NaN);
             }
             return Vista(alumno, mesa);
         }
@@ -215,8 +217,7 @@ namespace ProfesorAula
         }
 
         private bool PuedeMover(AlumnoAula alumno, Partida partida) =>
-            partida.Estado == Partida.Activa && !partida.Pausada && alumno.Habilitado && clase.Politica("aula_activa") &&
-            clase.Politica("juegos") && clase.Politica("multijugador") && !clase.Politica("pausa_juegos");
+            partida.Estado == Partida.Activa && !partida.Pausada && alumno.Habilitado && ClaseDejaJugar();
 
         /// <summary>VistaMesaAula / VistaCarreraAula: {partida, politica, perfil}; the app reads perfil.habilitado.</summary>
         private JObject Vista(AlumnoAula alumno, Partida partida) => new JObject
@@ -234,7 +235,10 @@ namespace ProfesorAula
             return "Partidas:\n" + string.Join("\n", partidas.Select(p => "  " + p));
         }
 
-        /// <summary>Pauses or resumes the match whose id starts with codigo (8 or 16 hex digits, dashes ignored).</summary>
+        /// <summary>
+        /// Pauses or resumes the one match whose id starts with codigo: any non-empty prefix, dashes
+        /// and surrounding spaces ignored, case-insensitive. No match or several is reported instead.
+        /// </summary>
         public string Pausar(string codigo, bool pausar)
         {
             string limpio = (codigo ?? "").Replace("-", "").Trim().ToLowerInvariant();

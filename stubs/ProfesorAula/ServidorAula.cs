@@ -9,6 +9,7 @@ using System.Text;
 using System.Threading;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using TaldaLia;
 
 namespace ProfesorAula
 {
@@ -53,17 +54,13 @@ namespace ProfesorAula
         public ServidorAula(int puerto = 0, string clave = null, string rutaSemilla = null)
         {
             if (puerto < 0 || puerto > 65535) throw new ArgumentOutOfRangeException(nameof(puerto));
-            if (clave != null && !ClaveValida(clave))
+            if (clave != null && !DireccionAula.ClaveValida(clave))
                 throw new ArgumentException("La clave debe tener de 6 a 256 caracteres ASCII visibles, sin espacios.");
             puertoPedido = puerto;
             Clave = clave ?? NuevaClave();
             clase = new ClaseAula(SemillaClase.Cargar(rutaSemilla));
             comandos = new ComandosProfesor(this, clase);
         }
-
-        /// <summary>The app's own rule (DireccionAula.ClaveValida).</summary>
-        public static bool ClaveValida(string clave) =>
-            !string.IsNullOrEmpty(clave) && clave.Length >= 6 && clave.Length <= 256 && clave.All(c => c >= '!' && c <= '~');
 
         private static string NuevaClave()
         {
