@@ -13,7 +13,7 @@ namespace TaldaLia
     /// </summary>
     internal sealed class AdjuntoEntrega
     {
-        private const int LimiteTexto = 256 * 1024, LimiteDocumento = 2 * 1024 * 1024;
+        internal const int LimiteTexto = 256 * 1024, LimiteDocumento = 2 * 1024 * 1024;
 
         /// <summary>
         /// The class languages. A TXT may declare one of them; the typed name is matched ignoring
@@ -28,7 +28,7 @@ namespace TaldaLia
         /// <summary>
         /// Code extensions and the language each one implies; every value is in Lenguajes.
         /// </summary>
-        private static readonly Dictionary<string, string> Codigo = new Dictionary<string, string>
+        internal static readonly Dictionary<string, string> Codigo = new Dictionary<string, string>
         {
             { ".py", "Python" }, { ".js", "JavaScript" }, { ".ts", "TypeScript" }, { ".java", "Java" },
             { ".c", "C" }, { ".h", "C" }, { ".cpp", "C++" }, { ".cc", "C++" }, { ".hpp", "C++" },

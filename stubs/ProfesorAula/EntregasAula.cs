@@ -6,6 +6,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using Newtonsoft.Json.Linq;
+using TaldaLia;
 
 namespace ProfesorAula
 {
@@ -18,18 +19,11 @@ namespace ProfesorAula
     /// </summary>
     public sealed class EntregasAula
     {
-        private const int LimiteTexto = 256 * 1024;
-        private const int LimiteBinario = 2 * 1024 * 1024;
+        // The code extensions (with the language each implies) and the size limits are the app's
+        // own, AdjuntoEntrega.Codigo, LimiteTexto and LimiteDocumento, so the server takes exactly
+        // the files the app lets a student pick.
         private readonly ClaseAula clase;
         private readonly List<Entrega> entregas = new List<Entrega>();
-
-        /// <summary>Code extensions and the language each implies (the app sends it too).</summary>
-        private static readonly Dictionary<string, string> Codigo = new Dictionary<string, string>
-        {
-            [".py"] = "Python", [".js"] = "JavaScript", [".ts"] = "TypeScript", [".java"] = "Java", [".c"] = "C",
-            [".h"] = "C", [".cpp"] = "C++", [".cs"] = "C#", [".html"] = "HTML", [".css"] = "CSS", [".sql"] = "SQL",
-            [".sh"] = "Bash", [".rb"] = "Ruby", [".go"] = "Go", [".php"] = "PHP", [".kt"] = "Kotlin", [".swift"] = "Swift"
-        };
 
         private sealed class Entrega
         {
@@ -111,7 +105,7 @@ namespace ProfesorAula
                 nombre.Any(char.IsControl))
                 throw new ErrorAula(400, "El nombre del archivo no es válido.");
             string extension = Path.GetExtension(nombre).ToLowerInvariant();
-            string tipo = Codigo.ContainsKey(extension) ? "codigo"
+            string tipo = AdjuntoEntrega.Codigo.ContainsKey(extension) ? "codigo"
                 : extension == ".txt" || extension == ".md" ? "texto"
                 : extension == ".docx" ? "documento"
                 : extension == ".png" || extension == ".jpg" || extension == ".jpeg" ? "imagen" : null;
@@ -125,7 +119,7 @@ namespace ProfesorAula
             Array.Resize(ref contenido, leidos);
             if (contenido.Length == 0) throw new ErrorAula(400, "El archivo está vacío.");
             bool esTexto = tipo == "codigo" || tipo == "texto";
-            int limite = esTexto ? LimiteTexto : LimiteBinario;
+            int limite = esTexto ? AdjuntoEntrega.LimiteTexto : AdjuntoEntrega.LimiteDocumento;
             if (contenido.Length > limite)
                 throw new ErrorAula(413, "El archivo supera " + (esTexto ? "256 KB" : "2 MB") + ".");
             if (esTexto ? Leer(contenido) == null : !Firma(extension, contenido))
@@ -133,7 +127,7 @@ namespace ProfesorAula
             string lenguaje = ClaseAula.Texto(cuerpo, "lenguaje")?.Trim();
             if (lenguaje?.Length > 40) throw new ErrorAula(400, "El lenguaje indicado es demasiado largo.");
             bool dado = !string.IsNullOrEmpty(lenguaje);
-            if (!dado) lenguaje = Codigo.TryGetValue(extension, out string propio) ? propio : null;
+            if (!dado) lenguaje = AdjuntoEntrega.Codigo.TryGetValue(extension, out string propio) ? propio : null;
             var entrega = new Entrega
             {
                 Id = ClaseAula.Hex(16),
