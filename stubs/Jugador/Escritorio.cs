@@ -19,7 +19,7 @@ namespace Jugador
             {
                 case "cursor":
                     if (partes.Length < 2 || !LeerPunto(partes, out int x, out int y)) return "Escribe así: cursor x y [segundos]";
-                    Deslizar(x, y, Numero(partes, 2, 0f));
+                    Deslizar(x, y, Jugador.Numero(partes, 2, 0f));
                     Reproductor.Fotograma();
                     return "";
                 case "pulsar":
@@ -31,7 +31,7 @@ namespace Jugador
                     if (partes.Length >= 2)
                     {
                         if (!LeerPunto(partes, out int hastaX, out int hastaY)) return "Escribe así: soltar [x y [segundos]]";
-                        Deslizar(hastaX, hastaY, Numero(partes, 2, 0.2f));
+                        Deslizar(hastaX, hastaY, Jugador.Numero(partes, 2, 0.2f));
                     }
                     EscritorioBoton(1, 0);
                     Reproductor.Fotograma();
@@ -92,9 +92,6 @@ namespace Jugador
             return int.TryParse(partes[0], NumberStyles.Integer, CultureInfo.InvariantCulture, out x)
                 && int.TryParse(partes[1], NumberStyles.Integer, CultureInfo.InvariantCulture, out y);
         }
-
-        private static float Numero(string[] partes, int indice, float porDefecto) =>
-            partes.Length > indice && float.TryParse(partes[indice], NumberStyles.Float, CultureInfo.InvariantCulture, out float valor) ? valor : porDefecto;
 
         [StructLayout(LayoutKind.Sequential)] private struct Punto { public int x, y; }
         [StructLayout(LayoutKind.Sequential)] private struct Rectangulo { public int izquierda, arriba, derecha, abajo; }

@@ -61,6 +61,10 @@ namespace Jugador
         private static float Numero(string texto, float porDefecto) =>
             float.TryParse(texto, NumberStyles.Float, CultureInfo.InvariantCulture, out float valor) ? valor : porDefecto;
 
+        /// <summary>The command's word at that index as a number, or the default when it is missing or not one.</summary>
+        internal static float Numero(string[] partes, int indice, float porDefecto) =>
+            partes.Length > indice ? Numero(partes[indice], porDefecto) : porDefecto;
+
         // A screen hidden by a transparent CanvasGroup is not on show.
         private static bool Visible(GameObject objeto)
         {
@@ -155,7 +159,6 @@ namespace Jugador
         private static string Arrastrar(string resto)
         {
             string[] partes = resto.Split(' ', StringSplitOptions.RemoveEmptyEntries);
-            if (partes.Length < 5) return "Escribe así: arrastrar <objeto> x1 y1 x2 y2 [segundos]";
             // The numbers are read from the end, since object names may hold spaces.
             int numeros = 0;
             while (numeros < 5 && numeros < partes.Length - 1 && float.TryParse(partes[partes.Length - 1 - numeros], NumberStyles.Float, CultureInfo.InvariantCulture, out _)) numeros++;
@@ -191,7 +194,7 @@ namespace Jugador
         {
             string[] partes = resto.Split(' ', StringSplitOptions.RemoveEmptyEntries);
             if (partes.Length == 0 || !Enum.TryParse(partes[0], true, out KeyCode tecla)) return $"No conozco la tecla «{resto}».";
-            float segundos = partes.Length > 1 ? Numero(partes[1], 0.1f) : 0.1f;
+            float segundos = Numero(partes, 1, 0.1f);
             Input.Pulsar(tecla, segundos);
             Reproductor.Esperar(segundos);
             return "";

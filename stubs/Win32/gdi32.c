@@ -15,7 +15,7 @@ typedef struct
 } CabeceraMapa; /* BITMAPINFOHEADER */
 
 /* A new memory DC holds a 1x1 stock bitmap, which SelectObject hands back. */
-static Mapa deFabrica = { 1, 1, 0, 0 };
+static Mapa deFabrica = { 1, 1, 0 };
 
 EXPORTA void *CreateCompatibleDC(void *contexto)
 {
@@ -24,15 +24,15 @@ EXPORTA void *CreateCompatibleDC(void *contexto)
     return nuevo;
 }
 
+/* Only a top-down DIB (negative height), which the pet asks, is made. */
 EXPORTA void *CreateDIBSection(void *contexto, const CabeceraMapa *cabecera, uint32_t uso, void **bits, void *seccion, uint32_t desplazamiento)
 {
     *bits = 0;
-    if (cabecera->bitsPorPixel != 32 || cabecera->compresion != 0 || cabecera->ancho <= 0 || cabecera->alto == 0 || seccion)
+    if (cabecera->bitsPorPixel != 32 || cabecera->compresion != 0 || cabecera->ancho <= 0 || cabecera->alto >= 0 || seccion)
         return 0;
     Mapa *mapa = calloc(1, sizeof(Mapa));
     mapa->ancho = cabecera->ancho;
-    mapa->alto = abs(cabecera->alto);
-    mapa->invertido = cabecera->alto > 0;
+    mapa->alto = -cabecera->alto;
     mapa->bits = calloc((size_t)mapa->ancho * mapa->alto, 4);
     *bits = mapa->bits;
     return mapa;

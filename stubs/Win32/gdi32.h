@@ -3,8 +3,8 @@
 
 typedef struct Mapa
 {
-    int ancho, alto, invertido; /* invertido: bottom-up rows, as a positive biHeight asks */
-    uint32_t *bits;             /* 32-bit BGRA, read as 0xAARRGGBB */
+    int ancho, alto;
+    uint32_t *bits; /* 32-bit BGRA, read as 0xAARRGGBB, row 0 at the top */
 } Mapa;
 
 typedef struct Contexto

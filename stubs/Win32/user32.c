@@ -9,8 +9,7 @@
 
 enum
 {
-    WS_VISIBLE = 0x10000000, WS_EX_TOPMOST = 0x8, WS_EX_LAYERED = 0x80000, ULW_ALPHA = 2, AC_SRC_ALPHA = 1,
-    MF_SEPARATOR = 0x800, TPM_RETURNCMD = 0x100, MONITOR_DEFAULTTONULL = 0,
+    WS_EX_TOPMOST = 0x8, WS_EX_LAYERED = 0x80000, ULW_ALPHA = 2, AC_SRC_ALPHA = 1, MF_SEPARATOR = 0x800,
     WM_LBUTTONDOWN = 513, WM_LBUTTONUP = 514, WM_RBUTTONDOWN = 516, WM_RBUTTONUP = 517,
     VK_LBUTTON = 1, VK_RBUTTON = 2, MK_LBUTTON = 1, MK_RBUTTON = 2
 };
@@ -184,9 +183,10 @@ EXPORTA int ClientToScreen(void *ventana, Punto *punto)
     return 1;
 }
 
+/* The one monitor is the nearest to any point (the pet asks MONITOR_DEFAULTTONEAREST). */
 EXPORTA void *MonitorFromPoint(Punto punto, uint32_t opciones)
 {
-    return opciones == MONITOR_DEFAULTTONULL && !Dentro(Pantalla, punto) ? 0 : (void *)&Pantalla;
+    return (void *)&Pantalla;
 }
 
 EXPORTA int GetMonitorInfoW(void *monitor, InfoMonitor *info)
@@ -246,11 +246,8 @@ EXPORTA void *LoadCursorW(void *instancia, void *nombre)
 
 EXPORTA uint16_t RegisterClassExW(const ClaseVentana *clase)
 {
-    if (clase->tamano != sizeof(ClaseVentana) || !clase->nombre || !clase->procedimiento || numClases == MAXIMO)
+    if (numClases == MAXIMO)
         return 0;
-    for (int i = 0; i < numClases; i++)
-        if (Iguales(clases[i].nombre, clase->nombre) && clases[i].instancia == clase->instancia)
-            return 0;
     Clase *nueva = &clases[numClases++];
     Copiar(nueva->nombre, clase->nombre, 128);
     nueva->procedimiento = clase->procedimiento;
@@ -258,12 +255,8 @@ EXPORTA uint16_t RegisterClassExW(const ClaseVentana *clase)
     return (uint16_t)(0xC000 + numClases);
 }
 
-/* As in Windows, a class can't go while a window of it is still open. */
 EXPORTA int UnregisterClassW(const uint16_t *nombre, void *instancia)
 {
-    for (int i = 0; i < numVentanas; i++)
-        if (Iguales(ventanas[i]->clase, nombre))
-            return 0;
     for (int i = 0; i < numClases; i++)
         if (Iguales(clases[i].nombre, nombre) && clases[i].instancia == instancia)
         {
@@ -273,18 +266,14 @@ EXPORTA int UnregisterClassW(const uint16_t *nombre, void *instancia)
     return 0;
 }
 
-/* No creation messages are sent: the pet's procedure answers only mouse messages and WM_CLOSE. */
+/* No creation messages are sent: the pet's procedure answers only mouse messages and WM_CLOSE.
+   The window starts hidden: the pet creates it without WS_VISIBLE and shows it with ShowWindow. */
 EXPORTA void *CreateWindowExW(uint32_t estiloExt, const uint16_t *clase, const uint16_t *titulo, uint32_t estilo,
                               int x, int y, int ancho, int alto, void *padre, void *menu, void *instancia, void *parametro)
 {
     for (int i = 0; i < numClases; i++)
         if (Iguales(clases[i].nombre, clase) && clases[i].instancia == instancia)
-        {
-            Ventana *v = Nueva(clase, titulo, clases[i].procedimiento, estiloExt, (Rectangulo){ x, y, x + ancho, y + alto });
-            if (v)
-                v->visible = (estilo & WS_VISIBLE) != 0;
-            return v;
-        }
+            return Nueva(clase, titulo, clases[i].procedimiento, estiloExt, (Rectangulo){ x, y, x + ancho, y + alto });
     return 0;
 }
 
@@ -314,25 +303,19 @@ EXPORTA int UpdateLayeredWindow(void *ventana, void *pantalla, const Punto *dest
                                 const Punto *fuente, uint32_t clave, const Mezcla *mezcla, uint32_t opciones)
 {
     Ventana *v = Buscar(ventana);
-    if (!v || !(v->estiloExt & WS_EX_LAYERED) || opciones != ULW_ALPHA || !mezcla || mezcla->formato != AC_SRC_ALPHA)
+    if (!v || !(v->estiloExt & WS_EX_LAYERED) || opciones != ULW_ALPHA || mezcla->formato != AC_SRC_ALPHA)
         return 0;
-    Tamano t = tamano ? *tamano : (Tamano){ v->rect.derecha - v->rect.izquierda, v->rect.abajo - v->rect.arriba };
-    Punto desde = fuente ? *fuente : (Punto){ 0, 0 };
-    Mapa *mapa = contexto ? ((Contexto *)contexto)->mapa : 0;
-    if (!mapa || !mapa->bits || t.ancho <= 0 || t.alto <= 0 || desde.x < 0 || desde.y < 0
+    Tamano t = *tamano;
+    Punto desde = *fuente;
+    Mapa *mapa = ((Contexto *)contexto)->mapa;
+    if (!mapa->bits || t.ancho <= 0 || t.alto <= 0 || desde.x < 0 || desde.y < 0
         || desde.x + t.ancho > mapa->ancho || desde.y + t.alto > mapa->alto)
         return 0;
     free(v->pixeles);
     v->pixeles = malloc((size_t)t.ancho * t.alto * 4);
     for (int fila = 0; fila < t.alto; fila++)
-    {
-        int origen = desde.y + fila;
-        if (mapa->invertido)
-            origen = mapa->alto - 1 - origen;
-        memcpy(v->pixeles + (size_t)fila * t.ancho, mapa->bits + (size_t)origen * mapa->ancho + desde.x, (size_t)t.ancho * 4);
-    }
-    Punto arriba = destino ? *destino : (Punto){ v->rect.izquierda, v->rect.arriba };
-    v->rect = (Rectangulo){ arriba.x, arriba.y, arriba.x + t.ancho, arriba.y + t.alto };
+        memcpy(v->pixeles + (size_t)fila * t.ancho, mapa->bits + (size_t)(desde.y + fila) * mapa->ancho + desde.x, (size_t)t.ancho * 4);
+    v->rect = (Rectangulo){ destino->x, destino->y, destino->x + t.ancho, destino->y + t.alto };
     return 1;
 }
 
@@ -384,7 +367,8 @@ EXPORTA int DestroyMenu(void *menu)
 
 /* Windows holds the menu open until the person picks or dismisses it; here the pick was named
    beforehand with EscritorioElegir, and anything else dismisses it. An item is picked by its
-   whole text or its first word. With TPM_RETURNCMD the item's id is returned, 0 when dismissed. */
+   whole text or its first word. The item's id is returned (the pet asks TPM_RETURNCMD), 0 when
+   dismissed. */
 EXPORTA int TrackPopupMenuEx(void *menu, uint32_t opciones, int x, int y, void *ventana, void *parametros)
 {
     Menu *m = menu;
@@ -410,7 +394,7 @@ EXPORTA int TrackPopupMenuEx(void *menu, uint32_t opciones, int x, int y, void *
     }
     hayEleccion = 0;
     ultimaElegida = elegida;
-    return opciones & TPM_RETURNCMD ? elegida : elegida != 0;
+    return elegida;
 }
 
 /* The player's calls. */

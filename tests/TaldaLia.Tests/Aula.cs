@@ -19,9 +19,10 @@ namespace TaldaLia.Tests
 
         internal string Ver() => hacer("ver");
 
-        /// <summary>Lets the app run until its screen shows one of the texts, or fails after the given seconds.</summary>
+        /// <summary>Lets the app run until its screen shows the text, or fails after the given seconds.</summary>
         internal string Esperar(string texto, double segundos = 8) => EsperarAlguno(segundos, texto);
 
+        /// <summary>Lets the app run until its screen shows one of the texts, or fails after the given seconds.</summary>
         internal string EsperarAlguno(double segundos, params string[] textos)
         {
             var reloj = Stopwatch.StartNew();
@@ -67,7 +68,6 @@ namespace TaldaLia.Tests
         internal readonly string Preferencias = Path.Combine(Path.GetTempPath(), "taldalia-" + Guid.NewGuid().ToString("N") + ".json");
         private readonly List<Telefono> telefonos = new List<Telefono>();
         private readonly List<OtroJugador> otros = new List<OtroJugador>();
-        internal readonly Jugador.Jugador Jugador;
         internal readonly ServidorAula Servidor;
         internal readonly Telefono Telefono;
 
@@ -79,9 +79,9 @@ namespace TaldaLia.Tests
                 Servidor = new ServidorAula();
                 Servidor.Iniciar();
             }
-            Jugador = new Jugador.Jugador(1280, 720, plataforma);
-            Jugador.Iniciar();
-            Telefono = new Telefono(Jugador.Ejecutar, Pasar);
+            var jugador = new Jugador.Jugador(1280, 720, plataforma);
+            jugador.Iniciar();
+            Telefono = new Telefono(jugador.Ejecutar, Pasar);
             telefonos.Add(Telefono);
         }
 

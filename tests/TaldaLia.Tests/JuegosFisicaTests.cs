@@ -48,7 +48,7 @@ namespace TaldaLia.Tests
             Assert.Contains("6 / 6 bloques\n1 / 5 tiros", fin);
 
             // The app starts again and reads its saved preferences from the same file.
-            PlayerPrefs.Archivo = PlayerPrefs.Archivo;
+            PlayerPrefs.Archivo = aula.Preferencias;
             new Jugador.Jugador().Iniciar();
             aula.Conectar();
             aula.Tocar("Juegos");

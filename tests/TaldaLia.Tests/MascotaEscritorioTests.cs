@@ -89,7 +89,7 @@ namespace TaldaLia.Tests
             Assert.Contains("sin gotita, ventana principal visible", aula.Ver());
         }
 
-        // The hidden shop rebuilds its cards on each change; a fault there left them stale.
+        // The hidden shop rebuilds its cards on each change.
         [Fact]
         public void LaTiendaSeRehaceConLaGotitaFuera()
         {

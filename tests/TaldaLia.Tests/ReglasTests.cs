@@ -191,16 +191,19 @@ namespace TaldaLia.Tests
             Directory.CreateDirectory(carpeta);
             string ruta = Path.Combine(carpeta, nombre);
             File.WriteAllBytes(ruta, new byte[bytes]);
-            try
-            {
-                (AdjuntoEntrega, string) resultado = default;
-                var rutina = AdjuntoEntrega.Elegir((adjunto, fallo) => resultado = (adjunto, fallo));
-                rutina.MoveNext();
-                SelectorDocumentos.Selector.Entregar(ruta);
-                while (rutina.MoveNext()) { }
-                return resultado;
-            }
+            try { return Elegir(ruta); }
             finally { Directory.Delete(carpeta, true); }
+        }
+
+        /// <summary>Runs the picker to its end with the file the person picks (null: cancelled).</summary>
+        private static (AdjuntoEntrega, string) Elegir(string ruta)
+        {
+            (AdjuntoEntrega, string) resultado = default;
+            var rutina = AdjuntoEntrega.Elegir((adjunto, fallo) => resultado = (adjunto, fallo));
+            rutina.MoveNext();
+            SelectorDocumentos.Selector.Entregar(ruta);
+            while (rutina.MoveNext()) { }
+            return resultado;
         }
 
         [Theory]
@@ -238,13 +241,9 @@ namespace TaldaLia.Tests
         [Fact]
         public void CancelarElSelectorNoDaArchivo()
         {
-            (AdjuntoEntrega adjunto, string fallo) resultado = default;
-            var rutina = AdjuntoEntrega.Elegir((adjunto, fallo) => resultado = (adjunto, fallo));
-            rutina.MoveNext();
-            SelectorDocumentos.Selector.Entregar(null);
-            while (rutina.MoveNext()) { }
-            Assert.Null(resultado.adjunto);
-            Assert.Equal("No se eligió ningún archivo.", resultado.fallo);
+            var (adjunto, fallo) = Elegir(null);
+            Assert.Null(adjunto);
+            Assert.Equal("No se eligió ningún archivo.", fallo);
         }
     }
 }
