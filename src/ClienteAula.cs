@@ -848,8 +848,8 @@ public sealed class ClienteAula : MonoBehaviour
         if (salud.Valor?.app != "taldalia")
         {
             // A redirect, or a server that answers but is not the expected app, gets the same "not
-            // a TaldaLia server" message.
-            TerminarConexion(!salud.SinConexion && !EsRedireccion(salud.Codigo) ?
+            // a TaldaLia server" message; an unreachable server keeps its network error.
+            TerminarConexion(salud.SinConexion ?
                 salud.Error : "La dirección no corresponde a un servidor de TaldaLia Profesor.");
             yield break;
         }

@@ -556,7 +556,7 @@ namespace TaldaLia
             // refused here. Unknown codes go to the server.
             if(!JuegosPermitidos()||cliente.Ocupado||otraPartida!=null||string.IsNullOrWhiteSpace(id))return;
             id=id.Trim().ToLowerInvariant();
-            foreach(PartidaAula existente in cliente.Estado.partidas)
+            foreach(PartidaAula existente in cliente.Estado?.partidas??Array.Empty<PartidaAula>())
             {
                 // Skips entries unless the id matches and the game type differs.
                 if(existente?.id!=id||existente.tipo==tipo)continue;

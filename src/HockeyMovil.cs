@@ -277,7 +277,7 @@ namespace TaldaLia
 
         private void Salir()
         {
-            PartidaAula visible = cliente.MesaEnVivo?.partida ?? BuscarPartida();
+            PartidaAula visible = cliente.MesaEnVivo?.partida?.id == partidaId ? cliente.MesaEnVivo.partida : BuscarPartida();
             // With nothing to leave, the screen returns immediately instead of sending a request.
             if (!cliente.Conectado || visible == null || visible.estado == "terminada")
             {

@@ -274,7 +274,7 @@ namespace TaldaLia
             for (int i = 1; i < juntas; ++i)
             {
                 float sillar = -tamano.x * 0.5f + i * 0.61f;
-                Cuadro(centro + ejeX * sillar - ejeY * 0.08f, new Vector2(0.04f, 0.13f), 0f, Alfa(Luz, 57));
+                Cuadro(centro + ejeX * sillar - ejeY * 0.08f, new Vector2(0.04f, 0.13f), plataforma.Giro, Alfa(Luz, 57));
             }
         }
 

@@ -29,14 +29,14 @@ namespace TaldaLia.Tests
         [Theory]
         [InlineData("esto no es una dirección", "Escribe el enlace HTTPS o la dirección local que compartió el profesor.")]
         [InlineData("127.0.0.1:7871 | abc", "Revisa la clave de clase de la invitación.")]
+        [InlineData("127.0.0.1:1 | abcdef", "No se pudo llegar al profesor.")]
         public void UnaInvitacionMalaNoConecta(string invitacion, string aviso)
         {
             using var aula = new Aula(servidor: false);
             aula.Hacer("tocar Omitir intro");
             aula.Hacer("escribir Invitación del profesor = " + invitacion);
             aula.Hacer("tocar Conectar");
-            var pantalla = aula.Ver();
-            Assert.Contains(aviso, pantalla);
+            var pantalla = aula.Esperar(aviso);
             Assert.DoesNotContain("[Salir de la clase]", pantalla);
         }
 
