@@ -9,7 +9,7 @@ namespace ProfesorAula
     /// <summary>
     /// Simultaneous rounds played by the app's own rules: each side sends one move per round
     /// (jugar_duelo with the round's turno_id); once both are in, MotorCombateLocal.ResolverRonda
-    /// (src/sesion.cs) resolves them exactly as the app shows and plays offline, and the match
+    /// resolves them exactly as the app shows and plays offline, and the match
     /// ends when a life reaches 0. The creator's body picks the form: no tipo_gota is the classic
     /// duel (three moves, no mana), tipo_gota the mana duel (four moves), and
     /// combate_ampliado:true the expanded duel (six moves and their effects, Brasa allowed).

@@ -14,7 +14,7 @@ using TaldaLia;
 namespace ProfesorAula
 {
     /// <summary>
-    /// Serves the contract of shared/protocolo.md on http://127.0.0.1:{Puerto}/ only. Every request
+    /// Serves the contract that ClienteAula expects on http://127.0.0.1:{Puerto}/ only. Every request
     /// runs on its own pool thread, so a slow poll never holds up another of the app's channels;
     /// the class is guarded by one lock, held only while a reply is computed. Tests start it
     /// in-process with port 0 and drive the teacher through Comando.
