@@ -195,9 +195,9 @@ namespace TaldaLia {
             // Any value other than 1 is treated as side 0.
             int localIndice = jugadorLocal == 1 ? 1 : 0;
             RondaCombateAula ronda = dueloListo ? duelo.ultima : null;
-            int rondaTexto = ronda != null ? ronda.ronda : 0;
+            int numeroRonda = ronda != null ? ronda.ronda : 0;
             bool mismoLado = vistaLado == localIndice;
-            bool entrada = dueloListo && duelo.fase == "jugando" && rondaTexto == 0;
+            bool entrada = dueloListo && duelo.fase == "jugando" && numeroRonda == 0;
             // The entrance replays at round 0 in three cases: nothing was shown yet, the view
             // comes back from a later round, or the sides were switched.
             bool animarEntrada = entrada && animar && (!hayDuelo || vistaRonda > 0 || !mismoLado);
@@ -206,13 +206,13 @@ namespace TaldaLia {
             // same local side, and has both actions and both damages. A jump of two rounds, or a
             // first view, snaps straight to the new values.
             bool animarRonda = dueloListo && hayDuelo && mismoLado && animar && rondaCompleta
-                && rondaTexto == vistaRonda + 1;
+                && numeroRonda == vistaRonda + 1;
             // Playback stops in these cases: animation is off, the duel goes away, the side
             // changes, the round number goes back, or the round changes to one that cannot be
             // animated. A repeated call with the same round keeps the running playback.
-            bool limpiarGolpe = !animar || !dueloListo || !mismoLado || rondaTexto < vistaRonda
-                || (rondaTexto != vistaRonda && !animarRonda);
-            bool refrescar = hayDuelo != dueloListo || !mismoLado || rondaTexto != vistaRonda
+            bool limpiarGolpe = !animar || !dueloListo || !mismoLado || numeroRonda < vistaRonda
+                || (numeroRonda != vistaRonda && !animarRonda);
+            bool refrescar = hayDuelo != dueloListo || !mismoLado || numeroRonda != vistaRonda
                 || animaciones != animar || nocaut != fin || (limpiarGolpe && Reproduciendo);
             int manaMaximoNuevo = dueloListo && MotorCombateLocal.ConMana(duelo) ? duelo.mana_max : 0;
             refrescar |= manaMaximoNuevo != manaMaximo;
@@ -269,7 +269,7 @@ namespace TaldaLia {
             hayDuelo = dueloListo;
             animaciones = animar;
             nocaut = fin;
-            vistaRonda = rondaTexto;
+            vistaRonda = numeroRonda;
             vistaLado = localIndice;
             if (animarRonda) {
                 // Progress is normalised by this duration, so every timing fraction stretches with
@@ -478,17 +478,17 @@ namespace TaldaLia {
             float preparacion = Ataca(lado) ? Impulso(0f, recogida, finAtaque, t) : 0f;
             // Un fuerte cargado pierde el timing si el contrario sale antes con uno rápido.
             if (Interrumpido(lado)) preparacion *= 1f - Suave(.27f, .4f, t);
-            float activo = Ataca(lado) && !Interrumpido(lado) ? Impulso(recogida, finAtaque, fuerte ? DuracionTurno : .73f, t) : 0f;
+            float activo = Ataca(lado) && !Interrumpido(lado) ? Impulso(recogida, finAtaque, fuerte ? .91f : .73f, t) : 0f;
             // Reach is shorter when the opponent also swings, so the two meet mid-arena. An
             // unopposed lunge by side 0 peaks near X .256 + .338 = .594.
-            float punto = Ataca(1 - lado) && !Interrumpido(1 - lado) ? .176f : .338f;
+            float alcance = Ataca(1 - lado) && !Interrumpido(1 - lado) ? .176f : .338f;
             float contacto = ContactoResultado(lado);
             float impacto = RecibeImpacto(lado) ? Impulso(contacto, contacto + .13f, .98f, t) : 0f;
             float bloqueo = escudado ? Impulso(.015f, .21f, .96f, t) : 0f;
             // Knockback is largest when the side loses 30 or more in total, and smallest behind a
             // shield.
-            float recuperacion = escudado ? .031f : danos[lado] + retrocesos[lado] >= 30 ? .111f : .083f;
-            pose.X += signo * (punto * activo - .048f * preparacion - recuperacion * impacto - .014f * bloqueo);
+            float empuje = escudado ? .031f : danos[lado] + retrocesos[lado] >= 30 ? .111f : .083f;
+            pose.X += signo * (alcance * activo - .048f * preparacion - empuje * impacto - .014f * bloqueo);
             pose.Y += activo * (fuerte ? .13f : .047f) - preparacion * (fuerte ? .06f : .023f) - .029f * bloqueo + impacto * (escudado ? .008f : .078f);
             pose.Ancho += activo * (fuerte ? .29f : .34f) + .17f * preparacion + .14f * bloqueo - .21f * impacto;
             pose.Alto += -activo * .13f - .24f * preparacion - .19f * bloqueo + impacto * .22f;
@@ -571,8 +571,7 @@ namespace TaldaLia {
                 nodo.localRotation = Quaternion.Euler(0f, 0f, pose.Giro);
 
                 Text textoImpacto = impactos[lado];
-                float segmentoGolpe = ContactoResultado(lado);
-                float llegadaTexto = segmentoGolpe;
+                float llegadaTexto = ContactoResultado(lado);
                 bool texto = hayDuelo && ResolviendoGolpe && MuestraResultado(lado) && progreso >= llegadaTexto;
                 if (textoImpacto.gameObject.activeSelf != texto) textoImpacto.gameObject.SetActive(texto);
                 if (texto) {
@@ -584,10 +583,10 @@ namespace TaldaLia {
                     Vector2 caja = new Vector2(Mathf.Max(124f, unidad * .33f), 38f);
                     if (limite.sizeDelta != caja) limite.sizeDelta = caja;
                     limite.anchoredPosition = posicion + Vector2.up * (unidad * Mathf.Lerp(.163f, .238f, subida));
-                    Color inicia = curas[lado] > 0 && danos[lado] == 0 && retrocesos[lado] == 0
+                    Color colorTexto = curas[lado] > 0 && danos[lado] == 0 && retrocesos[lado] == 0
                         ? Menta : Absorbe(lado) ? Agua : new Color(1f, .96f, .74f);
-                    inicia.a = 1f - Suave(.3f, 1f, subida);
-                    textoImpacto.color = inicia;
+                    colorTexto.a = 1f - Suave(.3f, 1f, subida);
+                    textoImpacto.color = colorTexto;
                 }
                 // Labels are rewritten only when the rounded value changes. A value of -1 means no
                 // duel and prints "—".
@@ -737,21 +736,21 @@ namespace TaldaLia {
                     float ataqueRecibido = TiempoAtaque(1 - lado);
                     // The shield swells around the incoming blow, from .025 before it lands to .21
                     // after.
-                    float buclado = Absorbe(lado) ? Impulso(ataqueRecibido - .025f, ataqueRecibido + .015f, ataqueRecibido + .21f, t) : 0f;
-                    Vector2 cubo = frente + Vector2.right * (signo * unidad * .065f);
-                    float arco = unidad * (.123f + buclado * .043f);
+                    float abultado = Absorbe(lado) ? Impulso(ataqueRecibido - .025f, ataqueRecibido + .015f, ataqueRecibido + .21f, t) : 0f;
+                    Vector2 centroEscudo = frente + Vector2.right * (signo * unidad * .065f);
+                    float arco = unidad * (.123f + abultado * .043f);
                     float rotacion = lado == 0 ? 0f : Mathf.PI;
-                    Brillo(malla, cubo, arco, arco * 1.24f, Alfa(Agua, (byte)(34f * contacto + 36f * buclado)));
-                    Arco(malla, cubo, arco, arco * 1.21f, rotacion, 1.04f, unidad * .024f, Alfa(tono, (byte)(61f * contacto + 103f * buclado)));
-                    Arco(malla, cubo, arco, arco * 1.21f, rotacion, .94f, unidad * .007f, Alfa(Agua, (byte)(150f * contacto + 72f * buclado)));
+                    Brillo(malla, centroEscudo, arco, arco * 1.24f, Alfa(Agua, (byte)(34f * contacto + 36f * abultado)));
+                    Arco(malla, centroEscudo, arco, arco * 1.21f, rotacion, 1.04f, unidad * .024f, Alfa(tono, (byte)(61f * contacto + 103f * abultado)));
+                    Arco(malla, centroEscudo, arco, arco * 1.21f, rotacion, .94f, unidad * .007f, Alfa(Agua, (byte)(150f * contacto + 72f * abultado)));
                     if (Especial(lado) && ElementoDe(lado) == Elemento.Tierra) {
-                        Arco(malla, cubo, arco * 1.24f, arco * 1.43f, rotacion, 1.22f, unidad * .012f,
-                            Alfa(tono, (byte)(168f * contacto + 49f * buclado)));
+                        Arco(malla, centroEscudo, arco * 1.24f, arco * 1.43f, rotacion, 1.22f, unidad * .012f,
+                            Alfa(tono, (byte)(168f * contacto + 49f * abultado)));
                         for (int i = 0; i < 4; i++) {
                             // Four shards spread .45 rad apart around the facing direction.
                             float angulo = rotacion + (i - 1.5f) * .45f;
-                            Vector2 pasador = cubo + new Vector2(Mathf.Cos(angulo) * .92f, Mathf.Sin(angulo) * 1.1f) * arco;
-                            Fragmento(malla, pasador, unidad * .015f, unidad * .02f, unidad * (i % 2 == 0 ? .007f : -.007f), contacto);
+                            Vector2 posicion = centroEscudo + new Vector2(Mathf.Cos(angulo) * .92f, Mathf.Sin(angulo) * 1.1f) * arco;
+                            Fragmento(malla, posicion, unidad * .015f, unidad * .02f, unidad * (i % 2 == 0 ? .007f : -.007f), contacto);
                         }
                     }
                 }
@@ -833,9 +832,9 @@ namespace TaldaLia {
                 for (int i = 0; i < 7 && gota > .01f; i++) {
                     float columna = i - 3;
                     float avance = Suave(.49f, .95f, t);
-                    Vector2 pasador = pie + unidad * new Vector2(columna * .055f * avance, (.057f + .015f * (i % 3)) * gota);
+                    Vector2 posicion = pie + unidad * new Vector2(columna * .055f * avance, (.057f + .015f * (i % 3)) * gota);
                     float radio = unidad * (.008f + i % 2 * .004f) * gota;
-                    Disco(malla, pasador, radio, radio * 1.28f, Alfa(Agua, (byte)(230f * gota)));
+                    Disco(malla, posicion, radio, radio * 1.28f, Alfa(Agua, (byte)(230f * gota)));
                 }
             }
         }
@@ -891,41 +890,41 @@ namespace TaldaLia {
             if (contacto < .02f) return;
             // Projectile size depends on the move: 1.41 units for a definitiva, 1.13 for an
             // elemental and .91 for a habilidad.
-            float meta = unidad * (definitiva ? 1.41f : elemental ? 1.13f : .91f);
+            float tamano = unidad * (definitiva ? 1.41f : elemental ? 1.13f : .91f);
             float vuelo = Suave(llegada - .22f, llegada + .12f, t);
             Pose rival = Postura(1 - lado, t);
             Vector2 disparo = centro + new Vector2(signo * unidad * .088f, unidad * .017f);
             Vector2 impacto = Punto(rect, rival.X, rival.Y) - Vector2.right * (signo * unidad * .062f);
             // Covers only 17% to 74% of the way, stopping short of the target.
             Vector2 frente = Vector2.Lerp(disparo, impacto, Mathf.Lerp(.17f, .74f, vuelo));
-            Brillo(malla, frente, meta * .18f, meta * .16f, Alfa(tono, (byte)((definitiva ? 119 : 73) * contacto)));
+            Brillo(malla, frente, tamano * .18f, tamano * .16f, Alfa(tono, (byte)((definitiva ? 119 : 73) * contacto)));
             switch (elemento) {
-                case Elemento.Fuego: DibujarBrasa(malla, frente, meta, signo, t, contacto, definitiva); break;
+                case Elemento.Fuego: DibujarBrasa(malla, frente, tamano, signo, t, contacto, definitiva); break;
                 case Elemento.Rayo:
-                    Descarga(malla, disparo + Vector2.up * (meta * .083f), impacto, meta * .065f,
-                        meta * (definitiva ? .012f : .008f), definitiva ? 7 : 5, t, contacto);
-                    if (definitiva) Descarga(malla, frente + new Vector2(-signo * meta * .043f, meta * .206f),
-                        impacto - Vector2.up * (meta * .051f), meta * .075f, meta * .008f, 5, -t, contacto);
+                    Descarga(malla, disparo + Vector2.up * (tamano * .083f), impacto, tamano * .065f,
+                        tamano * (definitiva ? .012f : .008f), definitiva ? 7 : 5, t, contacto);
+                    if (definitiva) Descarga(malla, frente + new Vector2(-signo * tamano * .043f, tamano * .206f),
+                        impacto - Vector2.up * (tamano * .051f), tamano * .075f, tamano * .008f, 5, -t, contacto);
                     for (int i = 0; i < (definitiva ? 7 : 4); i++) {
-                        Vector2 punto = new Vector2(signo * (i % 3 - 1) * .078f, (i % 4 - 1.5f) * .048f) * meta;
-                        Centella(malla, frente + punto * (.4f + vuelo), meta * (.007f + i % 2 * .005f),
+                        Vector2 punto = new Vector2(signo * (i % 3 - 1) * .078f, (i % 4 - 1.5f) * .048f) * tamano;
+                        Centella(malla, frente + punto * (.4f + vuelo), tamano * (.007f + i % 2 * .005f),
                             Alfa(i % 2 == 0 ? tono : BrilloFuego, (byte)(232f * contacto)));
                     }
                     break;
-                case Elemento.Tierra: DibujarTierra(malla, frente, meta, signo, vuelo, contacto, definitiva); break;
+                case Elemento.Tierra: DibujarTierra(malla, frente, tamano, signo, vuelo, contacto, definitiva); break;
                 default:
                     float rotacion = lado == 0 ? 0f : Mathf.PI;
                     int arcos = definitiva ? 3 : 2;
                     for (int i = 0; i < arcos; i++) {
-                        Vector2 popa = frente - Vector2.right * (signo * meta * .046f * i);
+                        Vector2 popa = frente - Vector2.right * (signo * tamano * .046f * i);
                         float escala = 1f - .16f * i;
-                        Arco(malla, popa, meta * .083f * escala, meta * .159f * escala, rotacion, 1.22f, meta * .037f * escala, Alfa(tono, (byte)(213f * contacto)));
-                        Arco(malla, popa, meta * .088f * escala, meta * .167f * escala, rotacion, .98f, meta * .01f, Alfa(Agua, (byte)(242f * contacto)));
+                        Arco(malla, popa, tamano * .083f * escala, tamano * .159f * escala, rotacion, 1.22f, tamano * .037f * escala, Alfa(tono, (byte)(213f * contacto)));
+                        Arco(malla, popa, tamano * .088f * escala, tamano * .167f * escala, rotacion, .98f, tamano * .01f, Alfa(Agua, (byte)(242f * contacto)));
                     }
                     for (int i = 0; i < (definitiva ? 8 : 4); i++) {
-                        Vector2 degota = new Vector2(signo * (.029f + i * .015f), (i % 4 - .8f) * .044f);
-                        GotaDeAgua(malla, frente + degota * meta * (.65f + vuelo), meta * (.01f + i % 3 * .004f), contacto,
-                            signo * meta * .006f);
+                        Vector2 desplazamiento = new Vector2(signo * (.029f + i * .015f), (i % 4 - .8f) * .044f);
+                        GotaDeAgua(malla, frente + desplazamiento * tamano * (.65f + vuelo), tamano * (.01f + i % 3 * .004f), contacto,
+                            signo * tamano * .006f);
                     }
                     break;
             }
@@ -955,12 +954,12 @@ namespace TaldaLia {
             Vector2 raiz = frente - Vector2.up * (escala * .101f);
             int ramas = definitiva ? 5 : 3;
             for (int i = 0; i < ramas; i++) {
-                float lado = (i - (ramas - 1) * .5f) * signo * .056f;
+                float separacion = (i - (ramas - 1) * .5f) * signo * .056f;
                 float largo = escala * (.046f + i % 3 * .024f) * (.43f + avance * .57f);
-                Vector2 punta = raiz + new Vector2(lado, -.022f * (i % 2)) * escala;
+                Vector2 punta = raiz + new Vector2(separacion, -.022f * (i % 2)) * escala;
                 Fragmento(malla, punta + Vector2.up * largo * .78f, escala * .035f, largo, signo * .022f * escala, fuerza);
-                Vector2 grieta = punta + new Vector2(lado * .67f, -.039f) * escala;
-                Vector2 extremo = grieta + new Vector2(lado * .33f, .01f) * escala;
+                Vector2 grieta = punta + new Vector2(separacion * .67f, -.039f) * escala;
+                Vector2 extremo = grieta + new Vector2(separacion * .33f, .01f) * escala;
                 Color32 tono = Alfa(ColorElemento(Elemento.Tierra), (byte)(150f * fuerza));
                 Segmento(malla, punta, grieta, Mathf.Max(1f, escala * .006f), tono);
                 Segmento(malla, grieta, extremo, Mathf.Max(1f, escala * .004f), tono);
@@ -973,18 +972,18 @@ namespace TaldaLia {
         /// </summary>
         private static void Llama(VertexHelper malla, Vector2 pie, float radio, float altura, float sesgo, float luz) {
             Color32 sombra = new Color32(216, 55, 34, (byte)(216f * luz));
-            Color32 entra = new Color32(255, 132, 47, (byte)(248f * luz));
+            Color32 naranja = new Color32(255, 132, 47, (byte)(248f * luz));
             Color32 nucleo = Alfa(BrilloFuego, (byte)(248f * luz));
             Vector2 izq = pie + new Vector2(-radio, altura * .32f);
             Vector2 der = pie + new Vector2(radio * .82f, altura * .25f);
             Vector2 punta = pie + new Vector2(sesgo, altura);
             Vector2 ascua = pie + new Vector2(sesgo * .74f - radio * .27f, altura * .61f);
             Vector2 centro = pie + new Vector2(sesgo * .32f, altura * .26f);
-            Triangulo(malla, pie, izq, centro, sombra, entra, nucleo);
-            Triangulo(malla, izq, ascua, centro, sombra, entra, nucleo);
-            Triangulo(malla, ascua, punta, centro, entra, sombra, nucleo);
-            Triangulo(malla, punta, der, centro, sombra, entra, nucleo);
-            Triangulo(malla, der, pie, centro, entra, sombra, nucleo);
+            Triangulo(malla, pie, izq, centro, sombra, naranja, nucleo);
+            Triangulo(malla, izq, ascua, centro, sombra, naranja, nucleo);
+            Triangulo(malla, ascua, punta, centro, naranja, sombra, nucleo);
+            Triangulo(malla, punta, der, centro, sombra, naranja, nucleo);
+            Triangulo(malla, der, pie, centro, naranja, sombra, nucleo);
         }
 
         /// <summary>

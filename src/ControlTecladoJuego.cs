@@ -40,10 +40,10 @@ namespace TaldaLia
 
         private static int Eje(KeyCode positiva, KeyCode flechaPositiva, KeyCode negativa, KeyCode flechaNegativa)
         {
-            bool quiereSubir = Input.GetKey(positiva) || Input.GetKey(flechaPositiva);
-            bool quiereBajar = Input.GetKey(negativa) || Input.GetKey(flechaNegativa);
+            bool positivaPulsada = Input.GetKey(positiva) || Input.GetKey(flechaPositiva);
+            bool negativaPulsada = Input.GetKey(negativa) || Input.GetKey(flechaNegativa);
             // Opposite keys held together cancel to 0, so the result is always -1, 0 or 1.
-            return (quiereSubir ? 1 : 0) - (quiereBajar ? 1 : 0);
+            return (positivaPulsada ? 1 : 0) - (negativaPulsada ? 1 : 0);
         }
     }
 }

@@ -262,12 +262,12 @@ namespace TaldaLia
             modoPractica.GetComponentInChildren<Text>().text=lateral?"Computadora":"Contra la computadora";
             // Top reserve: 52 px when title and modes share one row in the side-panel layout, 86
             // px when they stack.
-            float conteneduraSuperior=lateral?52f:86f;
+            float reservaSuperior=lateral?52f:86f;
             // The room panel is centred and at most 680 px wide.
             float anchoSala=Mathf.Min(espacio.x,680f);
-            EstiloMovil.Zona(juego,Vector2.zero,Vector2.one,Vector2.zero,new Vector2(0,-conteneduraSuperior));
+            EstiloMovil.Zona(juego,Vector2.zero,Vector2.one,Vector2.zero,new Vector2(0,-reservaSuperior));
             EstiloMovil.Zona(sala,new Vector2(0.5f,0),new Vector2(0.5f,1),new Vector2(-anchoSala/2,0),
-                new Vector2(anchoSala/2,-conteneduraSuperior));
+                new Vector2(anchoSala/2,-reservaSuperior));
             if(EsCombate)
             {
                 // The champion picker is centred, up to 784 px wide, under a 52 px top band.
@@ -313,10 +313,10 @@ namespace TaldaLia
                 EstiloMovil.Zona(variantes,Vector2.up,Vector2.one,new Vector2(0,-86),new Vector2(0,-43));
                 // Stacked layout: 46 px extra below for the variant row, which only exists in
                 // practice.
-                float contenedoraSuperior=enClase?0:46;
+                float altoVariantes=enClase?0:46;
                 float inicioTablero=EsCombate?238:168;
-                EstiloMovil.Zona(estado.rectTransform,Vector2.up,Vector2.one,new Vector2(4,-84-contenedoraSuperior),new Vector2(-4,-44-contenedoraSuperior));
-                EstiloMovil.Zona(soporte,Vector2.zero,Vector2.one,new Vector2(0,inicioTablero),new Vector2(0,-88-contenedoraSuperior));
+                EstiloMovil.Zona(estado.rectTransform,Vector2.up,Vector2.one,new Vector2(4,-84-altoVariantes),new Vector2(-4,-44-altoVariantes));
+                EstiloMovil.Zona(soporte,Vector2.zero,Vector2.one,new Vector2(0,inicioTablero),new Vector2(0,-88-altoVariantes));
                 EstiloMovil.Zona(indicacion.rectTransform,Vector2.zero,Vector2.right,new Vector2(4,EsCombate?199:131),new Vector2(-4,inicioTablero-2));
                 // Race arrows are inset by 10% of width up to 64 px. Example: 480 px wide gives 48
                 // px.
@@ -738,26 +738,26 @@ namespace TaldaLia
             if(mostrarSeleccion)return;
             DueloAula duelo=Duelo;
             int lado=JugadorLocal;
-            // Hints and animations show only when play is allowed and not paused, and either
+            // Animations play only when play is allowed and not paused, and either
             // offline or when the teacher's policy enables animations.
-            bool avisos=permitido&&(!enClase||!PartidaVigente.pausada)&&(!cliente.Conectado||(VistaEnVivo?.politica??cliente.Estado?.politica)?.animaciones==true);
+            bool animar=permitido&&(!enClase||!PartidaVigente.pausada)&&(!cliente.Conectado||(VistaEnVivo?.politica??cliente.Estado?.politica)?.animaciones==true);
             if(EsCombate)
             {
                 CombateAula combate=duelo as CombateAula;
                 // Class duels always use the classic variant. Practice variants apply only against
                 // the computer.
                 arena.ConfigurarVariante(enClase?VarianteCombate.Clasico:varianteCombate);
-                arena.Mostrar(combate,lado,avisos);
+                arena.Mostrar(combate,lado,animar);
                 jugador.color=arena.ColorLocal;rival.color=arena.ColorRival;
                 acciones[0].image.color=arena.ColorLocal;
                 acciones[1].image.color=arena.ColorRival;
                 bool conMana=MotorCombateLocal.ConMana(combate);
-                bool acciónPermitida=PuedeMover();
+                bool accionPermitida=PuedeMover();
                 // Buttons are placed first. The loop below covers all six buttons, and the hidden
                 // ones stay inactive.
                 DistribuirMandosCombate(MotorCombateLocal.CantidadMovimientos(combate));
                 for(int indice=0;indice<acciones.Length;indice++)
-                    acciones[indice].interactable=acciónPermitida&&
+                    acciones[indice].interactable=accionPermitida&&
                         MotorCombateLocal.PuedeUsar(combate,lado,MotorCombateLocal.Acciones[indice]);
                 TipoGotita local=MotorCombateLocal.GotaEn(combate,lado);
                 RotularMando(0,"Rápido",conMana?"15 daño · 8 maná":"15 de daño");
@@ -777,10 +777,10 @@ namespace TaldaLia
             {
                 tablero.ConfigurarVariante(enClase?VarianteEstelas.Clasico:practicaEstelas.Variante,
                     enClase?new int[][] { }:practicaEstelas.Barreras);
-                tablero.Mostrar(duelo as CarreraAula,lado,avisos);
+                tablero.Mostrar(duelo as CarreraAula,lado,animar);
                 jugador.color=tablero.ColorLocal;rival.color=tablero.ColorRival;
             }
-            bool accion=PuedeMover();
+            bool puedeMover=PuedeMover();
             jugador.text="Tú";
             rival.text=enClase?Nombre(duelo,1-lado):EsCombate?"Rival":"Computadora";
             if(EsCombate)
@@ -802,7 +802,7 @@ namespace TaldaLia
             bool muestraCodigo=enClase&&partida.estado=="esperando";
             indicacion.text=muestraCodigo?"Código: "+partida.id:IndicacionJuego();
             mandos.gameObject.SetActive(!muestraCodigo);
-            if(!EsCombate)foreach(Button accionMovil in acciones)accionMovil.interactable=accion;
+            if(!EsCombate)foreach(Button accionMovil in acciones)accionMovil.interactable=puedeMover;
             copiar.gameObject.SetActive(muestraCodigo);
             bool partidaTerminada=EsCombate&&duelo?.fase=="terminado";
             rotuloCerrar.text=!enClase?(partidaTerminada?"Jugar otra vez":
@@ -839,27 +839,27 @@ namespace TaldaLia
             RondaCombateAula ultima=duelo?.ultima;
             int lado=JugadorLocal;
             TipoGotita gotita=MotorCombateLocal.GotaEn(duelo,lado);
-            // propio is damage taken by the local side and recibido is damage dealt to the rival.
+            // propio is damage taken by the local side and causado is damage dealt to the rival.
             // Messages go by priority: healing, recoil, drain, mana gain, damage, then blocks.
             if(ultima?.danos?.Length==2&&lado>=0&&lado<=1)
             {
-                int propio=ultima.danos[lado],recibido=ultima.danos[1-lado];
+                int propio=ultima.danos[lado],causado=ultima.danos[1-lado];
                 int curacion=ultima.curas?.Length==2?ultima.curas[lado]:0;
                 int retroceso=ultima.retrocesos?.Length==2?ultima.retrocesos[lado]:0;
                 // Mana drained is read from the rival's side.
                 int drenado=ultima.mana_drenado?.Length==2?ultima.mana_drenado[1-lado]:0;
                 if(curacion>0)return "Recuperaste "+curacion+" de vida · −"+propio+" por el ataque rival";
-                if(retroceso>0)return "Tu llama causó "+recibido+" de daño · −"+retroceso+" de vida por el esfuerzo";
-                if(drenado>0)return "Tu rival perdió "+drenado+" de maná y "+recibido+" de vida.";
+                if(retroceso>0)return "Tu llama causó "+causado+" de daño · −"+retroceso+" de vida por el esfuerzo";
+                if(drenado>0)return "Tu rival perdió "+drenado+" de maná y "+causado+" de vida.";
                 if(ultima.mana_delta?.Length==2&&ultima.mana_delta[lado]>0)
                 {
                     int recargado=ultima.mana_delta[lado];
                     return propio>0?"−"+propio+" de vida · +"+recargado+" de maná":
                         "Defendiste · +"+recargado+" de maná";
                 }
-                if(propio>0&&recibido>0)return "Perdiste "+propio+" de vida y tu rival perdió "+recibido+".";
+                if(propio>0&&causado>0)return "Perdiste "+propio+" de vida y tu rival perdió "+causado+".";
                 if(propio>0)return "Recibiste "+propio+" de daño.";
-                if(recibido>0)return "Tu rival perdió "+recibido+" de vida.";
+                if(causado>0)return "Tu rival perdió "+causado+" de vida.";
                 if(ultima.acciones?.Length==2&&ultima.acciones[lado]=="bloqueo")
                     return ultima.acciones[1-lado]=="bloqueo"?
                         "Las dos gotitas se cubrieron.":"Bloqueaste el golpe.";

@@ -139,7 +139,7 @@ namespace TaldaLia
             "Rápido", CostoRapido, 15, "Interrumpe el golpe fuerte.",
             new UnityEngine.Color32(122, 238, 209, 255), cortaFuerte: true);
         static readonly MovimientoCombate AtaqueFuerte = new MovimientoCombate(Fuerte,
-            "Fuerte", 20, 30, "Hace 10 de daño contra el bloqueo.",
+            "Fuerte", CostoFuerte, 30, "Hace 10 de daño contra el bloqueo.",
             new UnityEngine.Color32(255, 175, 144, 255), 35);
         static readonly MovimientoCombate Defensa = new MovimientoCombate(Bloqueo,
             "Defender", 0, 0, "Bloquea ataques y recupera hasta 24 de maná.",
@@ -275,12 +275,12 @@ namespace TaldaLia
                 if (PuedeUsar(Estado, 1, Acciones[i])) total += Variante == VarianteCombate.Rafaga ? PesosRafaga[i] : 1;
             // Weighted pick among usable moves. In Rafaga with everything affordable, total is 18;
             // a draw of 7 subtracts 6, then 3, and lands on Fuerte.
-            int turno = azar.Next(total);
+            int tirada = azar.Next(total);
             for (int i = 0; i < Acciones.Length; i++)
             {
                 if (!PuedeUsar(Estado, 1, Acciones[i])) continue;
-                turno -= Variante == VarianteCombate.Rafaga ? PesosRafaga[i] : 1;
-                if (turno < 0) return Acciones[i];
+                tirada -= Variante == VarianteCombate.Rafaga ? PesosRafaga[i] : 1;
+                if (tirada < 0) return Acciones[i];
             }
             return Bloqueo;
         }

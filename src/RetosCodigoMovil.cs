@@ -97,14 +97,14 @@ namespace TaldaLia {
                                           20, 9);
             estilo.Texto(tarjetaCrear, "Crear reto", 26, EstiloMovil.Blanco,
                          true, TextAnchor.MiddleLeft);
-            RectTransform fila = EstiloMovil.Fila(tarjetaCrear, "Duelos", 8, 58f);
-            RectTransform fila2 = EstiloMovil.Fila(tarjetaCrear, "Juegos de mesa", 8, 58f);
+            RectTransform filaDuelos = EstiloMovil.Fila(tarjetaCrear, "Duelos", 8, 58f);
+            RectTransform filaMesa = EstiloMovil.Fila(tarjetaCrear, "Juegos de mesa", 8, 58f);
             for (int indice = 0; indice < Tipos.Length; indice++) {
                 string tipo = Tipos[indice];
                 ModoMesa modo = ModoMesa.Buscar(tipo);
                 // Types without a ModoMesa go in the duel row. Table types share the second row
                 // and open their family's variants instead of creating.
-                crear[indice] = estilo.Boton(modo == null ? fila : fila2, Nombre(tipo), EstiloMovil.Elevado,
+                crear[indice] = estilo.Boton(modo == null ? filaDuelos : filaMesa, Nombre(tipo), EstiloMovil.Elevado,
                                              EstiloMovil.Acento,
                                              delegate { if (modo == null) ElegirDuelo(tipo); else ElegirVariantes(modo.Futbol); }, 56f);
             }
@@ -184,7 +184,7 @@ namespace TaldaLia {
 
         /// <summary>
         /// Every class switch must be on and games must not be paused. TextoAviso explains which
-        /// condition is missing, in the same order.
+        /// condition is missing.
         /// </summary>
         private bool Permitido() => cliente.Conectado && cliente.Estado is EstadoAula &&
             (cliente.Estado.politica?.aula_activa == true && cliente.Estado.perfil?.habilitado == true &&
@@ -233,30 +233,30 @@ namespace TaldaLia {
                 cerrar.interactable = libre && conectado;
             }
             PartidaAula encontrada = BuscarPorId(partidas, idEncontrado);
-            bool invitacionListo = EncontradaDisponible(encontrada);
+            bool invitacionLista = EncontradaDisponible(encontrada);
             // An invitation that stops being joinable is dropped with a message only while idle
             // and without an own game. That way an accepted join does not report it as
             // unavailable.
-            if (idEncontrado != null && !invitacionListo && pendiente == Solicitud.Ninguna && propia == null) {
+            if (idEncontrado != null && !invitacionLista && pendiente == Solicitud.Ninguna && propia == null) {
                 idEncontrado = null;
                 mensaje = "Ese reto ya no está disponible. Pide otro código.";
             }
-            unirse.gameObject.SetActive(invitacionListo);
-            unirse.interactable = libre && activo && propia == null && invitacionListo;
-            unirse.GetComponentInChildren<Text>(true).text = invitacionListo ?
+            unirse.gameObject.SetActive(invitacionLista);
+            unirse.interactable = libre && activo && propia == null && invitacionLista;
+            unirse.GetComponentInChildren<Text>(true).text = invitacionLista ?
                 "Unirme a " + Nombre(encontrada.tipo) : "Unirme";
-            bool mostrarSelectorUnirse = invitacionListo && encontrada?.tipo == "combate" &&
+            bool mostrarSelectorUnirse = invitacionLista && encontrada?.tipo == "combate" &&
                 encontrada.combate_con_mana;
             gotitasUnir.Rect.gameObject.SetActive(mostrarSelectorUnirse);
             detalleGotaUnir.gameObject.SetActive(mostrarSelectorUnirse);
             opcionesCombate.gameObject.SetActive(elegirCombate && cliente.Estado?.combate_con_mana == true);
             // Brasa is offered only when the class allows it. When joining a mana duel, that duel
             // must allow it too. Otherwise the choice falls back to Marea.
-            bool anyadır = cliente.Estado?.combate_ampliado == true &&
+            bool ampliado = cliente.Estado?.combate_ampliado == true &&
                 (!mostrarSelectorUnirse || encontrada.combate_ampliado);
-            if (!anyadır && gota == TipoGotita.Brasa) gota = TipoGotita.Marea;
-            gotitasUnir.Mostrar(gota, libre && activo && propia == null, anyadır);
-            gotitasCrear.Mostrar(gota, libre && activo && propia == null, anyadır);
+            if (!ampliado && gota == TipoGotita.Brasa) gota = TipoGotita.Marea;
+            gotitasUnir.Mostrar(gota, libre && activo && propia == null, ampliado);
+            gotitasCrear.Mostrar(gota, libre && activo && propia == null, ampliado);
             detalleGotaCrear.text = detalleGotaUnir.text = string.Format(
                 "{0} · {1} maná. {2}", gota.Habilidad, gota.Costo, gota.Efecto);
             crearCombate.interactable = libre && activo && propia == null;
@@ -500,7 +500,7 @@ namespace TaldaLia {
         /// An 8-character code is split for reading, e.g. "AB12CD34" becomes "AB12-CD34". Full ids
         /// are left whole. NormalizarCodigo drops the dash again when the code is pasted back.
         /// </summary>
-        private static string MostrarCodigo(string codigo) => codigo.Length == 8 ? codigo.Insert(4, "-") : codigo;
+        private static string MostrarCodigo(string codigo) => codigo.Length == LongitudCorta ? codigo.Insert(4, "-") : codigo;
 
         private static string Nombre(string tipo) {
             switch (tipo) {

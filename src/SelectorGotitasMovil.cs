@@ -44,8 +44,8 @@ namespace TaldaLia
             {
                 opciones[i].gameObject.SetActive(i < visibles);
                 if (i >= visibles) continue;
-                RectTransform eje = (RectTransform)opciones[i].transform;
-                EstiloMovil.Zona(eje, new Vector2((float)i / visibles, 0f), new Vector2((float)(i + 1) / visibles, 1f),
+                RectTransform rectOpcion = (RectTransform)opciones[i].transform;
+                EstiloMovil.Zona(rectOpcion, new Vector2((float)i / visibles, 0f), new Vector2((float)(i + 1) / visibles, 1f),
                     new Vector2(3f, 2f), new Vector2(-3f, -2f));
                 TipoGotita gota = TipoGotita.Todas[i];
                 // The selected button swaps colours: it is filled with the droplet colour and its
