@@ -66,10 +66,10 @@ namespace TaldaLia
 
             // When not allowed, all three waves are zero and the portrait rests at (0, 3) plus the
             // pose offset.
-            float ojos = permitida ? Mathf.Sin(ahora * 2.1f) : 0f;
+            float flotacion = permitida ? Mathf.Sin(ahora * 2.1f) : 0f;
             float balanceo = permitida ? Mathf.Sin(ahora * 1.4f) : 0f;
             float peso = permitida ? Mathf.Sin(ahora * 2.1f - 0.7f) : 0f;
-            retrato.anchoredPosition = new Vector2(balanceo * 2.1f, 3f + ojos * 4.2f) + pose.Desplazamiento;
+            retrato.anchoredPosition = new Vector2(balanceo * 2.1f, 3f + flotacion * 4.2f) + pose.Desplazamiento;
             retrato.localRotation = Quaternion.Euler(0f, 0f, balanceo * 2.8f + pose.Giro);
             // Opposite squash and stretch: with peso = 1 the scale is 0.976 wide and 1.034 tall.
             retrato.localScale = new Vector3((1f - peso * 0.024f) * pose.Escala.x,
@@ -224,12 +224,12 @@ namespace TaldaLia
 
             // A 256×256 alpha mask is sampled; the clamp catches the edge, where 1.0 × 256 = 256
             // would overrun. Alpha ≥ 128 counts as body.
-            int x = Mathf.Min(255, Mathf.FloorToInt(punto.x * 256f));
-            int y = Mathf.Min(255, Mathf.FloorToInt(punto.y * 256f));
+            int x = Mathf.Min(RostroGotita.Lado - 1, Mathf.FloorToInt(punto.x * RostroGotita.Lado));
+            int y = Mathf.Min(RostroGotita.Lado - 1, Mathf.FloorToInt(punto.y * RostroGotita.Lado));
             // The Normal expression's pixels are always used, so the hit area stays the same
             // whatever face is shown.
             Color32[] cuerpoNormal = RostroGotita.De(cuerpo.sprite).Pixeles(GestoGotita.Normal);
-            return cuerpoNormal[y * 256 + x].a >= 128;
+            return cuerpoNormal[y * RostroGotita.Lado + x].a >= 128;
         }
 
         internal static bool Permitida(ClienteAula cliente)

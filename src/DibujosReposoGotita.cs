@@ -174,7 +174,7 @@ namespace TaldaLia
             Cuadro(160 + dx, y - 15, 198 + dx, y + 5, Tinta); Cuadro(163 + dx, y - 12, 195 + dx, y + 2, Lila);
             Cuadro(167 + dx, y - 9, 191 + dx, y - 1, Tinta);
             // The eyes close for the last 0.22 s of each 2.7 s loop.
-            float pulse = Mathf.Repeat(t, 2.7f) < 2.48f ? 1.9f : .65f; Ovalo(174 + dx, y - 5, 2.2f, pulse, Menta); Ovalo(184 + dx, y - 5, 2.2f, pulse, Menta);
+            float altoOjos = Mathf.Repeat(t, 2.7f) < 2.48f ? 1.9f : .65f; Ovalo(174 + dx, y - 5, 2.2f, altoOjos, Menta); Ovalo(184 + dx, y - 5, 2.2f, altoOjos, Menta);
             if (wave > .6f)
             {
                 // Sparkles show only near the top of a hop and fade in from wave 0.6 to 1.
@@ -330,11 +330,11 @@ namespace TaldaLia
     {
         internal const float Radio = 64f, DuracionSalpicadura = .64f;
         internal Vector2 Posicion { get; private set; }
+        internal Vector2 Velocidad { get; private set; }
         /// <summary>
         /// Deformacion is the squash plus the idle wobble. The private deformacion holds only the
         /// impact squash that decays to one.
         /// </summary>
-        internal Vector2 Velocidad { get; private set; }
         internal Vector2 Deformacion { get; private set; } = Vector2.one;
         internal float EdadSalpicadura { get; private set; } = DuracionSalpicadura;
         internal Vector2 PosicionImpacto { get; private set; }

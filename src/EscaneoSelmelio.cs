@@ -166,14 +166,14 @@ namespace TaldaLia
         }
 
         /// <summary>
-        /// viaje is a vertical offset that shrinks to zero while the dot grows from radius 1.3 to
-        /// 7.
+        /// desplazamiento is a vertical offset that shrinks to zero while the dot grows from radius
+        /// 1.3 to 7.
         /// </summary>
-        private void PuntoDivision(VertexHelper malla, float y, float viaje, float demora, float limite)
+        private void PuntoDivision(VertexHelper malla, float y, float desplazamiento, float demora, float limite)
         {
             float tiempoPunto = Salida(Progreso(demora, 0.39f));
             if (tiempoPunto <= 0f) return;
-            Circulo(malla, new Vector2(221f, y + viaje * (1f - tiempoPunto)), Mathf.Lerp(1.3f, 7f, tiempoPunto), Opacidad(Aqua, tiempoPunto), limite);
+            Circulo(malla, new Vector2(221f, y + desplazamiento * (1f - tiempoPunto)), Mathf.Lerp(1.3f, 7f, tiempoPunto), Opacidad(Aqua, tiempoPunto), limite);
         }
 
         private void Circulo(VertexHelper malla, Vector2 centro, float radio, Color color, float limite)

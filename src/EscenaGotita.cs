@@ -18,11 +18,11 @@ namespace TaldaLia
         Neutral = Normal, Ninguna = Normal, Cierra = Parpadea, Mimada = Acariciada, Boca = Bostezo, Asombrada = Sorprendida
     }
 
+    /// <summary>
+    /// One drawn shape: kind, points A and B, width, color.
+    /// </summary>
     internal struct TrazoReposoGotita
     {
-        /// <summary>
-        /// One drawn shape: kind, points A and B, width, color.
-        /// </summary>
         internal enum Forma { Rectangulo, Linea, Ovalo }
         internal Forma Tipo;
         internal Vector2 A;

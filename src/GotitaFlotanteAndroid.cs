@@ -3,7 +3,7 @@ using UnityEngine.UI;
 
 namespace TaldaLia
 {
-    /// <summary>Controles Unity, permiso de Android y paso del tutor actual hacia la gotita.</summary>
+    /// <summary>Controles Unity, permiso de Android y paso de los datos del aula hacia la gotita.</summary>
     internal sealed class GotitaFlotanteAndroid : MonoBehaviour
     {
         private const string ClaseNativa = "mx.taldalia.flotante.GotaFlotante";

@@ -81,11 +81,11 @@ namespace TaldaLia
             // contacto stays 0.11 up to age 0.11, then eases to 1. The drop is squashed to 11% at
             // impact and regrows, e.g. 166 × 0.11 ≈ 18 px wide at escala 1.
             float contacto = salpicar ? Mathf.SmoothStep(0.11f, 1, Mathf.InverseLerp(0.11f, 1, edad)) : 1;
-            var desvío = Vector2.Scale(fisica.Deformacion, pose.Escala);
+            var deformacion = Vector2.Scale(fisica.Deformacion, pose.Escala);
             // The pose's y offset is negated to match the buffer's row direction.
             var posicion = centro + new Vector2(pose.Desplazamiento.x, -pose.Desplazamiento.y) * escala;
-            float ancho = 166 * escala * desvío.x * contacto;
-            float alto = 170 * escala * desvío.y * contacto;
+            float ancho = 166 * escala * deformacion.x * contacto;
+            float alto = 170 * escala * deformacion.y * contacto;
             // Horizontal speed adds a tilt of at most 0.26 rad. At escala 1, a speed of 900 gives
             // 0.2 and 2250 clamps to 0.26. The pose tilt is given in degrees.
             float giro = Mathf.Clamp(fisica.Velocidad.x / (4500 * escala), -0.26f, 0.26f) - pose.Giro * (Mathf.PI / 180f);
@@ -225,9 +225,8 @@ namespace TaldaLia
             var yEscena = new Vector2(-seno, coseno) * (alto / 256f);
             // Scene point (128, 128) lands on posicion.
             var esquina = posicion - 128 * (xEscena + yEscena);
-            foreach (var dato in utileria.Preparar(pose))
+            foreach (TrazoReposoGotita trazo in utileria.Preparar(pose))
             {
-                TrazoReposoGotita trazo = dato;
                 var inicio = esquina + xEscena * trazo.A.x + yEscena * trazo.A.y;
                 var fin = esquina + xEscena * trazo.B.x + yEscena * trazo.B.y;
                 // For ovals, A is the centre and B the radii, which are scaled but not rotated. A

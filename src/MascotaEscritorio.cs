@@ -133,7 +133,7 @@ namespace TaldaLia
                 // Restaurar runs before quitting or navigating, so the main window and canvas are
                 // back before the handler runs. When cerrando is true, Restaurar brings back only
                 // the settings. Destroy then triggers OnDestroy, which calls Restaurar again; that
-                // second call only releases the input capture, because ventana is null and
+                // second call only clears the press flags, because ventana is null and
                 // principalOculta is false.
                 Restaurar();
                 if (cerrando) Application.Quit();
@@ -180,7 +180,7 @@ namespace TaldaLia
             }
             // The droplet counts as busy while dragged, flying, or during the first 0.64 s of a
             // splash. Petting is then reset, and the rhythm shows the surprised face.
-            bool ocupada = arrastrando || fisica.EnVuelo || fisica.EdadSalpicadura < 0.64f;
+            bool ocupada = arrastrando || fisica.EnVuelo || fisica.EdadSalpicadura < FisicaMascotaEscritorio.DuracionSalpicadura;
             if (permitida && !presionado && !mostrarMenu && !ocupada) RevisarCaricia(ahora);
             else ReiniciarCaricia();
             pose = ritmo.Actualizar(ahora, permitida, presionado || ocupada);
@@ -351,8 +351,8 @@ namespace TaldaLia
             }
             // A blink lasts 0.2 s. It is half closed between 26% and 74% of that time and fully
             // closed otherwise, for example Entrecierra at 0.1 s.
-            float abiertura = (ahora - parpadeo) / DuracionParpadeo;
-            if (abiertura < 1f) pose.Gesto = abiertura > .26f && abiertura < .74f ? GestoGotita.Entrecierra : GestoGotita.Cierra;
+            float progresoParpadeo = (ahora - parpadeo) / DuracionParpadeo;
+            if (progresoParpadeo < 1f) pose.Gesto = progresoParpadeo > .26f && progresoParpadeo < .74f ? GestoGotita.Entrecierra : GestoGotita.Cierra;
             float mimo = ahora - cariciaDesde;
             // Petting takes priority over the greeting and the scenes, and its gesture replaces
             // the blink.

@@ -35,10 +35,10 @@ namespace TaldaLia
             if (anterior == estado) return;
             anterior = estado;
             PerfilAula perfil = estado?.perfil;
-            VestuarioAula e = perfil?.equipado;
-            ArticuloTiendaAula nuevaCapa = Buscar(estado, e?.capa, "capa");
-            ArticuloTiendaAula nuevosLentes = Buscar(estado, e?.lentes, "lentes");
-            ArticuloTiendaAula nuevoBigote = Buscar(estado, e?.bigote, "bigote");
+            VestuarioAula equipado = perfil?.equipado;
+            ArticuloTiendaAula nuevaCapa = Buscar(estado, equipado?.capa, "capa");
+            ArticuloTiendaAula nuevosLentes = Buscar(estado, equipado?.lentes, "lentes");
+            ArticuloTiendaAula nuevoBigote = Buscar(estado, equipado?.bigote, "bigote");
             // An empty color_id or "agua" means no tint; otherwise color_hex is used as given. The
             // glow reuses that hex, and only when color_efecto is "fluorescente".
             string color = string.IsNullOrEmpty(perfil?.color_id) || perfil.color_id == "agua" ? null : perfil.color_hex;
@@ -135,7 +135,7 @@ namespace TaldaLia
         /// Any differing field counts, so a recolour rebuilds the layer even when the id is the
         /// same.
         /// </summary>
-        private static bool Cambio(ArticuloTiendaAula previo, ArticuloTiendaAula nuevo) =>
+        private static bool Cambio(ArticuloTiendaAula nuevo, ArticuloTiendaAula previo) =>
             previo?.id != nuevo?.id || previo?.color != nuevo?.color || previo?.acento != nuevo?.acento ||
             previo?.forro != nuevo?.forro || previo?.estilo != nuevo?.estilo || previo?.patron != nuevo?.patron;
 

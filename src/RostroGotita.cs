@@ -193,7 +193,7 @@ namespace TaldaLia
                     float campo = Mathf.Sqrt(dx * dx + dy * dy);
                     if (campo >= 1) continue;
                     int i = Indice(x, y);
-                    Color32 fondo = Fondo(x, y, 128, 155, 17, 10);
+                    Color32 fondo = Fondo(x, y, (int)cx, (int)cy, 17, 10);
                     Color32 color = Color32.Lerp(basePixeles[i], fondo, Mathf.Clamp01((1 - campo) * 11));
                     if (gesto == GestoGotita.Acariciada || gesto == GestoGotita.Triste)
                     {

@@ -133,12 +133,12 @@ namespace TaldaLia
 
             var catalogo = EstiloMovil.Nodo(contenido, "Categorías");
             EstiloMovil.Columna(catalogo, 5, 0);
-            RectTransform piezas = EstiloMovil.Fila(catalogo, "Colores", 6, 44);
+            RectTransform colores = EstiloMovil.Fila(catalogo, "Colores", 6, 44);
             RectTransform accesorios = EstiloMovil.Fila(catalogo, "Accesorios", 6, 44);
             for (int i = 0; i < Titulos.Length; i++)
             {
                 int indice = i;
-                Button filtro = estilo.Boton(i < 3 ? piezas : accesorios, Titulos[i],
+                Button filtro = estilo.Boton(i < 3 ? colores : accesorios, Titulos[i],
                     EstiloMovil.Superficie, EstiloMovil.Muted, () => CambiarCategoria(indice), 44);
                 filtro.GetComponentInChildren<Text>().fontSize = 20;
                 filtros[i] = filtro;

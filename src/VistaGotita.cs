@@ -80,9 +80,9 @@ namespace TaldaLia
             }
 
             VestuarioAula guardado = perfil != null ? perfil.equipado : null;
-            ArticuloTiendaAula capa = prueba != null && prueba.tipo == "capa" ? prueba : Piezas(estado, guardado != null ? guardado.capa : null, "capa");
-            ArticuloTiendaAula lentes = prueba != null && prueba.tipo == "lentes" ? prueba : Piezas(estado, guardado != null ? guardado.lentes : null, "lentes");
-            ArticuloTiendaAula bigote = prueba != null && prueba.tipo == "bigote" ? prueba : Piezas(estado, guardado != null ? guardado.bigote : null, "bigote");
+            ArticuloTiendaAula capa = prueba != null && prueba.tipo == "capa" ? prueba : BuscarPieza(estado, guardado != null ? guardado.capa : null, "capa");
+            ArticuloTiendaAula lentes = prueba != null && prueba.tipo == "lentes" ? prueba : BuscarPieza(estado, guardado != null ? guardado.lentes : null, "lentes");
+            ArticuloTiendaAula bigote = prueba != null && prueba.tipo == "bigote" ? prueba : BuscarPieza(estado, guardado != null ? guardado.bigote : null, "bigote");
             // `fondo.Resplandor` serves as its own cache of the last tint. The cape is compared by
             // id, so a different object with the same id does not trigger a redraw.
             if (luzActual != luz || fondo.Resplandor != tinte || capaActual != (capa != null ? capa.id : null))
@@ -121,7 +121,7 @@ namespace TaldaLia
             return grafica;
         }
 
-        private static ArticuloTiendaAula Piezas(EstadoAula estado, string id, string tipo)
+        private static ArticuloTiendaAula BuscarPieza(EstadoAula estado, string id, string tipo)
         {
             // Returns the first catalogue entry matching both id and type. The result is null for
             // an empty id or a missing state or catalogue.
@@ -244,26 +244,26 @@ namespace TaldaLia
                 Tela(forro, centro, cuello, hombro, abertura, fondo, bajo, lateral);
 
                 Vector2 solapado = Vector2.Lerp(abertura, hombro, 0.22f);
-                Vector2 pasppoalInferior = Vector2.Lerp(bajo, cuello, 0.18f);
-                Vector2 pasppoalLateral = Vector2.Lerp(fondo, cuello, 0.17f);
-                Tela(tela, Vector2.Lerp(centro, cuello, 0.12f), cuello, solapado, pasppoalLateral, pasppoalInferior, lateral);
+                Vector2 bordeInferior = Vector2.Lerp(bajo, cuello, 0.18f);
+                Vector2 bordeLateral = Vector2.Lerp(fondo, cuello, 0.17f);
+                Tela(tela, Vector2.Lerp(centro, cuello, 0.12f), cuello, solapado, bordeLateral, bordeInferior, lateral);
                 Vector2 puntada = Vector2.Lerp(hombro, solapado, 0.12f);
-                Vector2 puntadaCurva = Vector2.Lerp(pasppoalLateral, solapado, 0.08f);
+                Vector2 puntadaCurva = Vector2.Lerp(bordeLateral, solapado, 0.08f);
                 Vector2 anterior = puntada;
                 // The stitching curve is approximated by 8 straight segments.
                 for (int paso = 1; paso <= 8; paso++)
                 {
-                    Vector2 siguiente = Curva(puntada, Vector2.Lerp(solapado, centro, 0.18f), puntadaCurva, (float)paso / 8f);
+                    Vector2 siguiente = Curva(puntada, Vector2.Lerp(solapado, centro, 0.18f), puntadaCurva, paso / 8f);
                     Linea(anterior, siguiente, 1.65f, acento);
                     anterior = siguiente;
                 }
-                Linea(Vector2.Lerp(cuello, hombro, 0.62f), pasppoalInferior, 2.3f, pliegue);
+                Linea(Vector2.Lerp(cuello, hombro, 0.62f), bordeInferior, 2.3f, pliegue);
                 if (Capa.patron == "paneles" || Capa.patron == "bloques" || Capa.patron == "cuadricula" || Capa.patron == "espiga")
                     for (int paso = 0; paso < 4; paso++)
                     {
                         // Stripe positions are 42%, 55%, 68% and 81% along each edge.
                         float porcentaje = 0.42f + 0.13f * paso;
-                        Linea(Vector2.Lerp(hombro, solapado, porcentaje), Vector2.Lerp(centro, pasppoalInferior, porcentaje), 0.8f, pliegue);
+                        Linea(Vector2.Lerp(hombro, solapado, porcentaje), Vector2.Lerp(centro, bordeInferior, porcentaje), 0.8f, pliegue);
                     }
             }
             if (encuadrePieza.width > 0f)
