@@ -844,7 +844,7 @@ public sealed class ClienteAula : MonoBehaviour
     private IEnumerator AbrirConexion(Uri destino, string claveClase, string nombre, string codigoSelmelio)
     {
         var salud = new Respuesta<Salud>();
-        yield return Enviar(destino, "/health", null, null, null, salud, false, 8);
+        yield return Enviar(destino, "/health", null, null, null, salud, false, EsperaRed);
         if (salud.Valor?.app != "taldalia")
         {
             // A redirect, or a server that answers but is not the expected app, gets the same "not
@@ -855,7 +855,7 @@ public sealed class ClienteAula : MonoBehaviour
         }
 
         var clase = new Respuesta<RespuestaClase>();
-        yield return Enviar(destino, "/api/clase", claveClase, null, null, clase, false, 8);
+        yield return Enviar(destino, "/api/clase", claveClase, null, null, clase, false, EsperaRed);
         if (clase.Valor?.clase == null || string.IsNullOrEmpty(clase.Valor.clase.id))
         {
             TerminarConexion(clase.Error ?? "El servidor no devolvió una clase válida.");
@@ -891,7 +891,7 @@ public sealed class ClienteAula : MonoBehaviour
                 codigo_selmelio = codigoSelmelio ?? ""
             };
             yield return Enviar(destino, "/aula/accion", claveClase, sesion, JsonUtility.ToJson(accion),
-                registro, false, 8);
+                registro, false, EsperaRed);
             if (!EstadoValido(registro.Valor))
             {
                 TerminarConexion(registro.Error ?? "No se pudo registrar el nombre en el aula.");
@@ -1150,8 +1150,8 @@ public sealed class ClienteAula : MonoBehaviour
         string json, Respuesta<T> respuesta, bool canalCarrera = false, int tiempo = EsperaRed,
         bool canalMesa = false, bool canalEstado = false) where T : class
     {
-        // Every request is built here. The key and session travel only as headers. With
-        // redirectLimit 0, a 3xx reply is never followed; it comes back as its own code and is
+        // Every request is built here. The key travels only as a header, the session also as one.
+        // With redirectLimit 0, a 3xx reply is never followed; it comes back as its own code and is
         // reported as a redirect error. Race and table polls time out after 2 seconds, whatever
         // the caller passes as tiempo.
         var solicitud = new UnityWebRequest(new Uri(destino, ruta),
@@ -1181,7 +1181,7 @@ public sealed class ClienteAula : MonoBehaviour
             if (json != null)
             {
                 solicitud.uploadHandler = new UploadHandlerRaw(System.Text.Encoding.UTF8.GetBytes(json));
-                ((UploadHandlerRaw)solicitud.uploadHandler).contentType = "application/json";
+                solicitud.uploadHandler.contentType = "application/json";
             }
             UnityWebRequestAsyncOperation envio = IniciarEnvio(solicitud, respuesta);
             // SendWebRequest may have thrown, and IniciarEnvio has already filled in the error.
