@@ -195,7 +195,7 @@ namespace TaldaLia
                 && estado.fase == "apuntando" && !string.IsNullOrEmpty(estado.turno_id);
         }
         int LadoLocal => enRed && partida != null ? partida.jugador_local : 0;
-        float Radio => enRed && geometria != null ? geometria.radio : 24f;
+        float Radio => enRed && geometria != null ? geometria.radio : MotorBasquetMovil.Radio;
         /// <summary>
         /// Fall back to the engine start points when the geometry lacks this side's origin.
         /// </summary>
@@ -207,8 +207,8 @@ namespace TaldaLia
         {
             // Any side other than 1 is treated as the left side.
             int lado = LadoLocal == 1 ? 1 : 0;
-            float pared = lado == 0 ? plataformaIzquierdaY : plataformaDerechaY;
-            return ReglasTiroMovil.Acotar(punto, lado, anchoCancha, Radio, pared);
+            float plataformaY = lado == 0 ? plataformaIzquierdaY : plataformaDerechaY;
+            return ReglasTiroMovil.Acotar(punto, lado, anchoCancha, Radio, plataformaY);
         }
         void Lanzar(PuntoTiro origen, float grados, float fuerza)
         {
@@ -241,7 +241,7 @@ namespace TaldaLia
             arrastre = Acotar(punto + ajuste); RegistrarGesto(punto);
             if (LeerTiro(out float grados, out float fuerza))
                 escenario.MostrarGuia(arrastre, ReglasTiroMovil.Velocidad(LadoLocal, grados, fuerza),
-                    geometria?.gravedad ?? 330f, enRed ? 0 : practica.VientoHorizontal);
+                    geometria?.gravedad ?? MotorBasquetMovil.Gravedad, enRed ? 0 : practica.VientoHorizontal);
             else escenario.OcultarGuia();
         }
         internal void SoltarGesto(PointerEventData evento)
@@ -282,7 +282,7 @@ namespace TaldaLia
             var hit = escenario.Mundo.InverseTransformPoint(rayo.GetPoint(distancia));
             // Map the local hit point in world units to court units: ×100, x shifted by half the
             // court width, y flipped. Example: width 1000 and hit (1.5, 2) give (650, 374).
-            punto = new PuntoTiro(anchoCancha / 2f + hit.x * 100f, 574f - hit.y * 100f);
+            punto = new PuntoTiro(anchoCancha / 2f + hit.x * 100f, MotorBasquetMovil.Suelo - hit.y * 100f);
             return true;
         }
         void RegistrarGesto(PuntoTiro punto)
@@ -299,9 +299,8 @@ namespace TaldaLia
         void CrearInterfaz(RectTransform raiz)
         {
             modos = Rectangulo(raiz, "Modos", 0, 1, 1, 1, new Vector2(0, -44), Vector2.zero);
-            Text leyenda;
-            pestanaPractica = Boton(modos, "Práctica", 0f, 0, 0.5f, 1, Vector2.zero, new Vector2(-5, 0), () => CambiarModo(false), out leyenda);
-            pestanaRed = Boton(modos, "Duelo en clase", 0.5f, 0, 1, 1, new Vector2(5, 0), Vector2.zero, () => CambiarModo(true), out leyenda);
+            pestanaPractica = Boton(modos, "Práctica", 0f, 0, 0.5f, 1, Vector2.zero, new Vector2(-5, 0), () => CambiarModo(false), out _);
+            pestanaRed = Boton(modos, "Duelo en clase", 0.5f, 0, 1, 1, new Vector2(5, 0), Vector2.zero, () => CambiarModo(true), out _);
             arena = Rectangulo(raiz, "Arena", 0, 0, 1, 1, Vector2.zero, new Vector2(0, -54));
             CrearArena();
             vestidor = Rectangulo(raiz, "Salas", 0, 0, 1, 1, Vector2.zero, new Vector2(0, -54));
@@ -319,25 +318,25 @@ namespace TaldaLia
             if (dimensiones != espacioDispuesto) CancelarGesto();
             espacioDispuesto = dimensiones; modoDispuesto = enRed;
             float ancho = Mathf.Min(dimensiones.x, 540f);
-            var abajo = new Vector2(0.5f, 1f);
-            EstiloMovil.Zona(modos, abajo, abajo,
+            var arriba = new Vector2(0.5f, 1f);
+            EstiloMovil.Zona(modos, arriba, arriba,
                 new Vector2(-ancho / 2f, -44f), new Vector2(ancho / 2f, 0f));
-            float ancho2 = Mathf.Min(dimensiones.x, 660f);
-            EstiloMovil.Zona(vestidor, new Vector2(0.5f, 0), abajo,
-                new Vector2(-ancho2 / 2, 0), new Vector2(ancho2 / 2, -54));
+            float anchoSalas = Mathf.Min(dimensiones.x, 660f);
+            EstiloMovil.Zona(vestidor, new Vector2(0.5f, 0), arriba,
+                new Vector2(-anchoSalas / 2, 0), new Vector2(anchoSalas / 2, -54));
             bool panel = DisposicionJuego.UsarPanelLateral(dimensiones);
             if (panel)
             {
-                float ancho3 = Mathf.Min(315f, DisposicionJuego.AnchoPanel(dimensiones.x));
+                float anchoPanel = Mathf.Min(315f, DisposicionJuego.AnchoPanel(dimensiones.x));
                 var derecha = new Vector2(1, 0.5f);
                 EstiloMovil.Zona(espacioCancha, Vector2.zero, Vector2.one,
-                    Vector2.zero, new Vector2(-ancho3 - 16, 0));
+                    Vector2.zero, new Vector2(-anchoPanel - 16, 0));
                 EstiloMovil.Zona(tanteador, derecha, derecha,
-                    new Vector2(-ancho3, 103), new Vector2(0, 153));
+                    new Vector2(-anchoPanel, 103), new Vector2(0, 153));
                 EstiloMovil.Zona(selectorVariantes, derecha, derecha,
-                    new Vector2(-ancho3, 9), new Vector2(0, 95));
+                    new Vector2(-anchoPanel, 9), new Vector2(0, 95));
                 // In a duel the variant selector is hidden, and the controls take its height.
-                EstiloMovil.Zona(controles, derecha, derecha, new Vector2(-ancho3, enRed ? -96 : -142),
+                EstiloMovil.Zona(controles, derecha, derecha, new Vector2(-anchoPanel, enRed ? -96 : -142),
                     new Vector2(0, enRed ? 94 : 1));
             }
             else
@@ -367,12 +366,12 @@ namespace TaldaLia
                 int columna = i % 3;
                 bool arriba = i < 3;
                 // Per-iteration copy, so each click handler keeps its own variant.
-                var modo = (VarianteBasquet)i;
+                var variante = (VarianteBasquet)i;
                 var izquierda = new Vector2(columna == 0 ? 0f : 4f, 0);
                 var derecha = new Vector2(columna == 2 ? 0f : -4f, 0);
                 variantes[i] = Boton(selectorVariantes, NombresVariantes[i], columna / 3f,
                     arriba ? .54f : 0, (columna + 1) / 3f, arriba ? 1 : .46f,
-                    izquierda, derecha, () => CambiarVariante(modo), out _);
+                    izquierda, derecha, () => CambiarVariante(variante), out _);
             }
             espacioCancha = Rectangulo(arena, "Espacio de cancha", 0, 0, 1, 1,
                 new Vector2(0, 268), new Vector2(0, -156));
@@ -383,11 +382,11 @@ namespace TaldaLia
             // Match the camera's aspect so the court is never stretched.
             proporcion.aspectRatio = escenario.Camara.aspect;
             practica = new FisicaBasquet3D(escenario.Mundo, escenario.GotaIzquierda);
-            var tiempoReal = Rectangulo(cancha, "Gestos de básquet", 0, 0, 1, 1, Vector2.zero, Vector2.zero);
+            var zonaGestos = Rectangulo(cancha, "Gestos de básquet", 0, 0, 1, 1, Vector2.zero, Vector2.zero);
             // A transparent image that takes raycasts is what lets EntradaCanchaMovil receive
             // pointer events.
-            ColorFondo(tiempoReal, Color.clear).raycastTarget = true;
-            tiempoReal.gameObject.AddComponent<EntradaCanchaMovil>().Vista = this;
+            ColorFondo(zonaGestos, Color.clear).raycastTarget = true;
+            zonaGestos.gameObject.AddComponent<EntradaCanchaMovil>().Vista = this;
             controles = Rectangulo(arena, "Tiro", 0, 0, 1, 0, Vector2.zero, new Vector2(0, 126));
             ColorFondo(controles, Tarjeta);
             detalle = Etiqueta(controles, "Estado", "", 26, Aqua,
@@ -492,10 +491,10 @@ namespace TaldaLia
             ActualizarDiana();
             // The arena is shown in practice or when a match exists, and the lobby otherwise.
             // SetActive is called only on change.
-            bool duelo = !enRed || partida != null;
-            if (arena.gameObject.activeSelf != duelo) arena.gameObject.SetActive(duelo);
-            if (vestidor.gameObject.activeSelf == duelo) vestidor.gameObject.SetActive(!duelo);
-            if (!duelo) RefrescarVestidor();
+            bool mostrarArena = !enRed || partida != null;
+            if (arena.gameObject.activeSelf != mostrarArena) arena.gameObject.SetActive(mostrarArena);
+            if (vestidor.gameObject.activeSelf == mostrarArena) vestidor.gameObject.SetActive(!mostrarArena);
+            if (!mostrarArena) RefrescarVestidor();
             else { ConfigurarCancha(); RefrescarArena(); ActualizarPosiciones(); }
         }
         void RefrescarVestidor()
@@ -586,9 +585,9 @@ namespace TaldaLia
             bool dianaCruzada = precision && practica.DianaAtravesada;
             marcadorLocal.text = $"{practica.Puntos} puntos";
             marcadorLocal.color = escenario.ColorGotaPractica;
-            marcadorRival.text = rachas ? $"{practica.Fallos}/{3} fallos  ·  Racha {practica.Racha}"
+            marcadorRival.text = rachas ? $"{practica.Fallos}/{FisicaBasquet3D.LimiteFallosRachas} fallos  ·  Racha {practica.Racha}"
                 : contrarreloj ? $"{segundos} s  ·  {practica.Tiros} tiros"
-                : $"{practica.Tiros} / {10} tiros";
+                : $"{practica.Tiros} / {MotorBasquetMovil.MaxTiros} tiros";
             // The clock takes the rival colour at 10 s or less.
             marcadorRival.color = contrarreloj && segundos > 10 ? escenario.ColorGotaPractica : IndicadorRival;
             if (!permitido)
@@ -630,8 +629,8 @@ namespace TaldaLia
             int lado = Mathf.Clamp(LadoLocal, 0, 1);
             var origen = dedo != null ? arrastre : Origen(lado);
             var rival = Origen(1 - lado);
-            // The rival droplet animates only once someone has joined.
-            bool animaciones = enRed && partida.participantes > 1;
+            // The rival droplet shows only once someone has joined.
+            bool rivalVisible = enRed && partida.participantes > 1;
             float profundidad = 0;
             if (enRed && estado?.vuelo?.muestras?.Length > 0)
             {
@@ -646,11 +645,11 @@ namespace TaldaLia
                 profundidad = practica.Profundidad;
             }
             // Droplets are drawn relative to a radius of 24, so practice uses scale 1.
-            float escala = Radio / 24f;
+            float escala = Radio / MotorBasquetMovil.Radio;
             // Squash while dragging.
-            var escalaFinal = dedo != null ? new Vector3(1.06f, 0.94f, 1.04f) : Vector3.one;
-            escenario.PonerGota(lado, origen, profundidad, true, colorPropio, escalaFinal * escala);
-            escenario.PonerGota(1 - lado, rival, 0, animaciones, colorRival, Vector3.one * escala);
+            var aplastamiento = dedo != null ? new Vector3(1.06f, 0.94f, 1.04f) : Vector3.one;
+            escenario.PonerGota(lado, origen, profundidad, true, colorPropio, aplastamiento * escala);
+            escenario.PonerGota(1 - lado, rival, 0, rivalVisible, colorRival, Vector3.one * escala);
         }
         /// <summary>
         /// Missing scores show 0.
@@ -693,15 +692,15 @@ namespace TaldaLia
             // Geometry is accepted only with positive width, height and radius. Otherwise the
             // 1000×600 defaults apply.
             geometria = datos != null && datos.ancho > 0 && datos.alto > 0 && datos.radio > 0 ? datos : null;
-            anchoCancha = geometria?.ancho ?? 1000f;
-            float alto = geometria?.alto ?? 600f;
-            float suelo = geometria?.suelo ?? 574f;
+            anchoCancha = geometria?.ancho ?? MotorBasquetMovil.Ancho;
+            float alto = geometria?.alto ?? MotorBasquetMovil.Alto;
+            float suelo = geometria?.suelo ?? MotorBasquetMovil.Suelo;
             var aroPropio = MotorBasquetMovil.AroPropio;
             var aroRival = MotorBasquetMovil.AroRival;
             // In practice the rival hoop width comes from the variant.
-            float anchoPropio = 136f, anchoRival = enRed ? 136f : practica.AnchoCanasta;
-            var plataformaIzquierda = new Rect(20, 448, 245, 45);
-            var plataformaDerecha = new Rect(735, 424, 245, 45);
+            float anchoPropio = MotorBasquetMovil.AnchoAro, anchoRival = enRed ? MotorBasquetMovil.AnchoAro : practica.AnchoCanasta;
+            var plataformaIzquierda = new Rect(20, MotorBasquetMovil.PlataformaIzquierda, 245, 45);
+            var plataformaDerecha = new Rect(735, MotorBasquetMovil.PlataformaDerecha, 245, 45);
             // Hoops and platforms need two non-null entries. Otherwise the defaults stay.
             if (geometria?.aros?.Length >= 2 && geometria.aros[0] != null && geometria.aros[1] != null)
             {
@@ -728,11 +727,11 @@ namespace TaldaLia
             float xMin, float yMin, float xMax, float yMax, TextAnchor alineacion = TextAnchor.MiddleCenter)
         {
             var rect = Rectangulo(padre, nombre, xMin, yMin, xMax, yMax, Vector2.zero, Vector2.zero);
-            var texto_ = rect.gameObject.AddComponent<Text>(); texto_.font = fuente; texto_.fontSize = tamaño;
+            var etiqueta = rect.gameObject.AddComponent<Text>(); etiqueta.font = fuente; etiqueta.fontSize = tamaño;
             // Rich text is off so server messages and ids show literally.
-            texto_.color = color; texto_.alignment = alineacion; texto_.supportRichText = false;
-            texto_.raycastTarget = false; texto_.text = texto;
-            return texto_;
+            etiqueta.color = color; etiqueta.alignment = alineacion; etiqueta.supportRichText = false;
+            etiqueta.raycastTarget = false; etiqueta.text = texto;
+            return etiqueta;
         }
         Button Boton(RectTransform padre, string texto, float xMin, float yMin,
             float xMax, float yMax, Vector2 inferior, Vector2 superior, Action acción, out Text leyenda)

@@ -4,8 +4,8 @@ using UnityEngine.UI;
 
 namespace TaldaLia
 {
-    // Interpreta la cancha tridimensional recibida por el puente de Unity.
-    // MotorBasquetMovil conserva el reloj, la física y las reglas; esta vista solo
+    // Interpreta la cancha tridimensional del básquet.
+    // FisicaBasquet3D conserva el reloj, la física y las reglas; esta vista solo
     // materializa su estado con modelos, volúmenes y una cámara dedicada.
     internal sealed class EscenarioBasquet3D : MonoBehaviour
     {
@@ -338,7 +338,7 @@ namespace TaldaLia
             camara.aspect = (float)imagen.width / imagen.height;
             superficie.texture = imagen;
 
-            // Iluminación única del plan: suave, nítida y básica para preservar fluidez en Android.
+            // Iluminación única: suave, nítida y básica para preservar fluidez en Android.
             Iluminar("Luz principal", new Vector3(42f, -34f, 0f), new Color32(227, 249, 255, 255), 1.26f);
             Iluminar("Luz de relleno", new Vector3(25f, 156f, 0f), new Color32(147, 180, 255, 255), 0.72f);
             Iluminar("Luz frontal", new Vector3(12f, 14f, 0f), new Color32(192, 232, 251, 255), 0.47f);
@@ -383,9 +383,11 @@ namespace TaldaLia
 
             // Initial layout of 1000 by 600 with the floor at 574, the same floor line Altura
             // assumes.
-            Configurar(1000f, 600f, 574f, MotorBasquetMovil.AroPropio, 136f,
-                MotorBasquetMovil.AroRival, 136f,
-                new Rect(20f, 448f, 245f, 45f), new Rect(735f, 424f, 245f, 45f));
+            Configurar(MotorBasquetMovil.Ancho, MotorBasquetMovil.Alto, MotorBasquetMovil.Suelo,
+                MotorBasquetMovil.AroPropio, MotorBasquetMovil.AnchoAro,
+                MotorBasquetMovil.AroRival, MotorBasquetMovil.AnchoAro,
+                new Rect(20f, MotorBasquetMovil.PlataformaIzquierda, 245f, 45f),
+                new Rect(735f, MotorBasquetMovil.PlataformaDerecha, 245f, 45f));
         }
 
         private void OnEnable()
@@ -475,7 +477,7 @@ namespace TaldaLia
             SoltarMallasCancha();
             cancha = Nodo("Pista", mundo).transform;
             ConstruirParque(ancho, suelo);
-            Paseo(ancho, suelo);
+            ConstruirPista(ancho, suelo);
             Plataforma(plataformaIzquierda, colorLocal, mitadIzquierda);
             Plataforma(plataformaDerecha, colorRival, mitadDerecha);
             Canasta(aroIzquierdo, anchoIzquierdo, -1, suelo, colorLocal);
@@ -512,7 +514,7 @@ namespace TaldaLia
             // only the scale and colour are updated here.
             if (rigido == null || rigido.isKinematic)
                 objeto.transform.localPosition = Posicion(punto, profundidad);
-            // La salpicadura afecta solo a la compresión vertical; el centro conserva el punto exacto del tiro.
+            // La salpicadura solo cambia la escala del modelo; el centro conserva el punto exacto del tiro.
             modelo.localScale = lado == 0 ? Vector3.Scale(escala, salpicadura.Deformacion) : escala;
             // Assigned only on change, so the shared material is not touched every frame.
             if (material.color != color) material.color = color;
@@ -652,7 +654,7 @@ namespace TaldaLia
                 diana.localRotation = Quaternion.FromToRotation(Vector3.up,
                     FisicaBasquet3D.NormalDiana);
                 materialDiana = Pintura("Aro de precisión", OroDiana, 0.64f);
-                Mesh anillo = Registrar(Toro(0.64f, 0.035f, 40, 7), false);
+                Mesh anillo = Registrar(Toro(FisicaBasquet3D.RadioDiana, FisicaBasquet3D.GrosorDiana, 40, 7), false);
                 Dibujar("Aro de paso", diana, Vector3.zero, anillo, Vector3.one, materialDiana);
                 destellosDiana = Nodo("Luces de la diana", diana).transform;
                 Material destello = Pintura("Luz del aro de paso",
@@ -678,7 +680,7 @@ namespace TaldaLia
             if (diana != null && diana.gameObject.activeSelf) diana.gameObject.SetActive(false);
         }
 
-        private void Paseo(float ancho, float suelo)
+        private void ConstruirPista(float ancho, float suelo)
         {
             float largo = ancho * Unidad;
             float y = Altura(suelo);
@@ -711,13 +713,13 @@ namespace TaldaLia
                 MarcarArco(xAro, y + 0.009f, arco, lado, 0.031f);
                 // The free-throw mark sits 16% of the court length in from each end line.
                 float xTiroLibre = lado * (largo / 2f - largo * 0.16f);
-                MarcarArco(xTiroLibre, y + Unidad, 0.55f, lado, 0.031f);
+                MarcarArco(xTiroLibre, y + 0.01f, 0.55f, lado, 0.031f);
                 for (int carril = -1; carril <= 1; carril += 2)
                     Caja("Carril de tiro", cancha,
                         new Vector3((xAro + xTiroLibre) / 2f, y + 0.006f, 0.55f * carril),
                         new Vector3(largo * 0.16f - 0.10f, 0.012f, 0.031f), linea);
             }
-            Dibujar("Círculo central", cancha, new Vector3(0f, y + Unidad, 0f),
+            Dibujar("Círculo central", cancha, new Vector3(0f, y + 0.01f, 0f),
                 Registrar(Toro(0.61f, 0.014f, 40, 5), true), Vector3.one, linea);
         }
 
@@ -840,7 +842,7 @@ namespace TaldaLia
         /// floor line is fixed at 574, so y = 574 gives 0 and y = 474 gives 1.0. Every height in
         /// the scene depends on this fixed baseline, not on the suelo passed to Configurar.
         /// </summary>
-        private static float Altura(float y) { return (574f - y) * Unidad; }
+        private static float Altura(float y) { return (MotorBasquetMovil.Suelo - y) * Unidad; }
 
         private void Iluminar(string nombre, Vector3 rotacion, Color tono, float intensidad)
         {

@@ -45,7 +45,7 @@ namespace TaldaLia
                 Vector3 punto = PosicionLocal;
                 // Inverse of EnCancha: local metres back to pattern units. Local (0, 0) gives
                 // (500, 574), the floor line.
-                return new PuntoTiro(punto.x * UnidadesPantallaPorMetro + 500f, 574f - punto.y * UnidadesPantallaPorMetro);
+                return new PuntoTiro(punto.x * UnidadesPantallaPorMetro + 500f, MotorBasquetMovil.Suelo - punto.y * UnidadesPantallaPorMetro);
             }
         }
 
@@ -91,7 +91,7 @@ namespace TaldaLia
             aroRival = EnCancha(MotorBasquetMovil.AroRival);
             // 330 pattern units/s² becomes 3.3 m/s² along the court's down axis. Built-in gravity
             // is off, so this is the only gravity applied.
-            gravedad = mundo.TransformDirection(Vector3.down * (330f / UnidadesPantallaPorMetro));
+            gravedad = mundo.TransformDirection(Vector3.down * (MotorBasquetMovil.Gravedad / UnidadesPantallaPorMetro));
 
             rebote = new PhysicsMaterial("Rebote de la gota")
             {
@@ -325,7 +325,7 @@ namespace TaldaLia
         private static Vector3 EnCancha(PuntoTiro punto)
         {
             // AroRival (905, 318) becomes (4.05, 2.56, 0) m.
-            return new Vector3(punto.X - 500f, 574f - punto.Y, 0f) / UnidadesPantallaPorMetro;
+            return new Vector3(punto.X - 500f, MotorBasquetMovil.Suelo - punto.Y, 0f) / UnidadesPantallaPorMetro;
         }
 
         private void CrearLimites()
@@ -337,8 +337,8 @@ namespace TaldaLia
             CrearCaja("Pared derecha", new Vector3(5.1f, 2.8f, 0f), new Vector3(0.2f, 5.6f, 3.5f));
             CrearCaja("Límite frontal", new Vector3(0f, 1.45f, -1.7f), new Vector3(10.2f, 2.9f, 0.15f));
             CrearCaja("Límite trasero", new Vector3(0f, 1.45f, 1.7f), new Vector3(10.2f, 2.9f, 0.15f));
-            CrearPlataforma(-3.575f, 448f);
-            CrearPlataforma(3.575f, 424f);
+            CrearPlataforma(-3.575f, MotorBasquetMovil.PlataformaIzquierda);
+            CrearPlataforma(3.575f, MotorBasquetMovil.PlataformaDerecha);
         }
 
         // Crea la colisión de una tarima a la altura indicada en unidades de pantalla.
@@ -346,7 +346,7 @@ namespace TaldaLia
         {
             // Left tarima: (574 - 448) / 100 = 1.26 m. The box is lowered by half its height so
             // its top sits at that level.
-            float y = (574f - altura) / UnidadesPantallaPorMetro;
+            float y = (MotorBasquetMovil.Suelo - altura) / UnidadesPantallaPorMetro;
             CrearCaja("Plataforma física", new Vector3(x, y - 0.12f, 0f), new Vector3(2.45f, .24f, 2.5f));
         }
 
@@ -372,7 +372,7 @@ namespace TaldaLia
                 tramo.radius = RadioMetal;
                 // Adding 2 × RadioMetal centres the end caps on the chord ends, so neighbouring
                 // segments join without gaps.
-                tramo.height = direccion.magnitude + .09f;
+                tramo.height = direccion.magnitude + 2f * RadioMetal;
                 tramo.sharedMaterial = rebote;
             }
             return raiz;
