@@ -197,21 +197,20 @@ namespace TaldaLia
             // the polled perfil must be explicitly enabled.
             bool accesoActivo = cliente.Conectado && cliente.AvisoBloqueoJuegos == null && (vista == null || vista.perfil?.habilitado != false)
                 && politica != null && politica.aula_activa && politica.juegos && politica.multijugador && !politica.pausa_juegos && cliente.Estado?.perfil?.habilitado == true;
-            // Despite its name, this flag means the match is over: either the match or its table
-            // reports it finished.
-            bool pausada = partidaVisible?.estado == "terminada" || mesaVisible?.fase == "terminado";
+            // The match is over: either the match or its table reports it finished.
+            bool terminada = partidaVisible?.estado == "terminada" || mesaVisible?.fase == "terminado";
             // True when input must be locked: no access, a paused match, leaving, or a pending
             // table notice.
-            bool edicion = !(accesoActivo && (partidaVisible == null || !partidaVisible.pausada) && !saliendo)
+            bool bloqueada = !(accesoActivo && (partidaVisible == null || !partidaVisible.pausada) && !saliendo)
                 || !string.IsNullOrEmpty(cliente.AvisoMesa);
             // Any jugador_local other than 1, including a missing match, makes this player index
             // 0; the rival is always 1 - local.
             int local = partidaVisible?.jugador_local == 1 ? 1 : 0;
-            bool turno = !edicion && !pausada && partidaVisible?.estado == "activa" && mesaVisible != null;
+            bool entrada = !bloqueada && !terminada && partidaVisible?.estado == "activa" && mesaVisible != null;
             // Stays true once a match has been seen, so losing it later reads "La mesa se cerró"
             // rather than "Cargando mesa…".
             encontroSala |= partidaVisible != null;
-            tablero.Mostrar(mesaVisible, local, turno, edicion, politica != null && politica.animaciones);
+            tablero.Mostrar(mesaVisible, local, entrada, bloqueada, politica != null && politica.animaciones);
             if (mesaVisible?.puntuaciones?.Length == 2)
             {
                 propios.text = string.Format("Tú  {0}", mesaVisible.puntuaciones[local]);
@@ -221,7 +220,7 @@ namespace TaldaLia
                 // from 1–1 to 2–1 the total rises from 2 to 3 and the own score passes 1, giving
                 // "¡Gol tuyo!" for 0.6 s. Goals seen while locked or finished update the baseline
                 // silently.
-                if (golesVistos >= 0 && total > golesVistos && !edicion && !pausada)
+                if (golesVistos >= 0 && total > golesVistos && !bloqueada && !terminada)
                 {
                     gol = mesaVisible.puntuaciones[local] > marcadorPropioAnterior ? "¡Gol tuyo!" : "Gol del rival";
                     golHasta = Time.unscaledTime + 0.6f;
@@ -235,7 +234,7 @@ namespace TaldaLia
             // countdown rounds up, e.g. espera_ms 1500 shows "Saque en 2".
             estado.text = saliendo ? "Saliendo de la mesa…"
                 : !cliente.Conectado ? "Conéctate a tu clase"
-                : pausada ? Resultado(mesaVisible, local)
+                : terminada ? Resultado(mesaVisible, local)
                 : !string.IsNullOrEmpty(cliente.AvisoMesa) ? "Actualizando la mesa…"
                 : accesoActivo && (partidaVisible == null || !partidaVisible.pausada) ? partidaVisible == null ? encontroSala ? "La mesa se cerró" : "Cargando mesa…"
                     : partidaVisible.estado == "esperando" ? "Esperando al rival"
@@ -246,11 +245,11 @@ namespace TaldaLia
             aviso.gameObject.SetActive(estado.text.Length > 0);
             string bloqueo = cliente.AvisoBloqueoJuegos ?? (vista?.perfil?.habilitado == false ? "El profesor pausó tu acceso al aula." : null);
             // A block notice outranks the table notice, which outranks the control hint.
-            mensaje.text = bloqueo ?? cliente.AvisoMesa ?? (pausada ? "La mesa está lista para otra partida."
+            mensaje.text = bloqueo ?? cliente.AvisoMesa ?? (terminada ? "La mesa está lista para otra partida."
                 : !Application.isMobilePlatform ? "Mueve tu pala con WASD, flechas o arrastrándola."
                 : "Mueve tu pala turquesa y manda " + (modo.Futbol ? "el balón" : "el disco") + " a la portería rival.");
             salir.interactable = !cliente.Ocupado && !saliendo;
-            salir.GetComponentInChildren<Text>().text = pausada ? "Volver a Juegos" : "Salir de la mesa";
+            salir.GetComponentInChildren<Text>().text = terminada ? "Volver a Juegos" : "Salir de la mesa";
         }
 
         private static string Resultado(MesaAula mesa, int jugador)

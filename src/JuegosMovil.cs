@@ -10,7 +10,7 @@ namespace TaldaLia
         /// The order of this array sets the order of the cards. It also sets the index of each
         /// button in juegos.
         /// </summary>
-        static readonly (string id, string nombre, string ida, Color32 color)[] Practicas =
+        static readonly (string id, string nombre, string descripcion, Color32 color)[] Practicas =
         {
             ("basquet", "Básquet 3D", "Tiros por gesto, aros estrechos, viento y rachas.", new Color32(255, 191, 128, 255)),
             ("manzanas", "Estelas", "Come manzanas en la arena clásica, en Turbo o entre barreras.", new Color32(152, 233, 149, 255)),
@@ -72,7 +72,7 @@ namespace TaldaLia
                 var juego = Practicas[i];
                 var tarjeta = estilo.Tarjeta(contenido, juego.nombre, Color.Lerp(EstiloMovil.Superficie, juego.color, .1f), 18, 6);
                 juegos[i] = estilo.Boton(tarjeta, juego.nombre, Color.Lerp(EstiloMovil.Elevado, juego.color, .14f), juego.color, () => abrirPractica(juego.id), 52f);
-                estilo.Texto(tarjeta, juego.ida, 20, EstiloMovil.Muted, false, TextAnchor.MiddleLeft);
+                estilo.Texto(tarjeta, juego.descripcion, 20, EstiloMovil.Muted, false, TextAnchor.MiddleLeft);
             }
             // The multiplayer panel is built elsewhere. ActualizarPermisos only enables and
             // disables the practice buttons.

@@ -107,15 +107,15 @@ namespace TaldaLia {
             datos = datosValidos ? estado : null;
             // The static surface is drawn mirrored for the local side and with the goal opening,
             // so it must be redrawn when either changes.
-            bool lado = local != jugador;
+            bool cambioLado = local != jugador;
             local = jugador;
-            if (lado || porteriaPrevia != (datos?.porteria ?? 0f)) fondo.SetVerticesDirty();
+            if (cambioLado || porteriaPrevia != (datos?.porteria ?? 0f)) fondo.SetVerticesDirty();
             permite = datosValidos && entrada && !pausa && estado.fase != "terminado";
             congelado = pausa;
             animaciones = animar;
             // A side swap changes which half the target is clamped to, so any capture in progress
             // is dropped.
-            if (!permite || lado) { puntero = null; tecladoActivo = false; }
+            if (!permite || cambioLado) { puntero = null; tecladoActivo = false; }
             if (!datosValidos) { Centrar(); return; }
             // After a size change, a keyboard target may lie outside the new bounds, so keyboard
             // control restarts from the paddle.
@@ -249,13 +249,13 @@ namespace TaldaLia {
         }
         private bool EnCancha(PointerEventData evento, out Vector2 punto) {
             punto = default;
-            if (!RectTransformUtility.ScreenPointToLocalPointInRectangle(rectTransform, evento.position, evento.pressEventCamera, out Vector2 local)) return false;
+            if (!RectTransformUtility.ScreenPointToLocalPointInRectangle(rectTransform, evento.position, evento.pressEventCamera, out Vector2 puntoLocal)) return false;
             Rect r = GetPixelAdjustedRect(); if (r.width <= 0 || r.height <= 0) return false;
             // Inverse of EnPantalla: the same downward y, the same portrait swap and the same
             // player-1 mirror, so a touch lands on the game point drawn under it.
-            float px = Mathf.InverseLerp(r.xMin, r.xMax, local.x), py = Mathf.InverseLerp(r.yMax, r.yMin, local.y);
+            float px = Mathf.InverseLerp(r.xMin, r.xMax, puntoLocal.x), py = Mathf.InverseLerp(r.yMax, r.yMin, puntoLocal.y);
             float xp = vertical ? 1f - py : px, yp = vertical ? px : py;
-            punto = this.local == 0 ? new Vector2(xp * ancho, yp * alto) : new Vector2((1f - xp) * ancho, (1f - yp) * alto);
+            punto = local == 0 ? new Vector2(xp * ancho, yp * alto) : new Vector2((1f - xp) * ancho, (1f - yp) * alto);
             return true;
         }
 
@@ -342,9 +342,9 @@ namespace TaldaLia {
             // The goal box is drawn from the goal line toward the centre: 106 units deep for
             // football, 53 for hockey.
             float sentido = x < ancho / 2f ? 1 : -1, fondo = x + sentido * (modo.Futbol ? 106 : 53), arriba = alto / 2f - abertura, abajo = alto / 2f + abertura;
-            Color32 chica = color; chica.a = 42;
+            Color32 relleno = color; relleno.a = 42;
             Vector2 i = EnPantalla(rect, new Vector2(x, arriba)), j = EnPantalla(rect, new Vector2(fondo, arriba)), k = EnPantalla(rect, new Vector2(fondo, abajo)), l = EnPantalla(rect, new Vector2(x, abajo));
-            Cuadro(malla, i, j, k, l, chica);
+            Cuadro(malla, i, j, k, l, relleno);
             float e = Escala(rect);
             Trazo(malla, i, j, e * 3.5f, linea); Trazo(malla, j, k, e * 3.5f, linea); Trazo(malla, k, l, e * 3.5f, linea);
             if (modo.Futbol) for (int i2 = 1; i2 < 5; i2++) Trazo(malla, Vector2.Lerp(i, l, i2 / 5f), Vector2.Lerp(j, k, i2 / 5f), e * 2f, linea);

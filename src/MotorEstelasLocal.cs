@@ -181,7 +181,7 @@ namespace TaldaLia
             // A snake moving onto the rival's tail is safe only if the rival moves; a crashed
             // rival stays put, so that tail cell becomes a hit too.
             bool[] choques = { impacto0 || (impacto1 && EsCelda(cuerpo1[cuerpo1.Length - 1], destino0)), impacto1 || (impacto0 && EsCelda(cuerpo0[cuerpo0.Length - 1], destino1)) };
-            bool haySalida = choques[0] || choques[1];
+            bool hayChoque = choques[0] || choques[1];
             // Both crashed, or neither, gives no winner; otherwise the one still moving wins.
             int? ganador = choques[0] == choques[1] ? (int?)null : (choques[0] ? 1 : 0);
             var manzanas = new List<int[]>(actual.manzanas);
@@ -192,13 +192,13 @@ namespace TaldaLia
                 choques[1] ? cuerpo1 : Desplazar(cuerpo1, destino1, manzanas)
             };
             // Apples are refilled only while the game goes on.
-            if (!haySalida && manzanas.Count < CantidadManzanas) CompletarManzanas(nuevosCuerpos, manzanas);
+            if (!hayChoque && manzanas.Count < CantidadManzanas) CompletarManzanas(nuevosCuerpos, manzanas);
 
             // Scores mark only the winner of this step; earlier scores are not carried over.
             Estado = new CarreraAula
             {
                 tipo = actual.tipo,
-                fase = haySalida ? "terminado" : Jugando,
+                fase = hayChoque ? "terminado" : Jugando,
                 ganador = ganador,
                 ancho = Ancho,
                 alto = Alto,

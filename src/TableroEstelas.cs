@@ -327,16 +327,16 @@ namespace TaldaLia
                         new Vector2(radio, radio * 0.49f), Sombra, Sombra);
                     Esfera(malla, c + Vector2.up * (paso * 0.16f), radio, color);
                 }
-                var ocupada = Centro(pista, paso, PosicionSegmento(lado, 0, cabeza, avance));
-                Elipse(malla, ocupada, new Vector2(paso * 0.51f, paso * 0.26f), Sombra, Sombra);
-                Elipse(malla, ocupada, new Vector2(paso * 0.45f, paso * 0.2f),
+                var centroCabeza = Centro(pista, paso, PosicionSegmento(lado, 0, cabeza, avance));
+                Elipse(malla, centroCabeza, new Vector2(paso * 0.51f, paso * 0.26f), Sombra, Sombra);
+                Elipse(malla, centroCabeza, new Vector2(paso * 0.45f, paso * 0.2f),
                     ConAlpha(color, 144), ConAlpha(color, 56));
                 // When there is no sprite, a sphere stands in for the player's head.
                 if (gotas[lado].sprite == null)
-                    Esfera(malla, ocupada + Vector2.up * (paso * 0.27f), paso * 0.4f, color);
+                    Esfera(malla, centroCabeza + Vector2.up * (paso * 0.27f), paso * 0.4f, color);
                 // The choques array is used only when it has exactly one entry per player.
                 if (datos.choques != null && datos.choques.Length == 2 && datos.choques[lado])
-                    DibujarChoque(malla, ocupada, paso, ahora);
+                    DibujarChoque(malla, centroCabeza, paso, ahora);
             }
         }
 
@@ -606,9 +606,9 @@ namespace TaldaLia
             if (previas == null || siguientes == null || previas.Length != siguientes.Length) return false;
             for (var i = 0; i < previas.Length; i++)
             {
-                var valida = LeerCelda(previas, i, out var punto);
-                var guardada = LeerCelda(siguientes, i, out var guardado);
-                if (valida != guardada || punto != guardado) return false;
+                var previaLegible = LeerCelda(previas, i, out var puntoPrevio);
+                var siguienteLegible = LeerCelda(siguientes, i, out var puntoSiguiente);
+                if (previaLegible != siguienteLegible || puntoPrevio != puntoSiguiente) return false;
             }
             return true;
         }
