@@ -95,7 +95,7 @@ namespace TaldaLia
             estilo.Placa(cabecera, EstiloMovil.Superficie, false);
             Text titulo = estilo.Texto(cabecera, "Corriente", 29, EstiloMovil.Blanco, true, TextAnchor.MiddleLeft);
             DisposicionJuego.AjustarRotulo(titulo, 29, 14);
-            EstiloMovil.Zona(titulo.rectTransform, Vector2.zero, new Vector2(0.38f, 1f), new Vector2(Ancho, 0f), Vector2.zero);
+            EstiloMovil.Zona(titulo.rectTransform, Vector2.zero, new Vector2(0.38f, 1f), new Vector2(14f, 0f), Vector2.zero);
             marcador = Medidor(estilo, cabecera, 0.38f, 0.64f, EstiloMovil.Acento);
             tiempo = Medidor(estilo, cabecera, 0.64f, 0.8f, EstiloMovil.Blanco);
             golpes = Medidor(estilo, cabecera, 0.8f, 1f, EstiloMovil.Amarillo);
@@ -115,7 +115,7 @@ namespace TaldaLia
             AspectRatioFitter ajuste = arena.gameObject.AddComponent<AspectRatioFitter>();
             ajuste.aspectMode = AspectRatioFitter.AspectMode.FitInParent;
             // This must equal Ancho/Alto, or touch mapping and drawing would stretch on one axis.
-            ajuste.aspectRatio = 14f / 8f;
+            ajuste.aspectRatio = Ancho / Alto;
             fondo = estilo.Placa(arena, modo.fondo, true);
             arena.gameObject.AddComponent<RectMask2D>();
             paisaje = PaisajeAcuatico.Montar(arena, true);
@@ -163,13 +163,13 @@ namespace TaldaLia
         private Rigidbody2D CrearCuerpo(string nombre, Vector2 posicion, float radio,
             RigidbodyType2D tipo, out CircleCollider2D colision)
         {
-            GameObject id = new GameObject(nombre);
-            SceneManager.MoveGameObjectToScene(id, mundo);
-            Rigidbody2D cuerpo = id.AddComponent<Rigidbody2D>();
+            GameObject objeto = new GameObject(nombre);
+            SceneManager.MoveGameObjectToScene(objeto, mundo);
+            Rigidbody2D cuerpo = objeto.AddComponent<Rigidbody2D>();
             cuerpo.bodyType = tipo; cuerpo.gravityScale = 0f;
             cuerpo.constraints = RigidbodyConstraints2D.FreezeRotation;
             cuerpo.position = posicion;
-            colision = id.AddComponent<CircleCollider2D>();
+            colision = objeto.AddComponent<CircleCollider2D>();
             // All colliders are triggers, so nothing pushes anything physically. Hits come only
             // from the overlap test in ComprobarChoques.
             colision.radius = radio; colision.isTrigger = true;
@@ -293,7 +293,7 @@ namespace TaldaLia
             for (int i = 0; i < obstaculos.Count; i++)
             {
                 Objeto objeto = obstaculos[i];
-                float carril = Mathf.Sin(reloj * 1.65f + objeto.fase) * (objeto.burbuja ? Margen : 1.15f);
+                float carril = Mathf.Sin(reloj * 1.65f + objeto.fase) * (objeto.burbuja ? 0.55f : 1.15f);
                 objeto.cuerpo.MovePosition(new Vector2(objeto.x + carril, objeto.cuerpo.position.y - objeto.velocidad * dt));
             }
 

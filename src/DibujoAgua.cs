@@ -66,7 +66,7 @@ namespace TaldaLia
 
         protected void Vertice(Vector2 punto, Color32 color)
         {
-            vertices.AddVert((Vector2)caja.center + punto * unidad, color, Vector2.zero);
+            vertices.AddVert(caja.center + punto * unidad, color, Vector2.zero);
         }
 
         protected static Color32 Alfa(Color32 color, int alfa)

@@ -3,7 +3,7 @@ using UnityEngine;
 namespace TaldaLia
 {
     /// <summary>
-    /// Catalog of the knock-down levels. Each level has towers of balls standing on base platforms,
+    /// Catalog of the knock-down levels. Each level has towers of blocks standing on base platforms,
     /// plus extra rocks.
     /// </summary>
     internal static class NivelesDerribo
@@ -13,13 +13,13 @@ namespace TaldaLia
         /// </summary>
         private const float GrosorBase = 0.42f;
         /// <summary>
-        /// Distance between neighbouring ball centres, used both across a row and from one row to
+        /// Distance between neighbouring block centres, used both across a row and from one row to
         /// the next. Row offsets below are given in these units.
         /// </summary>
         private const float Separacion = 0.722f;
 
         /// <summary>
-        /// A tower base together with its rows of ball x-offsets. The rows run bottom to top.
+        /// A tower base together with its rows of block x-offsets. The rows run bottom to top.
         /// </summary>
         private readonly struct Formacion
         {
@@ -68,9 +68,9 @@ namespace TaldaLia
                     foreach (var centroX in formacion.Filas[fila])
                     {
                         // Worked example for "La pirámide", whose base is at (4.80, -1.95).
-                        // Fila(-1, 0, 1) puts balls at x = 4.078, 4.80 and 5.522, all at y = -1.95
+                        // Fila(-1, 0, 1) puts blocks at x = 4.078, 4.80 and 5.522, all at y = -1.95
                         // + 0.565 = -1.385. The second row sits at y = -0.663. Half offsets such
-                        // as -.5 and .5 centre a ball over the gap between two balls below.
+                        // as -.5 and .5 centre a block over the gap between two blocks below.
                         var centro = plataforma.Centro + new Vector2(centroX * Separacion, primeraFila + fila * Separacion);
                         // Each target keeps the base it stands on. Targets are ordered by tower,
                         // then by row from the bottom, then left to right as listed.

@@ -5,7 +5,7 @@ using UnityEngine.UI;
 
 namespace TaldaLia
 {
-    // Rebote de Gotas: plataforma arrastrable, paredes elásticas, topes
+    // Rebote de Agua: plataforma arrastrable, paredes elásticas, topes
     // móviles y cápsulas recuperables. Se hospeda en un RectTransform
     // existente. La física usa una escena auxiliar de dos dimensiones, de
     // modo que todas las partidas comparten el mismo mundo y se eliminan juntas.
@@ -101,15 +101,15 @@ namespace TaldaLia
         internal static void Montar(RectTransform padre, Sprite gota, EstiloMovil estilo,
                                     ClienteAula cliente)
         {
-            ReboteMovil valor = padre.gameObject.AddComponent<ReboteMovil>();
-            valor.cliente = cliente;
+            ReboteMovil juego = padre.gameObject.AddComponent<ReboteMovil>();
+            juego.cliente = cliente;
             // Order matters. Construir creates the board, drawing and labels that the later steps
             // use, and CrearFisica creates the bodies that PrepararPartida positions.
-            valor.Construir(padre, gota, estilo);
-            valor.CrearFisica();
-            valor.PrepararPartida();
-            valor.Colorear();
-            valor.Refrescar();
+            juego.Construir(padre, gota, estilo);
+            juego.CrearFisica();
+            juego.PrepararPartida();
+            juego.Colorear();
+            juego.Refrescar();
         }
 
         private void Construir(RectTransform padre, Sprite sprite, EstiloMovil estilo)
@@ -230,15 +230,15 @@ namespace TaldaLia
                                    RigidbodyType2D tipo)
         {
             GameObject objeto = Objeto(nombre, posicion);
-            Rigidbody2D valor = objeto.AddComponent<Rigidbody2D>();
-            valor.bodyType = tipo;
+            Rigidbody2D cuerpo = objeto.AddComponent<Rigidbody2D>();
+            cuerpo.bodyType = tipo;
             // No gravity: the drop moves only by the velocity set here and by elastic contacts.
-            valor.gravityScale = 0;
-            valor.constraints = RigidbodyConstraints2D.FreezeRotation;
+            cuerpo.gravityScale = 0;
+            cuerpo.constraints = RigidbodyConstraints2D.FreezeRotation;
             CircleCollider2D circulo = objeto.AddComponent<CircleCollider2D>();
             circulo.radius = radio;
             circulo.sharedMaterial = elastico;
-            return valor;
+            return cuerpo;
         }
 
         /// <summary>
@@ -296,7 +296,7 @@ namespace TaldaLia
                 bool activo = modo == Modos[i];
                 selectores[i].image.color = activo ? (Color)modo.agua : EstiloMovil.Superficie;
                 selectores[i].GetComponentInChildren<Text>().color = activo
-                                    ? (Color)EstiloMovil.Fondo : EstiloMovil.Blanco;
+                                    ? EstiloMovil.Fondo : EstiloMovil.Blanco;
             }
         }
 
@@ -360,7 +360,7 @@ namespace TaldaLia
             // The stoppers are moved before Simulate so this step already uses their new
             // positions.
             if (modo.libre) tope.MovePosition(new Vector2(Mathf.Sin(reloj * .68f) * 2.65f, .1f
-                                             + RadioGota * Mathf.Sin(reloj * .7f)));
+                                             + .22f * Mathf.Sin(reloj * .7f)));
             else tope.MovePosition(new Vector2(Mathf.Sin(reloj * .98f) * 3.3f, -.18f));
             if (modo.dobleTope) segundoTope.MovePosition(new Vector2(
                                                     Mathf.Cos(reloj * 1.19f) * 2.65f, 1.45f));

@@ -134,10 +134,10 @@ namespace TaldaLia
 
         private void Hangar(float lado, float altura)
         {
-            Color32 superiorFondo = new Color32(11, 24, 46, 255);
-            Color32 inferiorFondo = new Color32(24, 57, 84, 255);
-            // The first colour goes to the bottom edge, so superiorFondo ends up along the floor.
-            Gradiente(-lado, lado, -altura, altura, superiorFondo, inferiorFondo);
+            Color32 inferiorFondo = new Color32(11, 24, 46, 255);
+            Color32 superiorFondo = new Color32(24, 57, 84, 255);
+            // The first colour goes to the bottom edge.
+            Gradiente(-lado, lado, -altura, altura, inferiorFondo, superiorFondo);
 
             // Grid lines fall on whole units, from -5 to 5 across and from -3 to 3 up.
             for (int i = -5; i <= 5; ++i)
@@ -163,17 +163,17 @@ namespace TaldaLia
 
             foreach (Vector2 tope in Juego.Topes)
             {
-                Disco(tope, 0.64f, Sombra);
+                Disco(tope, TiroFisicoMovil.RadioTope, Sombra);
                 PiezaKayKit(ArteKayKit.Tope, tope, 1.3056f, Luz);
-                Aro(tope, 0.64f, 0.047f, LuzTope);
+                Aro(tope, TiroFisicoMovil.RadioTope, 0.047f, LuzTope);
             }
         }
 
         private void PaisajeArrecife(float lado, float altura, Color32 acento)
         {
-            Color32 ambar = Color32.Lerp(new Color32(24, 45, 73, 255), acento, 0.23f);
+            Color32 azulTenido = Color32.Lerp(new Color32(24, 45, 73, 255), acento, 0.23f);
             Color32 azulProfundo = new Color32(12, 22, 45, 255);
-            Gradiente(-lado, lado, -altura, altura, azulProfundo, ambar);
+            Gradiente(-lado, lado, -altura, altura, azulProfundo, azulTenido);
 
             Color32 rayo = new Color32(acento.r, acento.g, acento.b, 34);
             Color32 rayoSuave = Alfa(rayo, 0);
@@ -181,12 +181,12 @@ namespace TaldaLia
             {
                 // Shafts start at x = -7.7 and step by 3.45, ending at 6.1. Each one fades from
                 // alpha 34 at the top to 0 at y = -2.7.
-                float campo = -7.7f + 3.45f * i;
-                Cuadrilatero(new Vector2(campo + 1.1f, -2.7f), new Vector2(campo, altura),
-                             new Vector2(campo + 0.7f, altura), new Vector2(campo + 3.15f, -2.7f), rayoSuave, rayo);
+                float x = -7.7f + 3.45f * i;
+                Cuadrilatero(new Vector2(x + 1.1f, -2.7f), new Vector2(x, altura),
+                             new Vector2(x + 0.7f, altura), new Vector2(x + 3.15f, -2.7f), rayoSuave, rayo);
             }
 
-            Color32 roca = Color32.Lerp(azulProfundo, ambar, 0.44f);
+            Color32 roca = Color32.Lerp(azulProfundo, azulTenido, 0.44f);
             for (int i = 0; i < 8; ++i)
             {
                 float x = -8.1f + 2.22f * i;
@@ -203,8 +203,7 @@ namespace TaldaLia
             }
 
             Color32 piedra = Color32.Lerp(new Color32(134, 166, 193, 151), Alfa(acento, 151), 0.22f);
-            // This size works out to 2.2.
-            PiezaKayKit(ArteKayKit.Arco, new Vector2(-4.1f, -altura + 0.99f), 2.2f * 2f * 0.5f, piedra);
+            PiezaKayKit(ArteKayKit.Arco, new Vector2(-4.1f, -altura + 0.99f), 2.2f, piedra);
             PiezaKayKit(ArteKayKit.Pilar, new Vector2(4.4f, -altura + 1.13f), 2.47f, piedra);
             PiezaKayKit(ArteKayKit.Roca, new Vector2(-5.6f, -altura + 0.47f), 1.05f, piedra);
             PiezaKayKit(ArteKayKit.Roca, new Vector2(5.2f, -altura + 0.58f), 1.3f, piedra);
@@ -223,15 +222,15 @@ namespace TaldaLia
             // A cleared bubble leaves only a faint ring and a dot.
             if (logrado)
             {
-                Aro(centro, 0.43f, 0.035f, Alfa(tono, 66));
+                Aro(centro, TiroFisicoMovil.RadioBurbuja, 0.035f, Alfa(tono, 66));
                 Disco(centro, 0.044f, Alfa(tono, 77));
                 return;
             }
 
             Disco(centro, 0.495f, Alfa(tono, 38));
-            Disco(centro, 0.43f, Sombra);
+            Disco(centro, TiroFisicoMovil.RadioBurbuja, Sombra);
             Disco(centro + new Vector2(0f, 0.015f), 0.378f, Alfa(tono, 94));
-            Aro(centro, 0.43f, 0.055f, tono);
+            Aro(centro, TiroFisicoMovil.RadioBurbuja, 0.055f, tono);
             Aro(centro, 0.32f, 0.021f, Alfa(tono, 125));
             Disco(centro + new Vector2(-0.13f, 0.15f), 0.074f, Luz);
             Disco(centro + new Vector2(0.12f, -0.14f), 0.04f, Alfa(tono, 181));
@@ -285,7 +284,7 @@ namespace TaldaLia
             float angulo = giro * Mathf.Deg2Rad;
             Vector2 ejeY = new Vector2(-Mathf.Sin(angulo), Mathf.Cos(angulo));
             Vector2 ejeX = new Vector2(ejeY.y, -ejeY.x);
-            Cuadro(posicion, Vector2.one * 0.71f, giro, Color32.Lerp(tono, Sombra, 0.38f));
+            Cuadro(posicion, Vector2.one * TiroFisicoMovil.LadoBloque, giro, Color32.Lerp(tono, Sombra, 0.38f));
             Cuadro(posicion + ejeY * 0.035f - ejeX * 0.024f, new Vector2(0.57f, 0.55f), giro, tono);
             Cuadro(posicion + ejeY * 0.242f - ejeX * 0.024f, new Vector2(0.55f, 0.11f), giro, Color32.Lerp(tono, Luz, 0.48f));
             Cuadro(posicion - ejeY * 0.22f - ejeX * 0.02f, new Vector2(0.41f, 0.055f), giro, Color32.Lerp(tono, Sombra, 0.25f));
@@ -327,15 +326,15 @@ namespace TaldaLia
             // and an index of 8 or more would fall outside the texture.
             int indice = (int)pieza;
             float izquierda = (indice % 4) * 0.25f;
-            float base_ = 1f - (indice / 4) * 0.5f;
+            float arriba = 1f - (indice / 4) * 0.5f;
             Vector2 mitad = Vector2.one * (medida * 0.5f);
             int inicio = vertices.currentVertCount;
             // Each edge is pulled inward by the same fraction of the cell, about 2% in both u and
             // v, so sampling stays inside the cell.
-            Vertice(centro - mitad, color, new Vector2(izquierda + 0.0048828125f, base_ - 0.5f + 0.009765625f));
-            Vertice(centro + new Vector2(-mitad.x, mitad.y), color, new Vector2(izquierda + 0.0048828125f, base_ - 0.009765625f));
-            Vertice(centro + mitad, color, new Vector2(izquierda + 0.25f - 0.0048828125f, base_ - 0.009765625f));
-            Vertice(centro + new Vector2(mitad.x, -mitad.y), color, new Vector2(izquierda + 0.25f - 0.0048828125f, base_ - 0.5f + 0.009765625f));
+            Vertice(centro - mitad, color, new Vector2(izquierda + 0.0048828125f, arriba - 0.5f + 0.009765625f));
+            Vertice(centro + new Vector2(-mitad.x, mitad.y), color, new Vector2(izquierda + 0.0048828125f, arriba - 0.009765625f));
+            Vertice(centro + mitad, color, new Vector2(izquierda + 0.25f - 0.0048828125f, arriba - 0.009765625f));
+            Vertice(centro + new Vector2(mitad.x, -mitad.y), color, new Vector2(izquierda + 0.25f - 0.0048828125f, arriba - 0.5f + 0.009765625f));
             TriangulosCuadrilatero(inicio);
         }
 
@@ -434,7 +433,7 @@ namespace TaldaLia
             // Converts game units to local canvas space: the rect centre is the origin and Ancho
             // by Alto units fill the rect. With Ancho 16 and a rect 800 wide, one unit is 50
             // pixels, so x = 2 lands 100 pixels right of centre. Ancho and Alto must be nonzero.
-            vertices.AddVert((Vector2)caja.center + new Vector2(punto.x * caja.width / Ancho, punto.y * caja.height / Alto),
+            vertices.AddVert(caja.center + new Vector2(punto.x * caja.width / Ancho, punto.y * caja.height / Alto),
                              color, uv);
         }
 

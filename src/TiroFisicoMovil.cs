@@ -574,10 +574,10 @@ namespace TaldaLia
 				if (Animaciones && gota.simulated) GuardarTrazo();
 				// Derribo waits for 0.6 s of total rest. Carambola ends on all hits, 5.1 s of
 				// flight, or 0.85 s below speed √1.2 ≈ 1.1.
-				bool todosEnReposo = EsDerribo
+				bool tiroAcabado = EsDerribo
 					? quietud >= ReposoDerribo
 					: logros == piezas.Length || tiempoTiro >= 5.1f || quietud >= .85f;
-				if (todosEnReposo)
+				if (tiroAcabado)
 				{
 					// The board finishes only when everything is hit or every shot is spent.
 					// Otherwise a new drop is readied at inicio.
@@ -665,7 +665,7 @@ namespace TaldaLia
 			float escala = arena.rect.width / Ancho;
 			// While aiming, the drop is drawn 40% of the way along the drag, at most 0.94 units
 			// from inicio.
-			var posicion = Apuntando ? inicio + arrastre * .4f : (Vector2)gota.position;
+			var posicion = Apuntando ? inicio + arrastre * .4f : gota.position;
 			gotaRect.anchoredPosition = posicion * escala;
 			gotaRect.sizeDelta = Vector2.one * (1.09f * escala);
 			gotaRect.localRotation = Quaternion.Euler(0, 0, gota.rotation);
